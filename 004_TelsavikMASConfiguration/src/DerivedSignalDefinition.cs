@@ -166,7 +166,7 @@ namespace Telsavik.MAS.Configuration
                     _log.Warn("Name is null or empty. Derived signals must have a name.");
                     throw new MASConfigurationException("Name is null or empty.");
                 }
-                if (_type == DerivedSignalType.Unknown)
+                if (_type == DerivedSignalType.None)
                 {
                     _log.WarnFormat("Derived signal type cannot be empty. Failed to create derived signal '{0}'.", _name);
                     throw new MASConfigurationException("DerivedSignalType must not be unknown.");

@@ -7,7 +7,8 @@ namespace Telsavik.MAS.Configuration
     {
         Rectangular,
         PolarRadians,
-        PolarDegrees
+        PolarDegrees,
+        Unknown
     }
 
     [Serializable]
@@ -86,6 +87,7 @@ namespace Telsavik.MAS.Configuration
         /// <summary>
         /// Selects which IEEE inverse-time curve family an IEEECurve alarm uses.
         /// </summary>
+        None = 0,
         Moderately = 1,
         Very = 2,
         Extremely = 3

@@ -189,7 +189,7 @@ namespace Telsavik.MAS.Configuration
                     throw new MASConfigurationException("Name is null or empty.");
                 }
 
-                if (_units == InputSignalUnits.Unknown)
+                if (_units == InputSignalUnits.None)
                 {
                     _log.WarnFormat("Units cannot be empty. Failed to create input signal '{0}'.", _name);
                     throw new MASConfigurationException("Units must not be unknown.");

@@ -279,13 +279,13 @@ namespace Telsavik.MAS.Configuration
                     throw new MASConfigurationException("TargetInputName is null or empty.");
                 }
 
-                if (_targettype == InverseTimeAlarmInputType.Unknown)
+                if (_targettype == InverseTimeAlarmInputType.None)
                 {
                     _log.WarnFormat("TargetInputType cannot be empty. Failed to create inverse time alarm '{0}'.", _name);
                     throw new MASConfigurationException("TargetInputType is unspecified.");
                 }
 
-                if (_targetsubtype == InverseTimeAlarmSubType.Unknown)
+                if (_targetsubtype == InverseTimeAlarmSubType.None)
                 {
                     _log.WarnFormat("TargetInputSubType cannot be empty. Failed to create inverse time alarm '{0}'.", _name);
                     throw new MASConfigurationException("TargetInputSubType is unspecified.");

@@ -23,6 +23,13 @@ namespace Telsavik.MAS.EmbeddedAlarm
         internal DateTime previoustime;
         internal bool alarmstate;
         internal double alarmaccum;
+
+        public EmbeddedAlarm(EmbeddedAlarmParamDefinition parms)
+        {
+            this.originalparms = parms;
+            this.workingparms = parms;
+            this.alarmf = Implementation.getAlarmFunc<EmbeddedAlarmParamDefinition>(parms);
+        }
         
         public string Name
         {

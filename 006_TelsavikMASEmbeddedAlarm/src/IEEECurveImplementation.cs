@@ -35,21 +35,21 @@ namespace Telsavik.MAS.EmbeddedAlarm
 
             switch (parms.IEEECharacteristic)
             {
-	            case(IEEECharacteristicType.MildlyInverse):
+	            case(IEEECurveCharacteristic.Moderately):
 		            timedial = parms.DefiniteTimeDelayTime/(0.0515/(Math.Pow(14,0.02)-1)+0.114);
 		            tripd = new MildlyInverseTrip(parms, nTmax, timedial);
 		            resetd = new MildlyInverseReset(parms);
 		            trip.contents = tripd;
 		            reset.contents = resetd;
 		        break;
-	            case(IEEECharacteristicType.VeryInverse):
+	            case(IEEECurveCharacteristic.Very):
 	                timedial = parms.DefiniteTimeDelayTime/(19.61/(Math.Pow(14,2)-1)+0.491);
 		            tripd = new VeryInverseTrip(parms, nTmax, timedial);
 		            resetd = new VeryInverseReset(parms);
 		            trip.contents = tripd;
 		            reset.contents = resetd;
 		        break;
-                case(IEEECharacteristicType.ExtremelyInverse):
+                case(IEEECurveCharacteristic.Extremely):
 		            timedial = parms.DefiniteTimeDelayTime/(28.2/(Math.Pow(14,2)-1)+0.1217);
 		            tripd = new ExtremelyInverseTrip(parms, nTmax, timedial);
 		            resetd = new ExtremelyInverseReset(parms);

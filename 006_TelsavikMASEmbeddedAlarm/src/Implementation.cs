@@ -13,19 +13,19 @@ namespace Telsavik.MAS.EmbeddedAlarm
         internal static FSharpFunc<double, Tuple<double, double, FSharpOption<T>>> getAlarmFunc<T>(EmbeddedAlarmParamDefinition parms)
         {
 
-            if (parms.Algorithm == EmbeddedAlarmAlgorithmType.DefiniteTimeOverCurrent)
+            if (parms.Algorithm == EmbeddedAlarmAlgorithmType.DefiniteTime)
             {
                 var f = new DefiniteTimeFunc<T>(parms);
                 return f;
             }
-            else if (parms.Algorithm == EmbeddedAlarmAlgorithmType.IEEEInverseTimeCurve)
+            else if (parms.Algorithm == EmbeddedAlarmAlgorithmType.IEEECurve)
             {
                 var curriedget = IEEECurveImplementation.getIEEEFunc(parms);
 
                 var f = new IEEECurveFunc<T>(curriedget);
                 return f;
             }
-            else if (parms.Algorithm == EmbeddedAlarmAlgorithmType.PointDefinedCurve)
+            else if (parms.Algorithm == EmbeddedAlarmAlgorithmType.PointDefined)
             {
                 var curriedget = PointDefinedImplementation.getPDFunc(parms);
                 
