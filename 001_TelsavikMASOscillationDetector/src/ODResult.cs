@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Telsavik.MAS;
-using Telsavik.MAS.Modularization;
 
 namespace Telsavik.MAS.OscillationDetector
 {

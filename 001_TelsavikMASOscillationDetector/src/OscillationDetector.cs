@@ -855,19 +855,19 @@ namespace Telsavik.MAS.OscillationDetector
         {
             ODResult.ODEnergyBand target = null;
             // An alarm whose target is none of the four bands is skipped, and no entry is written.
-            if (al.Target == EmbeddedAlarmTarget.Band1)
+            if (al.Target == EmbeddedAlarmTarget.ODBand1RMSEnergy)
             {
                 target = result.Band1Energy as ODResult.ODEnergyBand;
             }
-            else if (al.Target == EmbeddedAlarmTarget.Band2)
+            else if (al.Target == EmbeddedAlarmTarget.ODBand2RMSEnergy)
             {
                 target = result.Band2Energy as ODResult.ODEnergyBand;
             }
-            else if (al.Target == EmbeddedAlarmTarget.Band3)
+            else if (al.Target == EmbeddedAlarmTarget.ODBand3RMSEnergy)
             {
                 target = result.Band3Energy as ODResult.ODEnergyBand;
             }
-            else if (al.Target == EmbeddedAlarmTarget.Band4)
+            else if (al.Target == EmbeddedAlarmTarget.ODBand4RMSEnergy)
             {
                 target = result.Band4Energy as ODResult.ODEnergyBand;
             }

@@ -80,22 +80,22 @@ namespace Telsavik.MAS.InverseTimeAlarm
 
             switch (m_AlarmDef.TargetInputSubType)
             {
-                case InverseTimeAlarmSubType.Band1:
+                case InverseTimeAlarmSubType.ODBand1:
                     RMS = targetresult.Band1Energy.RMSEnergy;
                     PercentInvalidData = targetresult.Band1Energy.PercentInvalidData;
                     ICFlag = targetresult.Band1Energy.ICFlag;
                     break;
-                case InverseTimeAlarmSubType.Band2:
+                case InverseTimeAlarmSubType.ODBand2:
                     RMS = targetresult.Band2Energy.RMSEnergy;
                     PercentInvalidData = targetresult.Band2Energy.PercentInvalidData;
                     ICFlag = targetresult.Band2Energy.ICFlag;
                     break;
-                case InverseTimeAlarmSubType.Band3:
+                case InverseTimeAlarmSubType.ODBand3:
                     RMS = targetresult.Band3Energy.RMSEnergy;
                     PercentInvalidData = targetresult.Band3Energy.PercentInvalidData;
                     ICFlag = targetresult.Band3Energy.ICFlag;
                     break;
-                case InverseTimeAlarmSubType.Band4:
+                case InverseTimeAlarmSubType.ODBand4:
                     RMS = targetresult.Band4Energy.RMSEnergy;
                     PercentInvalidData = targetresult.Band4Energy.PercentInvalidData;
                     ICFlag = targetresult.Band4Energy.ICFlag;
