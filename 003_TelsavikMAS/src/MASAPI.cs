@@ -481,30 +481,30 @@ namespace Telsavik.MAS
             {
                 EnergyFlowResult.EFLineInformation line = new EnergyFlowResult.EFLineInformation(
                     kvp.Key,
-                    (kvp.Value.B1EnergyFlow.Alarm, kvp.Value.B1EnergyFlow.EnergyFlow),
-                    (kvp.Value.B2EnergyFlow.Alarm, kvp.Value.B2EnergyFlow.EnergyFlow),
-                    (kvp.Value.B3EnergyFlow.Alarm, kvp.Value.B3EnergyFlow.EnergyFlow),
-                    (kvp.Value.B4EnergyFlow.Alarm, kvp.Value.B4EnergyFlow.EnergyFlow),
-                    TranslateODResult(kvp.Value.MWOD),
-                    TranslateODResult(kvp.Value.FOD));
+                    (kvp.Value.Band1Flow.Alarm, kvp.Value.Band1Flow.EnergyFlow),
+                    (kvp.Value.Band2Flow.Alarm, kvp.Value.Band2Flow.EnergyFlow),
+                    (kvp.Value.Band3Flow.Alarm, kvp.Value.Band3Flow.EnergyFlow),
+                    (kvp.Value.Band4Flow.Alarm, kvp.Value.Band4Flow.EnergyFlow),
+                    TranslateODResult(kvp.Value.Signal_S),
+                    TranslateODResult(kvp.Value.Signal_R));
                 lines.Add(kvp.Key, line);
                 // A band lists only the lines whose alarm is set in that band. Every line still
                 // appears in lines with all four bands.
-                if (kvp.Value.B1EnergyFlow.Alarm)
+                if (kvp.Value.Band1Flow.Alarm)
                 {
-                    b1.EnergyFlows.Add(kvp.Key, kvp.Value.B1EnergyFlow.EnergyFlow);
+                    b1.EnergyFlows.Add(kvp.Key, kvp.Value.Band1Flow.EnergyFlow);
                 }
-                if (kvp.Value.B2EnergyFlow.Alarm)
+                if (kvp.Value.Band2Flow.Alarm)
                 {
-                    b2.EnergyFlows.Add(kvp.Key, kvp.Value.B2EnergyFlow.EnergyFlow);
+                    b2.EnergyFlows.Add(kvp.Key, kvp.Value.Band2Flow.EnergyFlow);
                 }
-                if (kvp.Value.B3EnergyFlow.Alarm)
+                if (kvp.Value.Band3Flow.Alarm)
                 {
-                    b3.EnergyFlows.Add(kvp.Key, kvp.Value.B3EnergyFlow.EnergyFlow);
+                    b3.EnergyFlows.Add(kvp.Key, kvp.Value.Band3Flow.EnergyFlow);
                 }
-                if (kvp.Value.B4EnergyFlow.Alarm)
+                if (kvp.Value.Band4Flow.Alarm)
                 {
-                    b4.EnergyFlows.Add(kvp.Key, kvp.Value.B4EnergyFlow.EnergyFlow);
+                    b4.EnergyFlows.Add(kvp.Key, kvp.Value.Band4Flow.EnergyFlow);
                 }
             }
             return (lines, b1, b2, b3, b4);

@@ -44,19 +44,19 @@ namespace Telsavik.MAS
 			List<Tuple<double, List<Telsavik.MAS.OscillationSourceLocation.GroupInfo>>> freqsperband = new List<Tuple<double, List<Telsavik.MAS.OscillationSourceLocation.GroupInfo>>>();
 			if (band == 1)
 			{
-				freqsperband = _rawresult.Band1F;
+				freqsperband = _rawresult.Band1Results;
 			}
 			else if (band == 2)
 			{
-				freqsperband = _rawresult.Band2F;
+				freqsperband = _rawresult.Band2Results;
 			}
 			else if (band == 3)
 			{
-				freqsperband = _rawresult.Band3F;
+				freqsperband = _rawresult.Band3Results;
 			}
 			else if (band == 4)
 			{
-				freqsperband = _rawresult.Band4F;
+				freqsperband = _rawresult.Band4Results;
 			}
 			
 			List<(double, List<GroupInfo>)> freqsforgroup = new List<(double, List<GroupInfo>)>();
@@ -97,19 +97,19 @@ namespace Telsavik.MAS
 			List<Tuple<double, List<Telsavik.MAS.OscillationSourceLocation.GroupInfo>>> freqsperband = new List<Tuple<double, List<Telsavik.MAS.OscillationSourceLocation.GroupInfo>>>();
 			if (band == 1)
 			{
-				freqsperband = _rawresult.Band1F;
+				freqsperband = _rawresult.Band1Results;
 			}
 			else if (band == 2)
 			{
-				freqsperband = _rawresult.Band2F;
+				freqsperband = _rawresult.Band2Results;
 			}
 			else if (band == 3)
 			{
-				freqsperband = _rawresult.Band3F;
+				freqsperband = _rawresult.Band3Results;
 			}
 			else if (band == 4)
 			{
-				freqsperband = _rawresult.Band4F;
+				freqsperband = _rawresult.Band4Results;
 			}
 
 			Dictionary<string, BranchFlow> branchflows = new Dictionary<string, BranchFlow>();

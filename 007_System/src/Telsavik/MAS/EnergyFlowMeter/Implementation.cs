@@ -40,11 +40,11 @@ namespace Telsavik.MAS.EnergyFlowMeter
 				// Becomes true once any line is alarmed and then stays true, so it gates the
 				// selection and frequency steps below.
 				isAlarm = isAlarm ? true : Alarm[i];
-				// MinimumChecked reads the sending end, FullChecked the receiving end, and any
-				// other operator multiplies both ends.
-				if (ods[i].LogicOperator == AlarmLogicOperators.MinimumChecked)
+				// MWOnly reads the MW end, ADOnly the angle-derivative end, and any other operator
+				// multiplies both ends.
+				if (ods[i].LogicOperator == AlarmLogicOperators.MWOnly)
 					BranchType.Add(i, 'M');
-				else if (ods[i].LogicOperator == AlarmLogicOperators.FullChecked)
+				else if (ods[i].LogicOperator == AlarmLogicOperators.ADOnly)
 					BranchType.Add(i, 'F');
 				else
 					BranchType.Add(i, 'B');

@@ -1,7 +1,6 @@
 using System;
 using Microsoft.FSharp.Core;
 using Microsoft.FSharp.Collections;
-using Core;
 namespace Telsavik.MAS.OscillationSourceLocation{
   /// <summary>
   /// Carries per-branch names for the damping signal and detector output that go with it. The F#
@@ -22,6 +21,11 @@ namespace Telsavik.MAS.OscillationSourceLocation{
     internal string mwodName;
     internal string addSigName;
     internal string adodName;
+
+    public BranchAdditionalInfo(string lineid)
+    {
+      this.lineid = lineid;
+    }
 
     public string MWDSigName{
       get

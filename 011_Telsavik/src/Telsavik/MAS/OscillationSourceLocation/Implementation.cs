@@ -15,6 +15,63 @@ namespace Telsavik.MAS.OscillationSourceLocation
     /// </summary>
     static class Implementation
     {
+        // A group participates at a frequency when a branch's peak there is this many times its
+        // spectrum's background mean.
+        internal static readonly double partsAmp = 4.0;
+
+        internal static OSLResult oslAlgorithmCompute(Cfg.OscillationSourceLocationParamDefinition paramOSL, Dictionary<string, ODStore> ods, DateTime t)
+        {
+            var result = new OSLResult(paramOSL.Name, t);
+            SeqModule.Iterate(new BranchDetectorBuilder(result), ods);
+            // group name -> its branches; every branch is also in "Default"
+            var uniquegroups = new HashSet<string>();
+            SeqModule.Iterate(new GroupMembershipCollector(uniquegroups), paramOSL.Branches);
+            var groupdict = new Dictionary<string, Cfg.BranchInfo[]>();
+            foreach (var gpname in uniquegroups)
+            {
+                groupdict[gpname] = new Cfg.BranchInfo[0];
+            }
+            SeqModule.Iterate(new GroupBranchMapper(groupdict), paramOSL.Branches);
+            var EFn = new Dictionary<string, string[]>();
+            foreach (var kvp in groupdict)
+            {
+                EFn[kvp.Key] = kvp.Value.Select(b => b.BranchID).ToArray();
+            }
+
+            var bandresults = new[] { result.Band1Results, result.Band2Results, result.Band3Results, result.Band4Results };
+            for (var nBand = 1; nBand <= 4; nBand++)
+            {
+                var groupflows = new Dictionary<string, Tuple<bool, double, Dictionary<string, double>>>();
+                foreach (var kvp in groupdict)
+                {
+                    groupflows[kvp.Key] = funGetEnergyFlowBandGroup(nBand, kvp.Value, ods, 0.0, t);
+                }
+                // one entry for each distinct source frequency of an alarming group
+                var freqs = groupflows.Values.Where(g => g.Item1).Select(g => g.Item2)
+                    .Where(f => SignificantEnergyFilter.Instance.Invoke(f)).Distinct().ToList();
+                foreach (var freq in freqs)
+                {
+                    var groups = new List<GroupInfo>();
+                    foreach (var kvp in groupflows)
+                    {
+                        if (kvp.Value.Item1 && kvp.Value.Item2 == freq)
+                        {
+                            var flows = kvp.Value.Item3.Select(f => new BranchFlow(f.Key, f.Value)).ToList();
+                            groups.Add(new GroupInfo(kvp.Key, true, true, flows));
+                        }
+                        else
+                        {
+                            var part = funEngergyFlowBandGroupParticipating(nBand, ods, EFn[kvp.Key].Length, EFn, kvp.Key, freq, partsAmp);
+                            var flows = EFn[kvp.Key].Select((b, i) => new BranchFlow(b, part.Item2[i])).ToList();
+                            groups.Add(new GroupInfo(kvp.Key, part.Item1, false, flows));
+                        }
+                    }
+                    bandresults[nBand - 1].Add(new Tuple<double, List<GroupInfo>>(freq, groups));
+                }
+            }
+            return result;
+        }
+
         /// <summary>
         /// Returns the index and value of the smallest entry in xv[mStart..mEnd]. The scan runs
         /// from mEnd down to mStart and replaces on equality, so ties resolve to the lowest index.
@@ -182,14 +239,14 @@ namespace Telsavik.MAS.OscillationSourceLocation
                 }
                 // The group alarms if any single branch alarms.
                 gplog = gplog || analysislog[branchid];
-                // The alarm logic chooses the merit used below. OR uses the raw RMS energy (M),
+                // The alarm logic chooses the merit used below. MWOnly uses the raw RMS energy (M),
                 // AND uses the normalized RMS energy (F), and anything else uses their product
                 // (B).
-                if (ods[branchid].ag == Cfg.AlarmLogicOperators.OR)
+                if (ods[branchid].LogicOperator == Cfg.AlarmLogicOperators.MWOnly)
                 {
                     oscTypes.Add(branchid, 'M');
                 }
-                else if (ods[branchid].ag == Cfg.AlarmLogicOperators.AND)
+                else if (ods[branchid].LogicOperator == Cfg.AlarmLogicOperators.AND)
                 {
                     oscTypes.Add(branchid, 'F');
                 }
@@ -534,7 +591,7 @@ namespace Telsavik.MAS.OscillationSourceLocation
             {
                 var results = kvp.Value.GetResults();
                 var detector = new BranchOscillationDetector(kvp.Key, results.Item1, results.Item2);
-                result.ods.Add(kvp.Key, detector);
+                result.OscillationDetectors.Add(kvp.Key, detector);
                 return null;
             }
         }
@@ -641,6 +698,83 @@ namespace Telsavik.MAS.OscillationSourceLocation
         /// <summary>
         /// Per-branch detectors keyed by branch ID, filled by BranchDetectorBuilder.
         /// </summary>
-        internal Dictionary<string, BranchOscillationDetector> ods;
+        internal Dictionary<string, BranchOscillationDetector> OscillationDetectors;
+
+        public OSLResult(string name, DateTime t)
+            : base(name, t)
+        {
+            this.Band1Results = new List<Tuple<double, List<GroupInfo>>>();
+            this.Band2Results = new List<Tuple<double, List<GroupInfo>>>();
+            this.Band3Results = new List<Tuple<double, List<GroupInfo>>>();
+            this.Band4Results = new List<Tuple<double, List<GroupInfo>>>();
+            this.OscillationDetectors = new Dictionary<string, BranchOscillationDetector>();
+        }
+    }
+
+    /// <summary>
+    /// One group at one source frequency: whether it takes part, whether it alarms, and the energy
+    /// flow through each of its branches.
+    /// </summary>
+    [Serializable]
+    [CompilationMapping(SourceConstructFlags.ObjectType)]
+    public class GroupInfo
+    {
+        internal string groupName;
+        internal bool isParticipant;
+        internal bool isAlarm;
+        internal List<BranchFlow> branchFlows;
+
+        public GroupInfo(string groupName, bool isParticipant, bool isAlarm, List<BranchFlow> branchFlows)
+        {
+            this.groupName = groupName;
+            this.isParticipant = isParticipant;
+            this.isAlarm = isAlarm;
+            this.branchFlows = branchFlows;
+        }
+
+        public string GroupName { get { return this.groupName; } }
+        public bool IsParticipant { get { return this.isParticipant; } }
+        public bool IsAlarm { get { return this.isAlarm; } }
+        public List<BranchFlow> BranchFlows { get { return this.branchFlows; } }
+    }
+
+    [Serializable]
+    [CompilationMapping(SourceConstructFlags.ObjectType)]
+    public class BranchFlow
+    {
+        internal string branchID;
+        internal double energyFlow;
+
+        public BranchFlow(string branchID, double energyFlow)
+        {
+            this.branchID = branchID;
+            this.energyFlow = energyFlow;
+        }
+
+        public string BranchID { get { return this.branchID; } }
+        public double EnergyFlow { get { return this.energyFlow; } }
+    }
+
+    /// <summary>
+    /// The detector results of one branch: MW (MWOD) and angle derivative (FOD).
+    /// </summary>
+    [Serializable]
+    [CompilationMapping(SourceConstructFlags.ObjectType)]
+    public class BranchOscillationDetector
+    {
+        internal string branchID;
+        internal OD.ODResult mwod;
+        internal OD.ODResult fod;
+
+        public BranchOscillationDetector(string branchID, OD.ODResult mwod, OD.ODResult fod)
+        {
+            this.branchID = branchID;
+            this.mwod = mwod;
+            this.fod = fod;
+        }
+
+        public string BranchID { get { return this.branchID; } }
+        public OD.ODResult MWOD { get { return this.mwod; } }
+        public OD.ODResult FOD { get { return this.fod; } }
     }
 }

@@ -2,7 +2,8 @@ using System;
 using System.Collections.Generic;
 using Microsoft.FSharp.Core;
 using Microsoft.FSharp.Collections;
-using Core;
+using OscillationSupport;
+using Telsavik.MAS.Configuration;
 namespace Telsavik.MAS.OscillationSourceLocation
 {
   [Serializable]
@@ -11,18 +12,27 @@ namespace Telsavik.MAS.OscillationSourceLocation
   {
     internal DateTime time;
     internal Dictionary<string, ODStore> odstoredict;
-    internal FSharpFunc<System.DateTime, Core.Result> curriedCompute;
+    internal FSharpFunc<System.DateTime, Result> curriedCompute;
 
-    public override void Load(DateTime timeIn, IReadOnlyDictionary<string, DerivedSignal> derivedsignaldict)
+    public OscillationSourceLocation(AnalyticParamDefinition adef, OscillationDetector.OscillationDetector[] ods, Dictionary<string, BranchAdditionalInfo> branchinfodict)
+      : base(adef, 1)
+    {
+      var definition = (OscillationSourceLocationParamDefinition)adef;
+      odstoredict = new Dictionary<string, ODStore>();
+      SeqModule.Iterate(new OscillationHelpers.OdStoreBuilder(ods, branchinfodict, odstoredict), definition.Branches);
+      curriedCompute = new OscillationHelpers.OscillationSourceLocationCompute(definition, odstoredict);
+    }
+
+    protected override void Load(DateTime timeIn, IReadOnlyDictionary<string, DerivedSignal> derivedsignaldict)
     {
       // Kept for ComputeResult, which runs the curried function at this time.
       time = timeIn;
       // Only the stored detector results go to the algorithm; the derived signals passed in are
       // ignored.
-      global::Implementation.oslAlgorithmLoad(odstoredict);
+      Implementation.oslAlgorithmLoad(odstoredict);
     }
 
-    public override void Load(DateTime timeIn, IReadOnlyDictionary<string, DerivedSignal> derivedsigdict, Dictionary<string, Core.Result> _arg1)
+    protected override void Load(DateTime timeIn, IReadOnlyDictionary<string, DerivedSignal> derivedsigdict, Dictionary<string, Result> _arg1)
     {
       // Calling this overload always throws.
       NotImplementedException e = new NotImplementedException();
@@ -37,7 +47,7 @@ namespace Telsavik.MAS.OscillationSourceLocation
     {
     }
 
-    public override Core.Result ComputeResult()
+    protected override Result ComputeResult()
     {
       // Throws if curriedCompute was never assigned.
       return this.curriedCompute.Invoke(this.time);
