@@ -187,9 +187,9 @@ namespace Telsavik.MAS.ModeMeter
                 }
             watchesm.Stop();
             stopWatches[5, kWin] = watchesm.Elapsed.TotalMilliseconds;
-            // Every returned mode is stamped with this window's index, keeping start, stop and
-            // eigenvalue unchanged.
-            return ListModule.Map(FSharpFunc<ModeInRange, ModeInRange>.FromConverter(m => new ModeInRange(m.Start, m.Stop, m.EigenValue, kWin)), ModeInwin);
+            // Every returned mode is stamped with this window's index, keeping frequency, damping and
+            // energy unchanged.
+            return ListModule.Map(FSharpFunc<ModeInRange, ModeInRange>.FromConverter(m => new ModeInRange(m.Freq, m.Damp, m.ModeE, kWin)), ModeInwin);
         }
 
         /// <summary>

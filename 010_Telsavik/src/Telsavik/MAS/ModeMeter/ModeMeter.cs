@@ -10,7 +10,27 @@ namespace Telsavik.MAS.ModeMeter {
   [Serializable]
   [CompilationMapping(SourceConstructFlags.ObjectType)]
   public class ModeMeter : Analytic {
-    public override void Load(DateTime timeIn, IReadOnlyDictionary<string, DerivedSignal> derivedsigdict) {
+    public ModeMeter(AnalyticParamDefinition adef, Dictionary<string, DerivedSignal> derivedsigdict)
+      : base(adef, 1) {
+      paramMM = (ModeMeterParamDefinition)adef;
+      var names = new List<string>(paramMM.DerivedSignalNamesForModeEstimation);
+      foreach (string sname in paramMM.ShapeParameters.DerivedSignalNamesForShape) {
+        if (!names.Contains(sname)) names.Add(sname);
+      }
+      var nativeRates = new Dictionary<string, int>();
+      foreach (string name in names) nativeRates[name] = derivedsigdict[name].NativeRate;
+      // the base rate of the inputs: 30 for 120/60/30, 25 for 100/50/25, 10 for 10; a slow meter
+      // runs at 5 sps
+      int nativeRate = nativeRates[names[0]];
+      int baseRate = nativeRate == 10 ? 10 : (nativeRate % 25 == 0 ? 25 : 30);
+      int rate = paramMM.HiFrequencyBound <= 1 ? 5 : baseRate;
+      filtParams = LoadMMdataFuncs.FunMakeFiltParams(rate, paramMM);
+      dftWindowParams = ModeShapeFuncs.FunMakeDFTwindowParams(rate);
+      mmData = LoadMMdataFuncs.FunMakeModeData(names.ToArray(), nativeRates, filtParams, paramMM);
+      stopWatchesGet = new double[20, paramMM.WindowParameters.Count];
+    }
+
+    protected override void Load(DateTime timeIn, IReadOnlyDictionary<string, DerivedSignal> derivedsigdict) {
       time = timeIn;
       LoadMMdataFuncs.FunLoadInPlace(mmData, DerivedSignalIn.MakeForEngine(derivedsigdict), filtParams, paramMM);
     }
@@ -18,7 +38,7 @@ namespace Telsavik.MAS.ModeMeter {
     /// <summary>
     /// This overload ignores its arguments, so time and mmData keep their previous state.
     /// </summary>
-    public override void Load(DateTime timeIn,
+    protected override void Load(DateTime timeIn,
                               IReadOnlyDictionary<string, DerivedSignal> derivedsigdict, Dictionary<string, Result> _arg1) {
     }
 
@@ -33,7 +53,7 @@ namespace Telsavik.MAS.ModeMeter {
       LoadMMdataFuncs.FunResetInPlace(mmData, paramMM);
     }
 
-    public override Result ComputeResult() {
+    protected override Result ComputeResult() {
       // The result is stamped with the time of the last Load, not the time of this call.
       var thisResult = new ModeEstimationResult(paramMM, time);
       var mirList = EstModeAndMshapeFuncs.FunEstimateModeAndShapeInPlace(_logger, mmData,
