@@ -764,7 +764,7 @@ namespace Telsavik.MAS
                     InverseTimeAlarmResult moresults = TranslateITAResult(rawresult);
                     // Only results with no validity flags update the stored state. A flagged
                     // result is still reported but never counts as a state change.
-                    if(moresults.ValidityFlags == ResultFlags.none)
+                    if(moresults.ValidityFlags == ResultFlags.None)
                     {
                         if(_itaResultStorage.ContainsKey(moresults.AnalyticName))
                         {
@@ -843,7 +843,7 @@ namespace Telsavik.MAS
                         onesecondsig.IsInvalidData[jj] = insig.IsInvalidData[jj + startidx];
                         // A_C signals carry no second part, so Part2 is neither read nor written
                         // for them.
-                        if (sigdef.Units != InputSignalUnits.A_C)
+                        if (sigdef.Units != InputSignalUnits.Generic)
                         {
                             onesecondsig.Part2[jj] = insig.Part2[jj + startidx];
                         }
@@ -852,7 +852,7 @@ namespace Telsavik.MAS
                     {
                         onesecondsig.Part1[jj] = double.NaN;
                         onesecondsig.IsInvalidData[jj] = true;
-                        if (sigdef.Units != InputSignalUnits.A_C)
+                        if (sigdef.Units != InputSignalUnits.Generic)
                         {
                             onesecondsig.Part2[jj] = double.NaN;
                         }

@@ -52,8 +52,8 @@ namespace Telsavik.MAS
 			// Input Signals
 			////////////////////////////////////////////////////////////////////
 			InputSignalDefinition insigdef1 = new InputSignalDefinition.Builder()
-			.WithName("vinput").WithCoordinates(InputSignalCoordinateSystem.RECTANGULAR)
-			.WithSampleRate(_rate).WithUnits(_isLLVoltage ? InputSignalUnits.VOLTS_KV_LL : InputSignalUnits.VOLTS_LN)
+			.WithName("vinput").WithCoordinates(InputSignalCoordinateSystem.Rectangular)
+			.WithSampleRate(_rate).WithUnits(_isLLVoltage ? InputSignalUnits.kVLL : InputSignalUnits.VLN)
 			.Build();
 			_insigdefs.Add(insigdef1);
 
@@ -62,22 +62,22 @@ namespace Telsavik.MAS
 			// only for these two types.
 			if (_odtype == MASAPI.NorberixODInputType.MW || _odtype == MASAPI.NorberixODInputType.MVAR)
 			{
-				InputSignalDefinition insigdef2 = new InputSignalDefinition.Builder().WithName("iinput").WithCoordinates(InputSignalCoordinateSystem.RECTANGULAR)
-				.WithSampleRate(_rate).WithUnits(InputSignalUnits.CURRENT).Build();
+				InputSignalDefinition insigdef2 = new InputSignalDefinition.Builder().WithName("iinput").WithCoordinates(InputSignalCoordinateSystem.Rectangular)
+				.WithSampleRate(_rate).WithUnits(InputSignalUnits.A).Build();
 				_insigdefs.Add(insigdef2);
 
 				////////////////////////////////////////////////////////////////////
 				// Derived Signals
 				////////////////////////////////////////////////////////////////////
 				DerivedSignalDefinition dsigdef = new DerivedSignalDefinition.Builder().WithName("dsig")
-					.WithType(_odtype == MASAPI.NorberixODInputType.MW ? DerivedSignalType.MW : DerivedSignalType.MVAR)
+					.WithType(_odtype == MASAPI.NorberixODInputType.MW ? DerivedSignalType.MW : DerivedSignalType.MVar)
 					.WithFormulaEntry("vinput", "iinput", 1.0).Build();
 				_dsigdefs.Add(dsigdef);
 			}
 			else // is voltage
 			{
 				DerivedSignalDefinition dsigdef = new DerivedSignalDefinition.Builder().WithName("dsig")
-					.WithType(_odtype == MASAPI.NorberixODInputType.Vmag ? DerivedSignalType.VOLTAGE_MAG : DerivedSignalType.VOLTAGE_DEG)
+					.WithType(_odtype == MASAPI.NorberixODInputType.Vmag ? DerivedSignalType.Magnitude : DerivedSignalType.Angle)
 					.WithFormulaEntry("vinput", null, 1.0).Build();
 				_dsigdefs.Add(dsigdef);
 			}

@@ -75,21 +75,21 @@ namespace Telsavik.MAS.Engine
                 Tuple<double[], bool[]> derived;
                 switch (dsigdef.Type)
                 {
-                    case DerivedSignalType.ActivePowerAtBusInMW:
-                    case DerivedSignalType.ReactivePowerAtBusInMvar:
+                    case DerivedSignalType.MW:
+                    case DerivedSignalType.MVar:
                         derived = FormMWOrMvarSignal(dsig, dsigdef, interpolatedInputs);
                         dsig.Data = derived.Item1;
                         dsig.IsBadData = derived.Item2;
                         break;
 
-                    case DerivedSignalType.LineCurrentMagAndSignInAmps:
-                    case DerivedSignalType.AngleOrRealPartOfSeriesVoltageInRadians:
+                    case DerivedSignalType.Magnitude:
+                    case DerivedSignalType.Angle:
                         derived = FormMagOrAngleSignal(dsig, dsigdef, interpolatedInputs);
                         dsig.Data = derived.Item1;
                         dsig.IsBadData = derived.Item2;
                         break;
 
-                    case DerivedSignalType.AngleDerivativeInMicroHz:
+                    case DerivedSignalType.AngleDerivative:
                         derived = FormAngleDerivativeSignal(dsig, dsigdef, interpolatedInputs, 
                             anglejumpthreshold);
                         dsig.Data = derived.Item1;
@@ -117,7 +117,7 @@ namespace Telsavik.MAS.Engine
                 return null;
             }
 
-            if (sigdef.Units != InputSignalUnits.GenericComplex && insig.Part2.Count() != sigdef.SampleRate)
+            if (sigdef.Units != InputSignalUnits.Generic && insig.Part2.Count() != sigdef.SampleRate)
             {
                 log.WarnFormat("Part2 of input signal {0} is {1} but must be {2} samples, i.e. one second. The entry was ignored.",
                     insig.Name, insig.Part2.Count(), sigdef.SampleRate);
@@ -126,7 +126,7 @@ namespace Telsavik.MAS.Engine
 
             // A generic signal with any nonzero imaginary part keeps its real part, but every
             // sample is flagged as bad.
-            if (sigdef.Units == InputSignalUnits.GenericComplex && insig.Part2.Any(x => x != 0))
+            if (sigdef.Units == InputSignalUnits.Generic && insig.Part2.Any(x => x != 0))
             {
                 log.WarnFormat("Part2 of generic input signal {0} should be empty. The imaginary part was emptied.",
                     insig.Name);
@@ -151,13 +151,13 @@ namespace Telsavik.MAS.Engine
             {
                 switch (sigdef.CoordinateSystem)
                 {
-                    case InputSignalCoordinateSystem.AngleInDegrees:
+                    case InputSignalCoordinateSystem.PolarDegrees:
                         csig[i] = Tuple.Create(Complex.FromPolarCoordinates(input.Part1[i], input.Part2[i] * Math.PI / 180.0), input.IsInvalidData[i]);
                         break;
-                    case InputSignalCoordinateSystem.AngleInRadians:
+                    case InputSignalCoordinateSystem.PolarRadians:
                         csig[i] = Tuple.Create(Complex.FromPolarCoordinates(input.Part1[i], input.Part2[i]), input.IsInvalidData[i]);
                         break;
-                    case InputSignalCoordinateSystem.RealAndImaginary:
+                    case InputSignalCoordinateSystem.Rectangular:
                         csig[i] = Tuple.Create(new Complex(input.Part1[i], input.Part2[i]), input.IsInvalidData[i]);
                         break;
                     default:
@@ -220,26 +220,26 @@ namespace Telsavik.MAS.Engine
                 double scale = 1.0;
                 switch (inDict[term.Item1].Item2)
                 {
-                    case InputSignalUnits.Kilovolts:
+                    case InputSignalUnits.kVLN:
                         // Each voltage unit scale pairs with the current scale below so that the
                         // product comes out in MW or Mvar. Any other unit leaves the scale at 1.
-                        scale = 1.0E-3; // L-L               
+                        scale = 1.0E-3; // kV L-N
                         break;
-                    case InputSignalUnits.KilovoltsRMSLL:
-                        scale = 1.0E-3 / Math.Sqrt(3.0);  // L-L-rms   
+                    case InputSignalUnits.kVLL:
+                        scale = 1.0E-3 / Math.Sqrt(3.0);  // kV L-L to L-N
                         break;
-                    case InputSignalUnits.KilovoltsRMSLN:
-                        scale = 1.0 / Math.Sqrt(3.0);  // L-N-rms  
+                    case InputSignalUnits.VLL:
+                        scale = 1.0 / Math.Sqrt(3.0);  // V L-L to L-N
                         break;
                 }
-                double scale2 = (inDict[term.Item2].Item2 == InputSignalUnits.Kiloamps) ? 1.0E-3 : 1.0;
+                double scale2 = (inDict[term.Item2].Item2 == InputSignalUnits.kA) ? 1.0E-3 : 1.0;
                 for (int i = 0; i < dsig.Data.Count(); i++)
                 {
                     // The factor 3 gives three-phase power from one phase. The voltage is scaled
                     // by its unit and the conjugate current by its unit.
                     Complex val = 3.0 * vterm[i].Item1 * scale * Complex.Conjugate(iterm[i].Item1) * scale2;
                     bool bad = vterm[i].Item2 || iterm[i].Item2;
-                    pwr[i] += dsigdef.Type == DerivedSignalType.ActivePowerAtBusInMW ? val.Real : val.Imaginary;
+                    pwr[i] += dsigdef.Type == DerivedSignalType.MW ? val.Real : val.Imaginary;
                     flags[i] |= bad;
                 }
             }
@@ -258,10 +258,10 @@ namespace Telsavik.MAS.Engine
                 var iterm = ResampleAndScale(inDict[term.Item1].Item1, dsig.Data.Count(), term.Item3);
                 for (int i = 0; i < dsig.Data.Count(); i++)
                 {
-                    if (dsigdef.Type == DerivedSignalType.LineCurrentMagAndSignInAmps)
+                    if (dsigdef.Type == DerivedSignalType.Magnitude)
                     {
                         // positive-sequence current, with magnitude and sign
-                        sum = inDict[term.Item1].Item2 == InputSignalUnits.GenericComplex ?
+                        sum = inDict[term.Item1].Item2 == InputSignalUnits.Generic ?
                             iterm[i].Item1.Real :
                             iterm[i].Item1.Magnitude * Math.Sign(term.Item3);
                     }

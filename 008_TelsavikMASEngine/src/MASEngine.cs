@@ -47,14 +47,14 @@ namespace Telsavik.MAS.Engine {
             // only the first.
             foreach (var msg in Validator.Validate(cfg)) {
                 switch (msg.Severity) {
-                    case ValidationMessage.SeverityLevel.ERROR:
+                    case ValidationMessage.SeverityLevel.Error:
                         _log.Error(msg.Message);
                         mustStop = true;
                         break;
-                    case ValidationMessage.SeverityLevel.WARNING:
+                    case ValidationMessage.SeverityLevel.Warning:
                         _log.Warn(msg.Message);
                         break;
-                    case ValidationMessage.SeverityLevel.INFORMATIONAL:
+                    case ValidationMessage.SeverityLevel.Info:
                         _log.Info(msg.Message);
                         break;
                 }
@@ -270,8 +270,10 @@ namespace Telsavik.MAS.Engine {
 
             // Pass one loads analytics that depend on no other analytic, all in parallel. It must
             // finish before pass two reads their results. The time check skips any analytic
-            // already loaded for this block.
-            Parallel.ForEach(_analytics.Values, a => {
+            // already loaded for this block. The energy-flow and source-location analytics read
+            // the detectors' results, so they are loaded once the detectors are.
+            foreach (bool readsDetectors in new[] { false, true })
+            Parallel.ForEach(_analytics.Values.Where(a => (a is EnergyFlowMeter.EnergyFlowMeter || a is OscillationSourceLocation.OscillationSourceLocation) == readsDetectors), a => {
                 if (a.ParamDefinition.TargetAnalyticNames == null || a.ParamDefinition.TargetAnalyticNames.Count == 0) {
                     if (this.CurrentTime > a.TimeLastLoaded) {
                         a.LoadInputs(this.CurrentTime, _derivedsigs);
