@@ -841,7 +841,7 @@ namespace Telsavik.MAS
                     {
                         onesecondsig.Part1[jj] = insig.Part1[jj + startidx];
                         onesecondsig.IsInvalidData[jj] = insig.IsInvalidData[jj + startidx];
-                        // A_C signals carry no second part, so Part2 is neither read nor written
+                        // Generic signals carry no second part, so Part2 is neither read nor written
                         // for them.
                         if (sigdef.Units != InputSignalUnits.Generic)
                         {

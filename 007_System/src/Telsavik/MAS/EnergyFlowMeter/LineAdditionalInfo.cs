@@ -1,75 +1,21 @@
 using System;
 using Microsoft.FSharp.Core;
+using Telsavik.MAS.OscillationSourceLocation;
 
 namespace Telsavik.MAS.EnergyFlowMeter
 {
 	/// <summary>
-	/// Carries per-line names of the MW and angle-derivative signals and of the detectors on them.
+	/// Carries per-line names of the MW and angle-derivative signals and of the detectors on them,
+	/// as BranchAdditionalInfo does for a branch.
 	/// </summary>
 	[Serializable]
 	[AllowNullLiteral]
-	[NoEquality]
-	[NoComparison]
 	[CompilationMapping(SourceConstructFlags.ObjectType)]
-	public class LineAdditionalInfo
+	public class LineAdditionalInfo : BranchAdditionalInfo
 	{
-		internal string lineid;
-		internal string mwdSigName;
-		internal string mwodName;
-		internal string addSigName;
-		internal string adodName;
-
 		public LineAdditionalInfo(string lineid)
+			: base(lineid)
 		{
-			this.lineid = lineid;
-		}
-
-		public string MWDSigName
-		{
-			get
-			{
-				return this.mwdSigName;
-			}
-			set
-			{
-				this.mwdSigName = value;
-			}
-		}
-
-		public string MWODName
-		{
-			get
-			{
-				return this.mwodName;
-			}
-			set
-			{
-				this.mwodName = value;
-			}
-		}
-
-		public string ADDSigName
-		{
-			get
-			{
-				return this.addSigName;
-			}
-			set
-			{
-				this.addSigName = value;
-			}
-		}
-
-		public string ADODName
-		{
-			get
-			{
-				return this.adodName;
-			}
-			set
-			{
-				this.adodName = value;
-			}
 		}
 	}
 }
