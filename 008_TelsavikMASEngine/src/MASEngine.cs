@@ -271,12 +271,16 @@ namespace Telsavik.MAS.Engine {
             // Pass one loads analytics that depend on no other analytic, all in parallel. It must
             // finish before pass two reads their results. The time check skips any analytic
             // already loaded for this block. The energy-flow and source-location analytics read
-            // the detectors' results, so they are loaded once the detectors are.
+            // the detectors' results, so they are loaded once the detectors are. A detector's
+            // result is computed every second, so its embedded alarms advance whatever reads it.
             foreach (bool readsDetectors in new[] { false, true })
             Parallel.ForEach(_analytics.Values.Where(a => (a is EnergyFlowMeter.EnergyFlowMeter || a is OscillationSourceLocation.OscillationSourceLocation) == readsDetectors), a => {
                 if (a.ParamDefinition.TargetAnalyticNames == null || a.ParamDefinition.TargetAnalyticNames.Count == 0) {
                     if (this.CurrentTime > a.TimeLastLoaded) {
                         a.LoadInputs(this.CurrentTime, _derivedsigs);
+                        if (a is MAS.OscillationDetector.OscillationDetector) {
+                            a.GetResult();
+                        }
                     }
                 }
             }

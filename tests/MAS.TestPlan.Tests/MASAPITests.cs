@@ -182,6 +182,28 @@ namespace MAS.TestPlan.Tests
         }
 
         [Fact]
+        public void EmbeddedAlarm_AdvancesEverySecond_WhenOnlyASlowReportReadsTheDetector()
+        {
+            var cfg = new TestConfiguration();
+            cfg.InputSignalDefinitions.AddRange(new[] { Input("V", InputSignalUnits.kVLN), Input("I", InputSignalUnits.A) });
+            cfg.DerivedSignalDefinitions.Add(Derived("P", DerivedSignalType.MW, "V", "I"));
+            cfg.AnalyticParamDefinitions.Add(Detector("od", "P", DefiniteAlarm("b2", EmbeddedAlarmTarget.ODBand2RMSEnergy, 2.0, 15)));
+            var api = new MASAPI(cfg);
+            var host = new Host();
+            api.SetODCallback(10, host);
+            // 300 MW, from 60 s on swinging by 6 MW at 0.5 Hz: band 2 then reads about 4.2
+            Host.Feed(api, 0, 120, new Dictionary<string, Func<double, Tuple<double, double>>> { { "V", t => P(100, 0) }, { "I", t => P(1000 * (1 + (t < 60 ? 0 : 0.02 * Swing(t))), 0) } });
+            var band2 = host.OD.Select(r => r["od"].Band2Energy).ToList();
+            // reports end seconds 10, 20, ...: the band is primed and quiet in the sixth, the last before the swing
+            Assert.True(band2[5].RMSEnergy < 2.0 && band2[5].PercentInvalidData == 0);
+            int above = band2.FindIndex(6, b => b.RMSEnergy > 2.0);
+            Assert.InRange(above, 6, band2.Count - 3);
+            // at most 10 s above pickup: not yet; 20 s and more: tripped
+            Assert.False(band2[above].Alarms["b2"]);
+            Assert.All(band2.Skip(above + 2), b => Assert.True(b.Alarms["b2"]));
+        }
+
+        [Fact]
         public void LoadSignals_SplitsBlocksFillsGapsAndIgnoresBadBlocks()
         {
             var cfg = new TestConfiguration();
