@@ -408,7 +408,7 @@ namespace Telsavik.MAS.Configuration
                 //
                 //      For each window progressively larger window must have smaller TriggerEnergy
 
-                int lastTriggerEnergy = Int32.MaxValue;
+                double lastTriggerEnergy = Double.MaxValue;
                 // Windows are already sorted by size after the filters; sorting again keeps the
                 // check independent of that.
                 foreach (var mew in this._windows.OrderBy(w => w.WindowSize))
@@ -424,6 +424,7 @@ namespace Telsavik.MAS.Configuration
                         _log.WarnFormat("TriggerEnergy must descend as window size increases. Failed to create mode meter '{0}'.", _name);
                         throw new MASConfigurationException("TriggerEnergy must descend as window size increases.");
                     }
+                    lastTriggerEnergy = mew.TriggerEnergy;
                 }
 
                 //

@@ -504,9 +504,9 @@ namespace Telsavik.MAS.Configuration
       internal static List<ValidationMessage> MMProbeSigMustBeMagType(ModeMeterParamDefinition adef, Dictionary<string, DerivedSignalDefinition> dsigs)
       {
          List<ValidationMessage> messageList = new List<ValidationMessage>();
-         // An unknown probe name passes silently here, because only a probe that exists is checked
+         // An unknown or missing probe name passes silently here, because only a probe that exists is checked
          // for Magnitude type.
-         if (dsigs.ContainsKey(adef.DerivedSignalNameForProbingSignal))
+         if (adef.DerivedSignalNameForProbingSignal != null && dsigs.ContainsKey(adef.DerivedSignalNameForProbingSignal))
          {
             if (dsigs[adef.DerivedSignalNameForProbingSignal].Type != DerivedSignalType.Magnitude)
             {

@@ -98,6 +98,7 @@ namespace MAS.TestPlan.Tests
             Rejects(() => good().WithMinEnergy(0).Build());
             Rejects(() => good().WithShapeParameters(new ModeShapeParameters(1.0, new[] { "P" }, new[] { "P" })).Build());
             Rejects(() => good().WithWindowParameters(new[] { Window(10, -1) }).Build());
+            Rejects(() => good().WithWindowParameters(new[] { Window(5, 1), Window(10, 2) }).Build());
             Rejects(() => good().WithShapeParameters(new ModeShapeParameters(new[] { "P" }, new[] { "Q" })).Build());
         }
 
@@ -234,6 +235,11 @@ namespace MAS.TestPlan.Tests
             var nods = GoodConfig();
             nods.AnalyticParamDefinitions.Add(Detector("od2", "missing"));
             Assert.Contains("'missing'", Validator.Validate(nods).Single().Message);
+
+            var noprobe = GoodConfig();
+            noprobe.AnalyticParamDefinitions.Add(new ModeMeterParamDefinition.Builder().WithName("mm").WithDerivedSignalNamesForModeEstimation(new[] { "P" })
+                .WithLoFrequencyBound(0.2).WithHiFrequencyBound(1.0).WithDerivedSignalNameForProbingSignal(null).Build());
+            Assert.Empty(Validator.Validate(noprobe));
         }
 
         [Fact]
