@@ -22,11 +22,12 @@ namespace Telsavik.MAS.Numerics
             get { return m_filterCoefs; }
             set
             {
-                // Reallocates on a length change but keeps the input history length, so it only
-                // stays consistent while the coefficient count is unchanged.
+                // A length change reallocates the input history to match, empty and not yet filled.
                 if (m_filterCoefs.Length != value.Length)
                 {
                     m_filterCoefs = new double[value.Length];
+                    m_inputICs = value.Length != 1 ? new double[value.Length - 1] : null;
+                    m_ICBufferCount = 0;
                 }
                 for (int i = 0; i < value.Length; i++)
                     m_filterCoefs[i] = value[i];
@@ -73,17 +74,16 @@ namespace Telsavik.MAS.Numerics
         }
         public MASFilter(double[] coefs, double[] ics)
         {
-            // A longer ics array is accepted, but FilterData then convolves over its first
-            // coefficient-count entries, not the newest samples.
+            // A longer ics array is accepted; only its newest (last) coefficient-count - 1 entries are kept.
             if (ics.Length < coefs.Length - 1)
                 throw new System.ArgumentException("Initial conditions array length must be at least one less than filter coefficients array.");
             m_filterCoefs = new double[coefs.Length];
-            m_inputICs = new double[ics.Length];
+            m_inputICs = new double[coefs.Length - 1];
             for (int i = 0; i < coefs.Length; i++)
             {
                 m_filterCoefs[i] = coefs[i];
-                if (i < ics.Length)
-                    m_inputICs[i] = ics[i];
+                if (i < m_inputICs.Length)
+                    m_inputICs[i] = ics[ics.Length - m_inputICs.Length + i];
             }
             m_ICBufferCount = m_inputICs.Length;
         }

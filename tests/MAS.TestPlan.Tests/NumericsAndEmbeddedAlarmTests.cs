@@ -24,6 +24,12 @@ namespace MAS.TestPlan.Tests
             var parts = new[] { x.Take(2), x.Skip(2).Take(17), x.Skip(19) }.SelectMany(p => blocked.FilterData(p.ToArray())).ToArray();
             Assert.Equal(whole, parts, (a, b) => Math.Abs(a - b) < 1e-12);
             Assert.True(blocked.IsInitialized);
+            // Longer initial conditions: the newest (last) entries are the history.
+            var primed = new MASFilter(fir, new[] { 9.0, 9.0 }.Concat(x.Take(4)).ToArray());
+            Assert.Equal(whole.Skip(4), primed.FilterData(x.Skip(4).ToArray()), (a, b) => Math.Abs(a - b) < 1e-12);
+            // New coefficients of another length bring a history of their length.
+            var regained = new MASFilter(new[] { 1.0 }) { FilterCoefs = fir };
+            Assert.Equal(whole, regained.FilterData(x), (a, b) => Math.Abs(a - b) < 1e-12);
 
             var num = new[] { 0.2, 0.3 };
             var den = new[] { 1.0, -0.9, 0.2 };
