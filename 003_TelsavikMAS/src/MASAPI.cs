@@ -230,7 +230,7 @@ namespace Telsavik.MAS
                 _log.Warn(m => m("There was a {0} second overlap in the input data block. The block at {1} was ignored.", (-gap), dt.ToLongTimeString()));
                 return;
             }
-            else if (gap < 0 && (gap + numsecs) >= 0)
+            else if (gap < 0 && (gap + numsecs) >= 0 || gap == Int32.MinValue)
             {
                 _log.Warn(m => m("There was a {0} second overlap in the input data block. The block at {1} was ignored.", (-gap), dt.ToLongTimeString()));
                 return;
@@ -247,8 +247,8 @@ namespace Telsavik.MAS
             bool isdone = true;
             // Despite its name, isdone means "keep going". It becomes false once any signal lacks
             // a full second at the current index, and the loop ends there without loading that
-            // partial second.
-            while (isdone)
+            // partial second; an empty enumeration ends after its one second.
+            while (isdone && idx - gap < numsecs)
             {
                 // Subtracting the gap shifts the index. A gap of 2 starts at -2, so two seconds
                 // are handed over before real data begins. An overlap of -3 starts at 3, which

@@ -236,6 +236,15 @@ namespace MAS.TestPlan.Tests
             api.LoadSignals(DetectorRig.Start.AddSeconds(9), part);
             Assert.Equal(9, host.OD.Count);
             Assert.Equal(DetectorRig.Start.AddSeconds(9), api.CurrentTime);
+
+            // an empty enumeration 2 s late hands over the gap and its own second, then returns
+            Assert.True(System.Threading.Tasks.Task.Run(() => api.LoadSignals(DetectorRig.Start.AddSeconds(11), new List<InputSignal>())).Wait(20000));
+            Assert.Equal(DetectorRig.Start.AddSeconds(12), api.CurrentTime);
+            // a block of two seconds stamped more than an hour before the engine is ignored
+            int reports = host.OD.Count;
+            api.LoadSignals(DetectorRig.Start.AddSeconds(12 - 3700), Host.Block(0, 2, phasors));
+            Assert.Equal(reports, host.OD.Count);
+            Assert.Equal(DetectorRig.Start.AddSeconds(12), api.CurrentTime);
         }
 
         [Fact]
