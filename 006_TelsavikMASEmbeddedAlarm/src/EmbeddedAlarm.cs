@@ -52,13 +52,13 @@ namespace Telsavik.MAS.EmbeddedAlarm
         public bool GetResult(DateTime t, double value)
         {
             EmbeddedAlarm a = this;
-            return a.GetResult(t, value, 0.0, false);
+            return a.GetResult(t, value, 0.0, true);
         }
 
         public bool GetResult(DateTime t, double value, double pctbad)
         {
             EmbeddedAlarm a = this;
-            return a.GetResult(t, value, pctbad, false);
+            return a.GetResult(t, value, pctbad, true);
         }
 
         /// <summary>

@@ -78,6 +78,9 @@ namespace MAS.TestPlan.Tests
             Assert.True(a.GetResult(T0.AddSeconds(6), 2.0, 0, true));
             Assert.False(a.GetResult(T0.AddSeconds(7), 0.5, 0, true));
             Assert.Equal(12, TripSecond(a, 2.0, 8, 20));
+            // the overloads without an IC flag take the data as primed
+            var plain = Alarm(b => b.WithAlgorithm(EmbeddedAlarmAlgorithmType.DefiniteTime));
+            Assert.Equal(5, Enumerable.Range(0, 20).First(s => s % 2 == 0 ? plain.GetResult(T0.AddSeconds(s), 2.0) : plain.GetResult(T0.AddSeconds(s), 2.0, 0)));
         }
 
         [Fact]
