@@ -106,6 +106,13 @@ namespace MAS.TestPlan.Tests
             Assert.Equal(0, r.flag);
             Assert.Equal(64, r.ModeShapeData["S"].modeShapeFlag);
             Assert.Equal(100.0, r.ModeShapeData["R"].modeShapeInvalidDataPercent);
+
+            // A all bad and held flat: B alone is in use, and its band energy is the window's
+            rig = new ModeRig(ModeRig.Definition(Window(3, 0)), 200);
+            rig.Bad = (name, n) => name == "A";
+            r = rig.Feed(200);
+            Assert.Equal(0.0, r.invalidDataPercent);
+            Assert.True(r.rmsEnergy > 0);
         }
 
         [Fact]

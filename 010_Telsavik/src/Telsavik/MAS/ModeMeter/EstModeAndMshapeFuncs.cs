@@ -88,9 +88,8 @@ namespace Telsavik.MAS.ModeMeter
             double[] bgNow;
             for (int i = 0; i < flagPositions.Length; i++)
             {
-                // Signals are looked up by position in namesNeeded, not by flagPositions, so the
-                // i-th signal in use reads the i-th needed name.
-                bgNow = (double[])mmData.measures[mmData.namesNeeded[i]].bg.Clone();
+                // The i-th signal in use, by its name in this window.
+                bgNow = (double[])mmData.measures[dataNamesInWin[i]].bg.Clone();
                 for (int n = nRowStart; n <= nRowEnd; n++)
                     modeOutTmp[n - nRowStart] = modeOutTmp[n - nRowStart] + Math.Sqrt(bgNow[n]);
             }
