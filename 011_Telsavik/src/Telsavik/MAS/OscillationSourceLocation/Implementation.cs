@@ -81,7 +81,7 @@ namespace Telsavik.MAS.OscillationSourceLocation
             var r = mEnd - mStart + 1;
             var c = mEnd;
             var v = xv[c];
-            if (r > 2)
+            if (r > 1)
             {
                 for (var i = mEnd - 1; i >= mStart; i--)
                 {
@@ -106,7 +106,7 @@ namespace Telsavik.MAS.OscillationSourceLocation
             var r = mEnd - mStart + 1;
             var c = mEnd; // location of the maximum value within an array segment
             var v = xv[c]; // maximum value within an array segment
-            if (r > 2)
+            if (r > 1)
             {
                 for (var i = mEnd - 1; i >= mStart; i--)
                 {
