@@ -40,8 +40,9 @@ namespace Telsavik.MAS.Engine
 
                 foreach (string insigname in dsig.InputSignalNames)
                 {
-                    // Parallel tasks can race here and build the same input twice. TryAdd keeps
-                    // only the first result, and both copies are built from the same data.
+                    // The lock keeps parallel tasks from building the same input twice, which would
+                    // move its carried last good value on twice.
+                    lock (interpolatedInputs)
                     if (!interpolatedInputs.ContainsKey(insigname))
                     {
                         InputSignalDefinition insigdef = insigdefs[insigname];
@@ -141,6 +142,12 @@ namespace Telsavik.MAS.Engine
                 };
             }
 
+            // A generic signal's empty or shorter (all-zero) imaginary part is taken as zeros.
+            if (sigdef.Units == InputSignalUnits.Generic && insig.Part2.Length != insig.Part1.Length)
+            {
+                return new InputSignal { Name = insig.Name, Part1 = insig.Part1, Part2 = new double[insig.Part1.Length], IsInvalidData = insig.IsInvalidData };
+            }
+
             return insig;
         }
 
@@ -174,13 +181,14 @@ namespace Telsavik.MAS.Engine
             foreach (var blk in badblocks)
             {
                 // A block whose end index is 0 never met a good sample again, so the fill runs to
-                // the end of the array and the gap is zero. This holds the last known value flat.
+                // the end of the array and the gap is zero (over a step of at least 1, so a block
+                // open from index 0 is no 0/0). This holds the last known value flat.
                 int lastindex = blk.Item2 == 0 ? csig.Length : blk.Item2;
                 // For a closed block the step is (end value minus start value) / (end index minus
                 // start index). Example: start index 3 with value 1 and end index 7 with value 5
                 // gives a step of 1, so samples 4 to 6 become 2, 3 and 4.
                 Complex gap = Complex.Divide(blk.Item2 > 0 ? blk.Item4 - blk.Item3 : blk.Item3 - blk.Item3,
-                    new Complex(blk.Item2 - blk.Item1, 0.0));
+                    new Complex(Math.Max(1, blk.Item2 - blk.Item1), 0.0));
                 for (int i = blk.Item1 + 1; i < lastindex; i++)
                 {
                     // The bad flag of each filled sample is kept, so interpolated values stay
@@ -229,10 +237,13 @@ namespace Telsavik.MAS.Engine
                         scale = 1.0E-3 / Math.Sqrt(3.0);  // kV L-L to L-N
                         break;
                     case InputSignalUnits.VLL:
-                        scale = 1.0 / Math.Sqrt(3.0);  // V L-L to L-N
+                        scale = 1.0E-6 / Math.Sqrt(3.0);  // V L-L to L-N, W to MW
+                        break;
+                    case InputSignalUnits.VLN:
+                        scale = 1.0E-6;  // V L-N, W to MW
                         break;
                 }
-                double scale2 = (inDict[term.Item2].Item2 == InputSignalUnits.kA) ? 1.0E-3 : 1.0;
+                double scale2 = (inDict[term.Item2].Item2 == InputSignalUnits.kA) ? 1.0E3 : 1.0;
                 for (int i = 0; i < dsig.Data.Count(); i++)
                 {
                     // The factor 3 gives three-phase power from one phase. The voltage is scaled

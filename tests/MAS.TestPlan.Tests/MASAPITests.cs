@@ -251,17 +251,33 @@ namespace MAS.TestPlan.Tests
         public void DerivedSignals_GiveMWAndAngleDerivative()
         {
             var cfg = new TestConfiguration { AngleJumpThreshold = 0 };
-            cfg.InputSignalDefinitions.AddRange(new[] { Input("V", InputSignalUnits.kVLN), Input("I", InputSignalUnits.A) });
+            cfg.InputSignalDefinitions.AddRange(new[] { Input("V", InputSignalUnits.kVLN), Input("I", InputSignalUnits.A), Input("W", InputSignalUnits.VLL), Input("U", InputSignalUnits.VLN), Input("K", InputSignalUnits.kA) });
+            cfg.InputSignalDefinitions.Add(Input("G", InputSignalUnits.Generic, 30, InputSignalCoordinateSystem.Rectangular));
             cfg.DerivedSignalDefinitions.Add(Derived("P", DerivedSignalType.MW, "V", "I"));
             cfg.DerivedSignalDefinitions.Add(Derived("F", DerivedSignalType.AngleDerivative, "V"));
-            cfg.AnalyticParamDefinitions.Add(Detector("od P", "P"));
-            cfg.AnalyticParamDefinitions.Add(Detector("od F", "F"));
+            cfg.DerivedSignalDefinitions.Add(Derived("P volts kA", DerivedSignalType.MW, "W", "K"));
+            cfg.DerivedSignalDefinitions.Add(Derived("P LN volts kA", DerivedSignalType.MW, "U", "K"));
+            cfg.DerivedSignalDefinitions.Add(Derived("M", DerivedSignalType.Magnitude, "G"));
+            foreach (var name in new[] { "P", "F", "P volts kA", "P LN volts kA", "M" })
+                cfg.AnalyticParamDefinitions.Add(Detector("od " + name, name));
             var api = new MASAPI(cfg);
-            // 100 kV line to neutral, 1000 A in phase; the voltage turns 0.01 Hz off nominal
-            Host.Feed(api, 0, 3, new Dictionary<string, Func<double, Tuple<double, double>>> { { "V", t => P(100, 360 * 0.01 * t - 180) }, { "I", t => P(1000, 360 * 0.01 * t - 180) } });
+            // 100 kV line to neutral (173.2 kV line to line), 1000 A in phase; the voltage turns 0.01 Hz off nominal
+            var phasors = new Dictionary<string, Func<double, Tuple<double, double>>> { { "V", t => P(100, 360 * 0.01 * t - 180) }, { "I", t => P(1000, 360 * 0.01 * t - 180) },
+                { "W", t => P(1E5 * Math.Sqrt(3), 0) }, { "U", t => P(1E5, 0) }, { "K", t => P(1, 0) }, { "G", t => P(5, 0) } };
+            Host.Feed(api, 0, 3, phasors);
             Assert.Equal(3, api.DerivedSignals["P"].Count);
             Assert.All(api.DerivedSignals["P"].SelectMany(s => s.Item1), v => Assert.Equal(300.0, v, 6));
             Assert.All(api.DerivedSignals["F"].Skip(1).SelectMany(s => s.Item1), v => Assert.Equal(100.0, v, 6));
+            Assert.All(api.DerivedSignals["P volts kA"].Concat(api.DerivedSignals["P LN volts kA"]).SelectMany(s => s.Item1), v => Assert.Equal(300.0, v, 6));
+
+            // the current bad from its second sample to the end of the second: the last good value holds;
+            // a generic signal with an empty second part is read as real
+            var block = Host.Block(3, 1, phasors);
+            for (int k = 1; k < 30; k++) block.Single(sig => sig.Name == "I").IsInvalidData[k] = true;
+            block[block.FindIndex(sig => sig.Name == "G")] = new InputSignal("G", Enumerable.Repeat(5.0, 30).ToArray(), new double[0], new bool[30]);
+            api.LoadSignals(DetectorRig.Start.AddSeconds(3), block);
+            Assert.All(api.DerivedSignals["P"].Last().Item1, v => Assert.InRange(v, 299.0, 300.0));
+            Assert.All(api.DerivedSignals["M"].SelectMany(s => s.Item1), v => Assert.Equal(5.0, v, 6));
         }
 
         [Fact]
