@@ -179,17 +179,17 @@ namespace Telsavik.MAS.Configuration
             /// <returns>A new BranchInfo populated with the builder</returns>
             public BranchInfo Build()
             {
-                // The builder's collections are shared, not copied. Reusing the builder after
-                // Build changes every BranchInfo it produced.
+                // The builder's collections are copied, so reusing the builder after Build
+                // leaves every BranchInfo it produced as it was.
                 return new BranchInfo
                 {
                     BranchID = _lineid,
                     VInput = _vinput,
                     IInput = _iinput,
-                    MWAlarmDefinitions = _mwalarms,
-                    FAlarmDefinitions = _falarms,
+                    MWAlarmDefinitions = new List<EmbeddedAlarmParamDefinition>(_mwalarms),
+                    FAlarmDefinitions = new List<EmbeddedAlarmParamDefinition>(_falarms),
                     AlarmLogic = _logic,
-                    GroupMembership = _groups
+                    GroupMembership = new HashSet<string>(_groups)
                 };
             }
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
@@ -50,7 +51,7 @@ namespace Telsavik.MAS.Configuration
                 string first = isigxel.Element("name").Value;
                 var secondXEl = isigxel.Elements("name").ElementAtOrDefault(1);
                 string second = secondXEl == null ? null : secondXEl.Value;
-                double scale = double.Parse(isigxel.Element("scalefactor").Value);
+                double scale = double.Parse(isigxel.Element("scalefactor").Value, CultureInfo.InvariantCulture);
                 builder.WithFormulaEntry(first, second, scale);
             }
             return builder.Build();
@@ -233,13 +234,13 @@ namespace Telsavik.MAS.Configuration
                         }
                     }
                 }
-                // The builder's list is handed over without a copy, so further With calls on this
-                // builder change the built definition's Formula.
+                // The built definition gets a copy of the builder's list, so further With calls on
+                // this builder leave its Formula as it is.
                 return new DerivedSignalDefinition()
                 {
                     Name = _name,
                     Type = _type,
-                    Formula = _formula
+                    Formula = new List<Tuple<string, string, double>>(_formula)
                 };
             }
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Collections.Generic;
 using System.Xml.Linq;
 
@@ -100,21 +101,23 @@ namespace Telsavik.MAS.Configuration
             var builder = new EmbeddedAlarmParamDefinition.Builder()
                 .WithName(xel.Element("name").Value)
                 .WithTarget(target)
-                .WithAlgorithm(algorithmType)
-                .WithBadDataThreshold(double.Parse(xel.Element("baddatathreshold").Value));
+                .WithAlgorithm(algorithmType);
+            // baddatathreshold is optional: without it the builder's 35% stands.
+            if (xel.Element("baddatathreshold") != null)
+                builder.WithBadDataThreshold(double.Parse(xel.Element("baddatathreshold").Value, CultureInfo.InvariantCulture));
 
             // Only the elements for the chosen algorithm are read; extras are ignored. An
             // algorithm not listed here gets pickup 0 and fails in Build.
             switch (algorithmType)
             {
                 case EmbeddedAlarmAlgorithmType.DefiniteTime:
-                    builder.WithPickup(double.Parse(xel.Element("pickup").Value))
-                        .WithDefiniteTimeDelayTime(double.Parse(xel.Element("definitetimedelay").Value));
+                    builder.WithPickup(double.Parse(xel.Element("pickup").Value, CultureInfo.InvariantCulture))
+                        .WithDefiniteTimeDelayTime(double.Parse(xel.Element("definitetimedelay").Value, CultureInfo.InvariantCulture));
                     break;
 
                 case EmbeddedAlarmAlgorithmType.IEEECurve:
-                    builder.WithPickup(double.Parse(xel.Element("pickup").Value))
-                        .WithDefiniteTimeDelayTime(double.Parse(xel.Element("definitetimedelay").Value));
+                    builder.WithPickup(double.Parse(xel.Element("pickup").Value, CultureInfo.InvariantCulture))
+                        .WithDefiniteTimeDelayTime(double.Parse(xel.Element("definitetimedelay").Value, CultureInfo.InvariantCulture));
                     // Unparseable text becomes None rather than the builder's Moderately default.
                     // A missing element throws, because .Value is read without a null check.
                     if (!Enum.TryParse<IEEECurveCharacteristic>(xel.Element("characteristic").Value, true, out IEEECurveCharacteristic characteristic))
@@ -124,7 +127,7 @@ namespace Telsavik.MAS.Configuration
                     builder.WithIEEECharacteristic(characteristic);
                     // maxdelay is required to be present for IEEECurve; unparseable text becomes
                     // +Infinity, which means no maximum.
-                    if (!double.TryParse(xel.Element("maxdelay").Value, out double maxdelay))
+                    if (!double.TryParse(xel.Element("maxdelay").Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double maxdelay))
                     {
                         maxdelay = double.PositiveInfinity;
                     }
@@ -132,13 +135,13 @@ namespace Telsavik.MAS.Configuration
                     break;
 
                 case EmbeddedAlarmAlgorithmType.PointDefined:
-                    builder.WithPickup(double.Parse(xel.Element("pickup").Value))
-                        .WithDefiniteTimeDelayTime(double.Parse(xel.Element("definitetimedelay").Value))
-                        .WithA1InverseTimePoint(double.Parse(xel.Element("a1").Value))
-                        .WithT1InverseTimePoint(double.Parse(xel.Element("t1").Value));
+                    builder.WithPickup(double.Parse(xel.Element("pickup").Value, CultureInfo.InvariantCulture))
+                        .WithDefiniteTimeDelayTime(double.Parse(xel.Element("definitetimedelay").Value, CultureInfo.InvariantCulture))
+                        .WithA1InverseTimePoint(double.Parse(xel.Element("a1").Value, CultureInfo.InvariantCulture))
+                        .WithT1InverseTimePoint(double.Parse(xel.Element("t1").Value, CultureInfo.InvariantCulture));
                     // For PointDefined the maxdelay element is optional thanks to ?.Value, because
                     // TryParse(null) fails and falls back to +Infinity.
-                    if (!double.TryParse(xel.Element("maxdelay")?.Value, out double pdxmaxdelay))
+                    if (!double.TryParse(xel.Element("maxdelay")?.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double pdxmaxdelay))
                     {
                         pdxmaxdelay = double.PositiveInfinity;
                     }
@@ -160,36 +163,35 @@ namespace Telsavik.MAS.Configuration
         /// <returns>Populated serializted XML element for this defintion</returns>
         public override XElement ToXml()
         {
-            // BadDataThreshold and the numbers below use culture-sensitive ToString, so the file
-            // reads back correctly only under a culture with the same decimal separator.
+            // BadDataThreshold and the numbers below are written in the invariant culture, as
+            // OfXml reads them, so the file reads back under any culture.
             XElement xel = new XElement("alarm",
             new XAttribute("type", this.Algorithm.ToString()),
             new XElement("name", this.Name),
             new XElement("input", this.Target.ToString()),
-            new XElement("baddatathreshold", this.BadDataThreshold.ToString())
+            new XElement("baddatathreshold", this.BadDataThreshold.ToString(CultureInfo.InvariantCulture))
             );
 
             switch (this.Algorithm)
             {
                 case EmbeddedAlarmAlgorithmType.DefiniteTime:
-                    xel.Add(new XElement("pickup", this.Pickup.ToString()));
-                    xel.Add(new XElement("definitetimedelay", this.DefiniteTimeDelayTime.ToString()));
+                    xel.Add(new XElement("pickup", this.Pickup.ToString(CultureInfo.InvariantCulture)));
+                    xel.Add(new XElement("definitetimedelay", this.DefiniteTimeDelayTime.ToString(CultureInfo.InvariantCulture)));
                     break;
 
                 case EmbeddedAlarmAlgorithmType.IEEECurve:
-                    xel.Add(new XElement("pickup", this.Pickup.ToString()));
-                    xel.Add(new XElement("definitetimedelay", this.DefiniteTimeDelayTime.ToString()));
+                    xel.Add(new XElement("pickup", this.Pickup.ToString(CultureInfo.InvariantCulture)));
+                    xel.Add(new XElement("definitetimedelay", this.DefiniteTimeDelayTime.ToString(CultureInfo.InvariantCulture)));
                     xel.Add(new XElement("characteristic", this.IEEECharacteristic.ToString()));
-                    xel.Add(new XElement("maxdelay", this.MaximumDelayFactor.ToString()));
+                    xel.Add(new XElement("maxdelay", this.MaximumDelayFactor.ToString(CultureInfo.InvariantCulture)));
                     break;
 
-                // PointDefined writes no maxdelay, so a finite value set through the builder is
-                // lost on round-trip and comes back as +Infinity.
                 case EmbeddedAlarmAlgorithmType.PointDefined:
-                    xel.Add(new XElement("pickup", this.Pickup.ToString()));
-                    xel.Add(new XElement("definitetimedelay", this.DefiniteTimeDelayTime.ToString()));
-                    xel.Add(new XElement("a1", this.A1InverseTimePoint.ToString()));
-                    xel.Add(new XElement("t1", this.T1InverseTimePoint.ToString()));
+                    xel.Add(new XElement("pickup", this.Pickup.ToString(CultureInfo.InvariantCulture)));
+                    xel.Add(new XElement("definitetimedelay", this.DefiniteTimeDelayTime.ToString(CultureInfo.InvariantCulture)));
+                    xel.Add(new XElement("a1", this.A1InverseTimePoint.ToString(CultureInfo.InvariantCulture)));
+                    xel.Add(new XElement("t1", this.T1InverseTimePoint.ToString(CultureInfo.InvariantCulture)));
+                    xel.Add(new XElement("maxdelay", this.MaximumDelayFactor.ToString(CultureInfo.InvariantCulture)));
                     break;
             }
 

@@ -72,9 +72,11 @@ namespace Telsavik.MAS.Configuration
                 if (alel != null)
                 {
                     // TryParse ignores case, which matches ToXml writing the value in lower case.
-                    // If parsing fails, TryParse sets logic to the enum's default value instead of
-                    // keeping MWOnly, and no error is raised.
-                    Enum.TryParse(alel.Value, true, out logic);
+                    // Text that names no operator is a configuration error.
+                    if (!Enum.TryParse(alel.Value, true, out logic))
+                    {
+                        throw new MASConfigurationException(string.Format("Alarm logic '{0}' of line '{1}' is not AND, MWOnly or ADOnly.", alel.Value, lineid));
+                    }
                 }
                 LineInfo line = new LineInfo.Builder()
                                             .WithLineID(lineid)

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
@@ -50,8 +51,8 @@ namespace Telsavik.MAS.Configuration
                 .WithUnits((InputSignalUnits)Enum.Parse(typeof(InputSignalUnits), xel.Element("units").Value, true))
                 .WithCoordinates((InputSignalCoordinateSystem)Enum.Parse(typeof(InputSignalCoordinateSystem), xel.Element("coordinates").Value, true))
                 .WithSampleRate(int.Parse(xel.Element("samplerate").Value))
-                .WithLoBound(double.Parse(xel.Element("lobound").Value))
-                .WithHiBound(double.Parse(xel.Element("hibound").Value))
+                .WithLoBound(double.Parse(xel.Element("lobound").Value, CultureInfo.InvariantCulture))
+                .WithHiBound(double.Parse(xel.Element("hibound").Value, CultureInfo.InvariantCulture))
                 .Build();
         }
 
@@ -66,8 +67,8 @@ namespace Telsavik.MAS.Configuration
                 new XElement("units", Units.ToString()),
                 new XElement("coordinates", CoordinateSystem.ToString()),
                 new XElement("samplerate", SampleRate.ToString()),
-                new XElement("lobound", LoBound.ToString()),
-                new XElement("hibound", HiBound.ToString()));
+                new XElement("lobound", LoBound.ToString(CultureInfo.InvariantCulture)),
+                new XElement("hibound", HiBound.ToString(CultureInfo.InvariantCulture)));
         }
 
         /// <summary>

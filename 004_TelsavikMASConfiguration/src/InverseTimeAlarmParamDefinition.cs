@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
@@ -65,20 +66,20 @@ namespace Telsavik.MAS.Configuration
         {
             // Any missing child element makes Element return null and the Value access throw; a
             // bad enum or number throws from Parse. None of these become
-            // MASConfigurationException. double.Parse uses the current culture, the same as
+            // MASConfigurationException. double.Parse uses the invariant culture, the same as
             // ToString in ToXml.
             return new Builder()
                 .WithName(xel.Element("name").Value)
                 .WithTargetInputName(xel.Element("targetname").Value)
                 .WithTargetInputType((InverseTimeAlarmInputType)Enum.Parse(typeof(InverseTimeAlarmInputType), xel.Element("type").Value, true))
                 .WithTargetInputSubType((InverseTimeAlarmSubType)Enum.Parse(typeof(InverseTimeAlarmSubType), xel.Element("subtype").Value, true))
-                .WithBadDataThreshold(double.Parse(xel.Element("baddatathreshold").Value))
-                .WithT0AlertDelayTime(double.Parse(xel.Element("t0").Value))
-                .WithT1InverseTimePoint(double.Parse(xel.Element("t1").Value))
-                .WithT2DefiniteTimeDelayTime(double.Parse(xel.Element("t2").Value))
-                .WithA0MinAlarmLevel(double.Parse(xel.Element("a0").Value))
-                .WithA1InverseTimePoint(double.Parse(xel.Element("a1").Value))
-                .WithA2DefiniteTimeAlarmLevel(double.Parse(xel.Element("a2").Value))
+                .WithBadDataThreshold(double.Parse(xel.Element("baddatathreshold").Value, CultureInfo.InvariantCulture))
+                .WithT0AlertDelayTime(double.Parse(xel.Element("t0").Value, CultureInfo.InvariantCulture))
+                .WithT1InverseTimePoint(double.Parse(xel.Element("t1").Value, CultureInfo.InvariantCulture))
+                .WithT2DefiniteTimeDelayTime(double.Parse(xel.Element("t2").Value, CultureInfo.InvariantCulture))
+                .WithA0MinAlarmLevel(double.Parse(xel.Element("a0").Value, CultureInfo.InvariantCulture))
+                .WithA1InverseTimePoint(double.Parse(xel.Element("a1").Value, CultureInfo.InvariantCulture))
+                .WithA2DefiniteTimeAlarmLevel(double.Parse(xel.Element("a2").Value, CultureInfo.InvariantCulture))
                 .Build();
         }
 
@@ -95,13 +96,13 @@ namespace Telsavik.MAS.Configuration
                 new XElement("targetname", TargetInputName),
                 new XElement("type", TargetInputType.ToString()),
                 new XElement("subtype", TargetInputSubType.ToString()),
-                new XElement("baddatathreshold", BadDataThreshold.ToString()),
-                new XElement("a0", A0MinAlarmLevel.ToString()),
-                new XElement("a1", A1InverseTimePoint.ToString()),
-                new XElement("a2", A2DefiniteTimeAlarmLevel.ToString()),
-                new XElement("t0", T0AlertDelayTime.ToString()),
-                new XElement("t1", T1InverseTimePoint.ToString()),
-                new XElement("t2", T2DefiniteTimeDelayTime.ToString())
+                new XElement("baddatathreshold", BadDataThreshold.ToString(CultureInfo.InvariantCulture)),
+                new XElement("a0", A0MinAlarmLevel.ToString(CultureInfo.InvariantCulture)),
+                new XElement("a1", A1InverseTimePoint.ToString(CultureInfo.InvariantCulture)),
+                new XElement("a2", A2DefiniteTimeAlarmLevel.ToString(CultureInfo.InvariantCulture)),
+                new XElement("t0", T0AlertDelayTime.ToString(CultureInfo.InvariantCulture)),
+                new XElement("t1", T1InverseTimePoint.ToString(CultureInfo.InvariantCulture)),
+                new XElement("t2", T2DefiniteTimeDelayTime.ToString(CultureInfo.InvariantCulture))
             );
         }
 

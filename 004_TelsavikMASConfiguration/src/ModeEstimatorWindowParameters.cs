@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Xml.Linq;
 using System.Collections.Generic;
 
@@ -41,7 +42,7 @@ namespace Telsavik.MAS.Configuration
             int windowsize = int.Parse(xel.Attribute("size").Value);
             // An unparsable trigger does not throw. TryParse sets trigger to 0 on failure,
             // overwriting the -1. A missing attribute still throws on Value.
-            double trigger = -1; double.TryParse(xel.Attribute("trigger").Value, out trigger);
+            double trigger = -1; double.TryParse(xel.Attribute("trigger").Value, NumberStyles.Float, CultureInfo.InvariantCulture, out trigger);
             List<ModeEstimatorAlgorithmParameters> estimators = new List<ModeEstimatorAlgorithmParameters>();
             // All yw entries are loaded before all ls entries, so the document's mixed order is
             // not kept. ToXml writes them back in this list order.
@@ -59,7 +60,7 @@ namespace Telsavik.MAS.Configuration
 
         public XElement ToXml()
         {
-            XElement xel = new XElement("window", new XAttribute("size", WindowSize.ToString()), new XAttribute("trigger", TriggerEnergy.ToString()));
+            XElement xel = new XElement("window", new XAttribute("size", WindowSize.ToString()), new XAttribute("trigger", TriggerEnergy.ToString(CultureInfo.InvariantCulture)));
             foreach (ModeEstimatorAlgorithmParameters param in EstimatorParameters)
             {
                 xel.Add(param.ToXml());

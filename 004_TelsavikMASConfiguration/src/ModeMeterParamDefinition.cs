@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Xml.Linq;
 using System.Collections.Generic;
@@ -40,17 +41,17 @@ namespace Telsavik.MAS.Configuration
             // null probe name, which Build leaves out of the dependency set.
             var probename = xel.Element("probename");
             // Every other element is required: a missing one throws NullReferenceException and bad
-            // text throws FormatException before Build's checks run. double.Parse uses the current
+            // text throws FormatException before Build's checks run. double.Parse uses the invariant
             // culture, the same one ToXml writes with.
             var b = new ModeMeterParamDefinition.Builder()
                 .WithName(xel.Element("name").Value)
-                .WithBadDataThresholdLo(double.Parse(xel.Element("thresholdlo").Value))
-                .WithBadDataThresholdHi(double.Parse(xel.Element("thresholdhi").Value))
+                .WithBadDataThresholdLo(double.Parse(xel.Element("thresholdlo").Value, CultureInfo.InvariantCulture))
+                .WithBadDataThresholdHi(double.Parse(xel.Element("thresholdhi").Value, CultureInfo.InvariantCulture))
                 .WithDerivedSignalNameForProbingSignal(probename == null ? null : probename.Value)
-                .WithLoFrequencyBound(double.Parse(xel.Element("flo").Value))
-                .WithHiFrequencyBound(double.Parse(xel.Element("fhi").Value))
-                .WithMaxDamping(double.Parse(xel.Element("dmax").Value))
-                .WithMinEnergy(double.Parse(xel.Element("emin").Value));
+                .WithLoFrequencyBound(double.Parse(xel.Element("flo").Value, CultureInfo.InvariantCulture))
+                .WithHiFrequencyBound(double.Parse(xel.Element("fhi").Value, CultureInfo.InvariantCulture))
+                .WithMaxDamping(double.Parse(xel.Element("dmax").Value, CultureInfo.InvariantCulture))
+                .WithMinEnergy(double.Parse(xel.Element("emin").Value, CultureInfo.InvariantCulture));
 
             var dsnames = new List<string>();
             // Descendants matches name elements at any depth under derivedsignames, not only its
@@ -85,8 +86,8 @@ namespace Telsavik.MAS.Configuration
         {
             var top = new XElement("modemeter");
             top.Add(new XElement("name", Name));
-            top.Add(new XElement("thresholdlo", BadDataThresholdLo.ToString()));
-            top.Add(new XElement("thresholdhi", BadDataThresholdHi.ToString()));
+            top.Add(new XElement("thresholdlo", BadDataThresholdLo.ToString(CultureInfo.InvariantCulture)));
+            top.Add(new XElement("thresholdhi", BadDataThresholdHi.ToString(CultureInfo.InvariantCulture)));
 
             var namelist = new XElement("derivedsignames");
             foreach (var item in DerivedSignalNamesForModeEstimation)
@@ -99,10 +100,10 @@ namespace Telsavik.MAS.Configuration
             // A null probe name still writes an empty probename element, and reading that back
             // gives an empty string rather than null.
             top.Add(new XElement("probename", DerivedSignalNameForProbingSignal));
-            top.Add(new XElement("flo", LoFrequencyBound.ToString()));
-            top.Add(new XElement("fhi", HiFrequencyBound.ToString()));
-            top.Add(new XElement("dmax", MaxDamping.ToString()));
-            top.Add(new XElement("emin", MinEnergy.ToString()));
+            top.Add(new XElement("flo", LoFrequencyBound.ToString(CultureInfo.InvariantCulture)));
+            top.Add(new XElement("fhi", HiFrequencyBound.ToString(CultureInfo.InvariantCulture)));
+            top.Add(new XElement("dmax", MaxDamping.ToString(CultureInfo.InvariantCulture)));
+            top.Add(new XElement("emin", MinEnergy.ToString(CultureInfo.InvariantCulture)));
 
             var winparames = new XElement("estimators");
             foreach (var item in WindowParameters)

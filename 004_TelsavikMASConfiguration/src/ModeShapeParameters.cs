@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Xml.Linq;
 using System.Collections.Generic;
 using Common.Logging;
@@ -77,7 +78,7 @@ namespace Telsavik.MAS.Configuration
             double mscthreshold = .25;
             if (xel.Element("mscthreshold") != null)
             {
-                mscthreshold = double.Parse(xel.Element("mscthreshold").Value);
+                mscthreshold = double.Parse(xel.Element("mscthreshold").Value, CultureInfo.InvariantCulture);
             }
 
             var dsnames = new List<string>();
@@ -124,7 +125,7 @@ namespace Telsavik.MAS.Configuration
             // back empty lists rather than missing elements.
             var top = new XElement(
                 "shapeinfo",
-                new XElement("mscthreshold", MSCThreshold.ToString()));
+                new XElement("mscthreshold", MSCThreshold.ToString(CultureInfo.InvariantCulture)));
             top.Add(shapelist);
             top.Add(shaperefslist);
 

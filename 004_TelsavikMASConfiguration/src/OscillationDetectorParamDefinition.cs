@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
@@ -60,8 +61,8 @@ namespace Telsavik.MAS.Configuration
             {
                 // The band attribute is 1-based: band="1" goes to index 0. A value outside 1..4
                 // throws IndexOutOfRangeException, and a duplicate band overwrites the earlier
-                // one. Both parses use the current culture.
-                bands[int.Parse(fsel.Attribute("band").Value) - 1] = double.Parse(fsel.Value);
+                // one. The resolution is read in the invariant culture.
+                bands[int.Parse(fsel.Attribute("band").Value) - 1] = double.Parse(fsel.Value, CultureInfo.InvariantCulture);
             }
             bdr.WithSpectralResolution(Tuple.Create(bands[0], bands[1], bands[2], bands[3]));
 
@@ -82,7 +83,7 @@ namespace Telsavik.MAS.Configuration
         #region Conversions
         /// <summary>
         /// Writes all four bands in order. A disabled band's PositiveInfinity is written with the
-        /// current culture's ToString, and double.Parse in OfXml must be able to read that text
+        /// invariant culture's ToString, and double.Parse in OfXml must be able to read that text
         /// back for the round trip to work.
         /// </summary>
         public override XElement ToXml()
@@ -93,19 +94,19 @@ namespace Telsavik.MAS.Configuration
                                 new XElement("spectrum",
                                     new XElement("freqresolution",
                                         new XAttribute("band", "1"),
-                                        this.SpectralResolution.Item1.ToString()
+                                        this.SpectralResolution.Item1.ToString(CultureInfo.InvariantCulture)
                                     ),
                                     new XElement("freqresolution",
                                         new XAttribute("band", "2"),
-                                        this.SpectralResolution.Item2.ToString()
+                                        this.SpectralResolution.Item2.ToString(CultureInfo.InvariantCulture)
                                     ),
                                     new XElement("freqresolution",
                                         new XAttribute("band", "3"),
-                                        this.SpectralResolution.Item3.ToString()
+                                        this.SpectralResolution.Item3.ToString(CultureInfo.InvariantCulture)
                                     ),
                                     new XElement("freqresolution",
                                         new XAttribute("band", "4"),
-                                        this.SpectralResolution.Item4.ToString()
+                                        this.SpectralResolution.Item4.ToString(CultureInfo.InvariantCulture)
                                     )
                                )
                             );
@@ -253,9 +254,9 @@ namespace Telsavik.MAS.Configuration
                 // extend the template's values. The name and derived signal name are not taken
                 // from the template.
                 this._freqres = odpdef.SpectralResolution;
-                // Shares the template's alarm list rather than copying it, so WithAlarm on this
-                // builder also adds to the template's EmbeddedAlarms.
-                this._alarms = odpdef.EmbeddedAlarms;
+                // Copies the template's alarm list, so WithAlarm on this builder leaves the
+                // template's EmbeddedAlarms as they are.
+                this._alarms = new List<EmbeddedAlarmParamDefinition>(odpdef.EmbeddedAlarms);
                 return this;
             }
             /// <summary>
@@ -353,7 +354,7 @@ namespace Telsavik.MAS.Configuration
                 {
                     DerivedSignalName = this._derivedsignalname,
                     SpectralResolution = this._freqres,
-                    EmbeddedAlarms = this._alarms
+                    EmbeddedAlarms = new List<EmbeddedAlarmParamDefinition>(this._alarms)
                 };
             }
         }

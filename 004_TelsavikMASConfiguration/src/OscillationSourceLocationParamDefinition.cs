@@ -109,10 +109,11 @@ namespace Telsavik.MAS.Configuration
                 var xlogic = xline.Element("alarmlogic");
                 if (xlogic is object)
                 {
-                    // The result of TryParse is ignored. An unrecognised value leaves logic at
-                    // default(AlarmLogicOperators), not at MWOnly, because TryParse overwrites the
-                    // out value on failure.
-                    Enum.TryParse<AlarmLogicOperators>(xlogic.Value, true, out logic);
+                    // An unrecognised value is a configuration error.
+                    if (!Enum.TryParse<AlarmLogicOperators>(xlogic.Value, true, out logic))
+                    {
+                        throw new MASConfigurationException(string.Format("Alarm logic '{0}' of branch '{1}' is not AND, MWOnly or ADOnly.", xlogic.Value, identifier));
+                    }
                 }
 
                 // Group names are passed through as written; deduplication and the implicit

@@ -62,13 +62,13 @@ namespace Telsavik.MAS.Configuration
          List<ValidationMessage> messageList = new List<ValidationMessage>();
 
          messageList.AddRange(ValidateInputSignals(cfg));
-         // Each stage depends on the one before it being clean. Later stages build dictionaries
+         // Each stage depends on the one before it having no errors. Later stages build dictionaries
          // keyed by name and look names up directly, so a duplicate or unknown name found earlier
          // would make them throw instead of reporting.
          if (messageList.Count > 0) { return messageList; }
 
          messageList.AddRange(ValidateDerivedSignals(cfg));
-         if (messageList.Count > 0) { return messageList; }
+         if (messageList.Any(m => m.Severity == ValidationMessage.SeverityLevel.Error)) { return messageList; }
 
          messageList.AddRange(ValidateAnalytics(cfg));
          return messageList;
@@ -124,8 +124,9 @@ namespace Telsavik.MAS.Configuration
             }
             else
             { 
+               int known = messageList.Count;
                messageList.AddRange(DerivedSignalUsesKnownInputSignals(dsig, insigdic));
-               if (messageList.Count > 0) { return messageList; }
+               if (messageList.Count > known) { return messageList; }
 
                messageList.AddRange(PowerDerivedSignalHasAVoltageAndACurrent(dsig, insigdic));
                messageList.AddRange(PowerDerivedSignalVandIHaveSameBaseFreq(dsig, insigdic));
@@ -172,8 +173,8 @@ namespace Telsavik.MAS.Configuration
          {
             foreach (var formulacomp in dsig.Formula)
             {
-               // Item2 is used as a dictionary key without a null check, so a power signal whose
-               // formula component has no second element throws here.
+               // A power signal whose formula component has no second element is reported as
+               // lacking a current.
                if (!(insigs[formulacomp.Item1].Units.IsVoltagePhasor()))
                {
                   var msg = string.Format("The first element in the formula of a power derived signal must be a voltage. The derived signal '{0}' has an improper input signal '{1}'.", dsig.Name, formulacomp.Item1);
@@ -182,7 +183,7 @@ namespace Telsavik.MAS.Configuration
                }
                // In a power formula, the first element of each pair must be a voltage phasor and
                // the second a current phasor.
-               if (!(insigs[formulacomp.Item2].Units.IsCurrentPhasor()))
+               if (formulacomp.Item2 == null || !(insigs[formulacomp.Item2].Units.IsCurrentPhasor()))
                {
                   var msg = string.Format("The second element in the formula of a power derived signal must be a current. The derived signal '{0}' has an improper input signal '{1}'.", dsig.Name, formulacomp.Item2);
                   _log.Error(msg);
@@ -222,7 +223,7 @@ namespace Telsavik.MAS.Configuration
                      if (f60rates.Contains(Vrate)) { basefreq = 60; }
                   }
                }
-               if (insigs[formulacomp.Item2].Units.IsCurrentPhasor())
+               if (formulacomp.Item2 != null && insigs[formulacomp.Item2].Units.IsCurrentPhasor())
                {Irate = insigs[formulacomp.Item2].SampleRate;}
 
                // Returns at once, leaving later formula pairs unchecked, when a rate is

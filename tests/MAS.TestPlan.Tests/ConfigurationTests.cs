@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Xml.Linq;
 using Telsavik.MAS.Configuration;
@@ -75,6 +76,14 @@ namespace MAS.TestPlan.Tests
             Rejects(() => new OscillationDetectorParamDefinition.Builder().WithDerivedSignalName("P").Build());
             Rejects(() => new OscillationDetectorParamDefinition.Builder().WithName("od").Build());
             Rejects(() => new OscillationDetectorParamDefinition.Builder().WithName("od").WithDerivedSignalName("P").WithSpectralResolutionValues(0.01, 0.1, double.NaN, 1).Build());
+            // an alarm added to a detector made from a template, or after a build, stays out of the others
+            var template = Detector("t", "P", DefiniteAlarm("a", EmbeddedAlarmTarget.ODBand1RMSEnergy, 1));
+            var builder = new OscillationDetectorParamDefinition.Builder().WithTemplate(template).WithName("u").WithDerivedSignalName("P");
+            var first = builder.Build();
+            var second = builder.WithAlarm(DefiniteAlarm("b", EmbeddedAlarmTarget.ODBand2RMSEnergy, 1)).Build();
+            Assert.Single(template.EmbeddedAlarms);
+            Assert.Single(first.EmbeddedAlarms);
+            Assert.Equal(2, second.EmbeddedAlarms.Count);
         }
 
         [Fact]
@@ -171,13 +180,14 @@ namespace MAS.TestPlan.Tests
                 .WithIEEECharacteristic(IEEECurveCharacteristic.Extremely).WithMaximumDelayFactor(3).Build();
             var pd = new EmbeddedAlarmParamDefinition.Builder().WithName("pd").WithTarget(EmbeddedAlarmTarget.ODBand1RMSEnergy)
                 .WithAlgorithm(EmbeddedAlarmAlgorithmType.PointDefined).WithPickup(2).WithDefiniteTimeDelayTime(4)
-                .WithA1InverseTimePoint(3).WithT1InverseTimePoint(8).Build();
-            var mm = ModeMeter("mm", new[] { "P1", "P2" }, 0.1, 1.0, new[] { Window(5, 2), Window(10, 1) },
+                .WithA1InverseTimePoint(3).WithT1InverseTimePoint(8).WithMaximumDelayFactor(6).Build();
+            var mm = ModeMeter("mm", new[] { "P1", "P2" }, 0.1, 1.0, new[] { Window(5, 2.5), Window(10, 1) },
                 new ModeShapeParameters(0.3, new[] { "P1" }, new[] { "P1" }));
             var cases = new List<Tuple<IMASConfigElement, Func<XElement, IMASConfigElement>>>
             {
-                Tuple.Create<IMASConfigElement, Func<XElement, IMASConfigElement>>(Input("V", InputSignalUnits.kVLL, 50), InputSignalDefinition.OfXml),
-                Tuple.Create<IMASConfigElement, Func<XElement, IMASConfigElement>>(Derived("P", DerivedSignalType.MW, "V", "I"), DerivedSignalDefinition.OfXml),
+                Tuple.Create<IMASConfigElement, Func<XElement, IMASConfigElement>>(new InputSignalDefinition.Builder().WithName("V").WithUnits(InputSignalUnits.kVLL)
+                    .WithCoordinates(InputSignalCoordinateSystem.PolarDegrees).WithSampleRate(50).WithLoBound(0.5).WithHiBound(999.5).Build(), InputSignalDefinition.OfXml),
+                Tuple.Create<IMASConfigElement, Func<XElement, IMASConfigElement>>(new DerivedSignalDefinition.Builder().WithName("P").WithType(DerivedSignalType.MW).WithFormulaEntry("V", "I", 0.5).Build(), DerivedSignalDefinition.OfXml),
                 Tuple.Create<IMASConfigElement, Func<XElement, IMASConfigElement>>(Derived("F", DerivedSignalType.AngleDerivative, "V"), DerivedSignalDefinition.OfXml),
                 Tuple.Create<IMASConfigElement, Func<XElement, IMASConfigElement>>(ieee, EmbeddedAlarmParamDefinition.OfXml),
                 Tuple.Create<IMASConfigElement, Func<XElement, IMASConfigElement>>(pd, EmbeddedAlarmParamDefinition.OfXml),
@@ -187,14 +197,34 @@ namespace MAS.TestPlan.Tests
                 Tuple.Create<IMASConfigElement, Func<XElement, IMASConfigElement>>(new OscillationSourceLocationParamDefinition.Builder().WithName("osl").WithBranches(new[] { Branch("B1", AlarmLogicOperators.MWOnly, "N") }).Build(), OscillationSourceLocationParamDefinition.OfXml),
                 Tuple.Create<IMASConfigElement, Func<XElement, IMASConfigElement>>(new InverseTimeAlarmParamDefinition.Builder().WithName("ita").WithTargetInputName("od")
                     .WithTargetInputType(InverseTimeAlarmInputType.OscillationDetector).WithTargetInputSubType(InverseTimeAlarmSubType.ODBand4)
-                    .WithA0MinAlarmLevel(1).WithA1InverseTimePoint(2).WithA2DefiniteTimeAlarmLevel(4).Build(), InverseTimeAlarmParamDefinition.OfXml),
+                    .WithA0MinAlarmLevel(1.5).WithA1InverseTimePoint(2).WithA2DefiniteTimeAlarmLevel(4).Build(), InverseTimeAlarmParamDefinition.OfXml),
             };
-            foreach (var c in cases)
+            // written where the decimal separator is a comma, read where it is a point, and the other way
+            var culture = CultureInfo.CurrentCulture;
+            try
             {
-                var xml = c.Item1.ToXml();
-                var back = c.Item2(xml);
-                Assert.Equal(c.Item1.Name, back.Name);
-                Assert.Equal(xml.ToString(), back.ToXml().ToString());
+                foreach (var c in cases)
+                foreach (var cultures in new[] { new[] { "de-DE", "en-US" }, new[] { "en-US", "de-DE" } })
+                {
+                    CultureInfo.CurrentCulture = new CultureInfo(cultures[0]);
+                    var xml = c.Item1.ToXml();
+                    CultureInfo.CurrentCulture = new CultureInfo(cultures[1]);
+                    var back = c.Item2(xml);
+                    Assert.Equal(c.Item1.Name, back.Name);
+                    Assert.Equal(xml.ToString(), back.ToXml().ToString());
+                }
+            }
+            finally { CultureInfo.CurrentCulture = culture; }
+            Assert.Equal(6, ((EmbeddedAlarmParamDefinition)EmbeddedAlarmParamDefinition.OfXml(pd.ToXml())).MaximumDelayFactor);
+            // no bad data threshold: the 35 % default; an alarm logic that names no operator: refused
+            var nothreshold = pd.ToXml();
+            nothreshold.Element("baddatathreshold").Remove();
+            Assert.Equal(35, EmbeddedAlarmParamDefinition.OfXml(nothreshold).BadDataThreshold);
+            foreach (var c in cases.Skip(7).Take(2))
+            {
+                var misspelt = c.Item1.ToXml();
+                misspelt.Descendants("alarmlogic").Single().Value = "andd";
+                Rejects(() => c.Item2(misspelt));
             }
         }
 
@@ -240,6 +270,14 @@ namespace MAS.TestPlan.Tests
             noprobe.AnalyticParamDefinitions.Add(new ModeMeterParamDefinition.Builder().WithName("mm").WithDerivedSignalNamesForModeEstimation(new[] { "P" })
                 .WithLoFrequencyBound(0.2).WithHiFrequencyBound(1.0).WithDerivedSignalNameForProbingSignal(null).Build());
             Assert.Empty(Validator.Validate(noprobe));
+
+            // a warning stops neither the later derived signals' checks nor the analytics'
+            var warned = GoodConfig();
+            warned.AngleJumpThreshold = 0.5;
+            warned.AnalyticParamDefinitions.Add(Detector("od2", "missing"));
+            Assert.Contains(Validator.Validate(warned), m => m.Message.Contains("'missing'"));
+            warned.DerivedSignalDefinitions.Add(Derived("Q", DerivedSignalType.MW, "I", "V"));
+            Assert.Contains(Validator.Validate(warned), m => m.Message.Contains("improper input signal 'I'"));
         }
 
         [Fact]
