@@ -22,7 +22,7 @@ namespace Telsavik.MAS.OscillationDetector
         private MASFilter m_Band2BandPassFilter = new MASFilter(OscillationConstants.BAND2BPCOEFS);        
         private MASFilter m_Band2LowPassFilter = new MASFilter(OscillationConstants.BAND2LPCOEFS);
         private MASFilter m_Band3BandPassFilter;
-        private MASFilterARMA m_Band3HighPassFilterAMRA;
+        private MASFilterARMA m_Band3HighPassFilterARMA;
         private MASFilter m_Band3LowPassFilter;
         private MASFilter m_Band4HighPassFilter;
         private MASFilter m_Band4LowPassFilter;
@@ -85,11 +85,9 @@ namespace Telsavik.MAS.OscillationDetector
             // them in this same order.
             foreach (EmbeddedAlarmParamDefinition item in m_ODDef.EmbeddedAlarms)
             {
-                EmbeddedAlarm.EmbeddedAlarm _a = new EmbeddedAlarm.EmbeddedAlarm(item);
-                this._alarms.Add(_a);
+                this._alarms.Add(new EmbeddedAlarm.EmbeddedAlarm(item));
             }
 
-            m_Decfactor30To5 = m_sRateBasis / 5;
             // The native rate of the input signal selects every rate-dependent filter below. A key
             // missing from pseudos throws KeyNotFoundException here.
             m_Band4SPS = pseudos[m_ODDef.DerivedSignalName].NativeRate;
@@ -166,7 +164,7 @@ namespace Telsavik.MAS.OscillationDetector
                     m_DecfactorNtvTo30 = 1;
                     m_sRateBasis = 10;
                     m_DownSample30to5Filter = new MASFilter(OscillationConstants.FILTERCOEFSSPS10TO5);
-                    m_Band3HighPassFilterAMRA = new MASFilterARMA(OscillationConstants.BAND3HPCOEFS10SPS_MA,OscillationConstants.BAND3HPCOEFS10SPS_AR);
+                    m_Band3HighPassFilterARMA = new MASFilterARMA(OscillationConstants.BAND3HPCOEFS10SPS_MA,OscillationConstants.BAND3HPCOEFS10SPS_AR);
                     m_Band3LowPassFilter = new MASFilter(OscillationConstants.BAND3LPCOEFS10SPS);
                     m_Band4HighPassFilter = new MASFilter(OscillationConstants.BAND4HPCOEFS10SPS);
                     m_Band4LowPassFilter = new MASFilter(OscillationConstants.BAND4LPCOEFS10SPS);
@@ -275,18 +273,18 @@ namespace Telsavik.MAS.OscillationDetector
             m_UpdateTime = currentTime;
 
             // create and populate things
-            double[] decoscFreqBuffer = pseudos[this.m_ODDef.DerivedSignalName].Data;
+            double[] signalData = pseudos[this.m_ODDef.DerivedSignalName].Data;
             // The flags are per native sample and line up one-to-one with the data, so
             // newDataLength counts both.
-            bool[] decoscFlags = pseudos[this.m_ODDef.DerivedSignalName].IsBadData;
-            int newDataLength = decoscFreqBuffer.Length;
+            bool[] signalFlags = pseudos[this.m_ODDef.DerivedSignalName].IsBadData;
+            int newDataLength = signalData.Length;
 
-            double[] security = null;
+            double[] filtered = null;
 
             // Integer division drops any trailing samples that do not fill a whole decimation
             // step. For example, 125 native samples at 120 sps give 31 at 30 sps, then 5 at 5 sps,
             // then 1 at 1 sps.
-            double[] downSampledTo30 = new double[decoscFreqBuffer.Length / m_DecfactorNtvTo30];
+            double[] downSampledTo30 = new double[signalData.Length / m_DecfactorNtvTo30];
             double[] downSampledTo5 = new double[downSampledTo30.Length / m_Decfactor30To5];
             double[] downSampledTo1 = new double[downSampledTo5.Length / 5];
 
@@ -297,31 +295,31 @@ namespace Telsavik.MAS.OscillationDetector
 
             int pos;
 
-            security = decoscFreqBuffer;
+            filtered = signalData;
             //down sample to 30 sps or 25 sps if we are dealing with a pseudo sample rate of 120, 100, 60, or 50
             if (m_DecfactorNtvTo30 > 1)
             {
                 // Anti-alias filtering has to come before the decimation loop, or the higher
                 // frequencies would fold into the 30 or 25 sps stream.
-                security = m_DownSampleTo30Filter.FilterData(decoscFreqBuffer);
+                filtered = m_DownSampleTo30Filter.FilterData(signalData);
             }
             //Down-sample to 30 pps or 25 pps
             for (int i = 0; i < downSampledTo30.Length; i++)
             {
                 // This keeps every m_DecfactorNtvTo30-th filtered sample, starting at index 0.
-                downSampledTo30[i] = security[i * m_DecfactorNtvTo30];
+                downSampledTo30[i] = filtered[i * m_DecfactorNtvTo30];
             }
             //Down-sample to 5 pps
-            security = m_DownSample30to5Filter.FilterData(downSampledTo30);
+            filtered = m_DownSample30to5Filter.FilterData(downSampledTo30);
             for (int i = 0; i < downSampledTo5.Length; i++)
             {
-                downSampledTo5[i] = security[i * m_Decfactor30To5];
+                downSampledTo5[i] = filtered[i * m_Decfactor30To5];
             }
             //Down-sample to 1 pps
-            security = m_DownSample5to1Filter.FilterData(downSampledTo5);
+            filtered = m_DownSample5to1Filter.FilterData(downSampledTo5);
             for (int i = 0; i < downSampledTo1.Length; i++)
             {
-                downSampledTo1[i] = security[i * 5];
+                downSampledTo1[i] = filtered[i * 5];
             }
 
             //Collect band 1 data from the 1 pps stream and band 2 data from the 5 pps stream
@@ -329,10 +327,6 @@ namespace Telsavik.MAS.OscillationDetector
             // Band 2 is taken from the 5 sps stream, and band 1 from the 1 sps stream above it.
             Band2Buffer = m_Band2BandPassFilter.FilterData(downSampledTo5);
 
-            // This allocation is replaced by either branch below. It only keeps Band3Buffer
-            // assigned on every path.
-            Band3Buffer = new double[downSampledTo30.Length];
-            
             if(m_sRateBasis > 11)
             {
                 Band3Buffer = m_Band3BandPassFilter.FilterData(downSampledTo30);
@@ -340,11 +334,11 @@ namespace Telsavik.MAS.OscillationDetector
             else
             {
                 //if the sampling rate is 10 pps then we can only get a high pass filter
-                Band3Buffer = m_Band3HighPassFilterAMRA.FilterData(downSampledTo30);
+                Band3Buffer = m_Band3HighPassFilterARMA.FilterData(downSampledTo30);
             }
 
             // Band 4 uses the undecimated native stream, so it is the longest band buffer.
-            Band4Buffer = m_Band4HighPassFilter.FilterData(decoscFreqBuffer);
+            Band4Buffer = m_Band4HighPassFilter.FilterData(signalData);
 
             //Shift the buffer backwards. Remove oldest data and shift the old data then populate the remainder of the spectral buffer with new data
 
@@ -444,7 +438,7 @@ namespace Telsavik.MAS.OscillationDetector
                 pos1 = 0;
                 pos2 = m_Band1Flags.Length - newDataLength;
                 howMany = newDataLength;
-                Array.Copy(decoscFlags, pos1, m_Band1Flags, pos2, howMany);
+                Array.Copy(signalFlags, pos1, m_Band1Flags, pos2, howMany);
             }
             else
             {
@@ -453,7 +447,7 @@ namespace Telsavik.MAS.OscillationDetector
                 pos1 = newDataLength - m_Band1Flags.Length;
                 pos2 = 0;
                 howMany = m_Band1Flags.Length;
-                Array.Copy(decoscFlags, pos1, m_Band1Flags, pos2, howMany);
+                Array.Copy(signalFlags, pos1, m_Band1Flags, pos2, howMany);
             }
 
             if (m_Band2Flags.Length > newDataLength)
@@ -465,14 +459,14 @@ namespace Telsavik.MAS.OscillationDetector
                 pos1 = 0;
                 pos2 = m_Band2Flags.Length - newDataLength;
                 howMany = newDataLength;
-                Array.Copy(decoscFlags, pos1, m_Band2Flags, pos2, howMany);
+                Array.Copy(signalFlags, pos1, m_Band2Flags, pos2, howMany);
             }
             else
             {
                 pos1 = newDataLength - m_Band2Flags.Length;
                 pos2 = 0;
                 howMany = m_Band2Flags.Length;
-                Array.Copy(decoscFlags, pos1, m_Band2Flags, pos2, howMany);
+                Array.Copy(signalFlags, pos1, m_Band2Flags, pos2, howMany);
             }
 
             if (m_Band3Flags.Length > newDataLength)
@@ -484,14 +478,14 @@ namespace Telsavik.MAS.OscillationDetector
                 pos1 = 0;
                 pos2 = m_Band3Flags.Length - newDataLength;
                 howMany = newDataLength;
-                Array.Copy(decoscFlags, pos1, m_Band3Flags, pos2, howMany);
+                Array.Copy(signalFlags, pos1, m_Band3Flags, pos2, howMany);
             }
             else
             {
                 pos1 = newDataLength - m_Band3Flags.Length;
                 pos2 = 0;
                 howMany = m_Band3Flags.Length;
-                Array.Copy(decoscFlags, pos1, m_Band3Flags, pos2, howMany);
+                Array.Copy(signalFlags, pos1, m_Band3Flags, pos2, howMany);
             }
             if (m_Band4Flags.Length > newDataLength)
             {
@@ -502,14 +496,14 @@ namespace Telsavik.MAS.OscillationDetector
                 pos1 = 0;
                 pos2 = m_Band4Flags.Length - newDataLength;
                 howMany = newDataLength;
-                Array.Copy(decoscFlags, pos1, m_Band4Flags, pos2, howMany);
+                Array.Copy(signalFlags, pos1, m_Band4Flags, pos2, howMany);
             }
             else
             {
                 pos1 = newDataLength - m_Band4Flags.Length;
                 pos2 = 0;
                 howMany = m_Band4Flags.Length;
-                Array.Copy(decoscFlags, pos1, m_Band4Flags, pos2, howMany);
+                Array.Copy(signalFlags, pos1, m_Band4Flags, pos2, howMany);
             }
 
         }
@@ -536,18 +530,18 @@ namespace Telsavik.MAS.OscillationDetector
 
             //make an array for the frequency data corresponding to the buffers
             //create frequency arrays
-            double[] band1Fit = new double[m_Band1SpectralData.Length];
-            double[] band2Fit = new double[m_Band2SpectralData.Length];
-            double[] band3Fit = new double[m_Band3SpectralData.Length];
-            double[] band4Fit = new double[m_Band4SpectralData.Length];
+            double[] band1Frequencies = new double[m_Band1SpectralData.Length];
+            double[] band2Frequencies = new double[m_Band2SpectralData.Length];
+            double[] band3Frequencies = new double[m_Band3SpectralData.Length];
+            double[] band4Frequencies = new double[m_Band4SpectralData.Length];
             double bandPct1;
             double bandPct2;
             double bandPct3;
             double bandPct4;
-            bool le = false;
-            bool me = false;
-            bool he = false;
-            bool fe = false;
+            bool band1Primed = false;
+            bool band2Primed = false;
+            bool band4Primed = false;
+            bool band3Primed = false;
             ODResult.ODEnergyBand band1Result;
             ODResult.ODEnergyBand band2Result;
             ODResult.ODEnergyBand band3Result;
@@ -559,20 +553,20 @@ namespace Telsavik.MAS.OscillationDetector
                 {
                     // Bin i of an N-point FFT over 1 sps data sits at i/N Hz. For example, with N
                     // = 100, bin 3 is at 0.03 Hz.
-                    band1Fit[i] = 1.0 / m_Band1SpectralData.Length * i;
+                    band1Frequencies[i] = 1.0 / m_Band1SpectralData.Length * i;
                 }
-                // Only bins inside the band limits are kept. The loop indexes band1Fit by
+                // Only bins inside the band limits are kept. The loop indexes band1Frequencies by
                 // fftComplex's index, so it relies on the FFT returning no more points than the
                 // input.
                 Complex[] fftComplex = MASMathWrapperLibrary.FFT(m_Band1SpectralData);
                 for (int i = 0; i < fftComplex.Length; i++)
                 {
-                    if (band1Fit[i] >= OscillationConstants.BAND1FREQUENCYLOWER && band1Fit[i] <= OscillationConstants.BAND1FREQUENCYUPPER)
+                    if (band1Frequencies[i] >= OscillationConstants.BAND1FREQUENCYLOWER && band1Frequencies[i] <= OscillationConstants.BAND1FREQUENCYUPPER)
                     {
                         // This scales by sqrt(2)/N on the kept bins only, so the magnitude is in
                         // the input's units per bin rather than a raw FFT sum.
                         fftComplex[i] = fftComplex[i] * 1.414213562373095 / m_Band1SpectralData.Length;
-                        band1Bins.Add(new ODResult.ODSpectralEnergyBin(band1Fit[i], fftComplex[i].Magnitude, fftComplex[i].Phase));
+                        band1Bins.Add(new ODResult.ODSpectralEnergyBin(band1Frequencies[i], fftComplex[i].Magnitude, fftComplex[i].Phase));
                     }
                 }
             }
@@ -582,17 +576,17 @@ namespace Telsavik.MAS.OscillationDetector
                 {
                     // Band 2 runs at 5 sps, so bin spacing is 5/N. For example, with N = 500 the
                     // spacing is 0.01 Hz.
-                    band2Fit[i] = 5.0 / m_Band2SpectralData.Length * i;
+                    band2Frequencies[i] = 5.0 / m_Band2SpectralData.Length * i;
                 }
 
 
                 Complex[] fftComplex = MASMathWrapperLibrary.FFT(m_Band2SpectralData);
                 for (int i = 0; i < fftComplex.Length; i++)
                 {
-                    if (band2Fit[i] >= OscillationConstants.BAND2FREQUENCYLOWER && band2Fit[i] <= OscillationConstants.BAND2FREQUENCYUPPER)
+                    if (band2Frequencies[i] >= OscillationConstants.BAND2FREQUENCYLOWER && band2Frequencies[i] <= OscillationConstants.BAND2FREQUENCYUPPER)
                     {
                         fftComplex[i] = fftComplex[i] * 1.414213562373095 / m_Band2SpectralData.Length;
-                        band2Bins.Add(new ODResult.ODSpectralEnergyBin(band2Fit[i], fftComplex[i].Magnitude, fftComplex[i].Phase));
+                        band2Bins.Add(new ODResult.ODSpectralEnergyBin(band2Frequencies[i], fftComplex[i].Magnitude, fftComplex[i].Phase));
                     }
                 }
 
@@ -604,16 +598,16 @@ namespace Telsavik.MAS.OscillationDetector
                 {
                     // Band 3 bin spacing follows the base rate, 30, 25 or 10 sps, divided by the
                     // buffer length.
-                    band3Fit[i] = (double)((double)m_sRateBasis / (double)m_Band3SpectralData.Length) * i;
+                    band3Frequencies[i] = (double)m_sRateBasis / m_Band3SpectralData.Length * i;
                 }
 
                 Complex[] fftComplex = MASMathWrapperLibrary.FFT(m_Band3SpectralData);
                 for (int i = 0; i < fftComplex.Length; i++)
                 {
-                    if (band3Fit[i] >= OscillationConstants.BAND3FREQUENCYLOWER && band3Fit[i] <= OscillationConstants.BAND3FREQUENCYUPPER)
+                    if (band3Frequencies[i] >= OscillationConstants.BAND3FREQUENCYLOWER && band3Frequencies[i] <= OscillationConstants.BAND3FREQUENCYUPPER)
                     {
                         fftComplex[i] = fftComplex[i] * 1.414213562373095 / m_Band3SpectralData.Length;
-                        band3Bins.Add(new ODResult.ODSpectralEnergyBin(band3Fit[i], fftComplex[i].Magnitude, fftComplex[i].Phase));
+                        band3Bins.Add(new ODResult.ODSpectralEnergyBin(band3Frequencies[i], fftComplex[i].Magnitude, fftComplex[i].Phase));
                     }
                 }
 
@@ -622,7 +616,7 @@ namespace Telsavik.MAS.OscillationDetector
             {
                 for (int i = 0; i < m_Band4SpectralData.Length; i++)
                 {
-                    band4Fit[i] = (double)((double)m_Band4SPS / (double)m_Band4SpectralData.Length) * i;
+                    band4Frequencies[i] = (double)m_Band4SPS / m_Band4SpectralData.Length * i;
                 }
 
                 Complex[] fftComplex = MASMathWrapperLibrary.FFT(m_Band4SpectralData);
@@ -630,10 +624,10 @@ namespace Telsavik.MAS.OscillationDetector
                 {
                     // Band 4's upper limit is per instance from the native rate, not a constant
                     // like the other bands.
-                    if (band4Fit[i] >= OscillationConstants.BAND4FREQUENCYLOWER && band4Fit[i] <= m_Band4FrequencyUpper)
+                    if (band4Frequencies[i] >= OscillationConstants.BAND4FREQUENCYLOWER && band4Frequencies[i] <= m_Band4FrequencyUpper)
                     {
                         fftComplex[i] = fftComplex[i] * 1.414213562373095 / m_Band4SpectralData.Length;
-                        band4Bins.Add(new ODResult.ODSpectralEnergyBin(band4Fit[i], fftComplex[i].Magnitude, fftComplex[i].Phase));
+                        band4Bins.Add(new ODResult.ODSpectralEnergyBin(band4Frequencies[i], fftComplex[i].Magnitude, fftComplex[i].Phase));
                     }
                 }
 
@@ -691,34 +685,34 @@ namespace Telsavik.MAS.OscillationDetector
             }
             bandPct4 = 100.0 * bandCount / m_Band4Flags.Length;
             
-            //since bands are filtered this is how the security flags are done. In other words, because we are providing the filter a time history that is needed, the
+            //since bands are filtered this is how the primed flags are done. In other words, because we are providing the filter a time history that is needed, the
             //result data needs to be confined to the time of the data available to it, than the data in it. Put another way, there is a set amount of data needed for the filter
             //history before any data passes through it.
-            le = m_Band1BandPassFilter.IsInitialized && m_Band1LowPassFilter.IsInitialized && m_DownSample30to5Filter.IsInitialized && m_DownSample5to1Filter.IsInitialized;
-            me = m_Band2BandPassFilter.IsInitialized && m_Band2LowPassFilter.IsInitialized && m_DownSample30to5Filter.IsInitialized;
+            band1Primed = m_Band1BandPassFilter.IsInitialized && m_Band1LowPassFilter.IsInitialized && m_DownSample30to5Filter.IsInitialized && m_DownSample5to1Filter.IsInitialized;
+            band2Primed = m_Band2BandPassFilter.IsInitialized && m_Band2LowPassFilter.IsInitialized && m_DownSample30to5Filter.IsInitialized;
             if (m_sRateBasis > 11)
             {
-                fe = m_Band3BandPassFilter.IsInitialized && m_Band3LowPassFilter.IsInitialized;
+                band3Primed = m_Band3BandPassFilter.IsInitialized && m_Band3LowPassFilter.IsInitialized;
             }
             else
             {
-                fe = m_Band3HighPassFilterAMRA.IsInitialized && m_Band3LowPassFilter.IsInitialized;
+                band3Primed = m_Band3HighPassFilterARMA.IsInitialized && m_Band3LowPassFilter.IsInitialized;
             }
-            he = m_Band4HighPassFilter.IsInitialized && m_Band4LowPassFilter.IsInitialized;
+            band4Primed = m_Band4HighPassFilter.IsInitialized && m_Band4LowPassFilter.IsInitialized;
 
             // The first decimation filter feeds bands 1 to 3, so they also wait on it. Band 4 does
             // not use it.
             if (m_DecfactorNtvTo30 > 1)
             {
-                le = le && m_DownSampleTo30Filter.IsInitialized;
-                me = me && m_DownSampleTo30Filter.IsInitialized;
-                fe = fe && m_DownSampleTo30Filter.IsInitialized;
+                band1Primed = band1Primed && m_DownSampleTo30Filter.IsInitialized;
+                band2Primed = band2Primed && m_DownSampleTo30Filter.IsInitialized;
+                band3Primed = band3Primed && m_DownSampleTo30Filter.IsInitialized;
             }
 
-            band1Result = new ODResult.ODEnergyBand(band1RMS, band1Bins.ToArray(), bandPct1, le);
-            band2Result = new ODResult.ODEnergyBand(band2RMS, band2Bins.ToArray(), bandPct2, me);
-            band3Result = new ODResult.ODEnergyBand(band3RMS, band3Bins.ToArray(), bandPct3, fe);
-            band4Result = new ODResult.ODEnergyBand(band4RMS, band4Bins.ToArray(), bandPct4, he);
+            band1Result = new ODResult.ODEnergyBand(band1RMS, band1Bins.ToArray(), bandPct1, band1Primed);
+            band2Result = new ODResult.ODEnergyBand(band2RMS, band2Bins.ToArray(), bandPct2, band2Primed);
+            band3Result = new ODResult.ODEnergyBand(band3RMS, band3Bins.ToArray(), bandPct3, band3Primed);
+            band4Result = new ODResult.ODEnergyBand(band4RMS, band4Bins.ToArray(), bandPct4, band4Primed);
 
             ODResult result = new ODResult(AnalyticName, m_UpdateTime, band1Result, band2Result, band3Result, band4Result, ResultFlags.None);
 
@@ -763,7 +757,7 @@ namespace Telsavik.MAS.OscillationDetector
             }
             else
             {
-                m_Band3HighPassFilterAMRA.Reset();
+                m_Band3HighPassFilterARMA.Reset();
             }
             m_Band3LowPassFilter.Reset();
             m_Band4HighPassFilter.Reset();
@@ -857,19 +851,19 @@ namespace Telsavik.MAS.OscillationDetector
             // An alarm whose target is none of the four bands is skipped, and no entry is written.
             if (al.Target == EmbeddedAlarmTarget.ODBand1RMSEnergy)
             {
-                target = result.Band1Energy as ODResult.ODEnergyBand;
+                target = result.Band1Energy;
             }
             else if (al.Target == EmbeddedAlarmTarget.ODBand2RMSEnergy)
             {
-                target = result.Band2Energy as ODResult.ODEnergyBand;
+                target = result.Band2Energy;
             }
             else if (al.Target == EmbeddedAlarmTarget.ODBand3RMSEnergy)
             {
-                target = result.Band3Energy as ODResult.ODEnergyBand;
+                target = result.Band3Energy;
             }
             else if (al.Target == EmbeddedAlarmTarget.ODBand4RMSEnergy)
             {
-                target = result.Band4Energy as ODResult.ODEnergyBand;
+                target = result.Band4Energy;
             }
             else
             {
