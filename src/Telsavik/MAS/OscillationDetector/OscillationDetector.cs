@@ -565,7 +565,7 @@ namespace Telsavik.MAS.OscillationDetector
                     {
                         // This scales by sqrt(2)/N on the kept bins only, so the magnitude is in
                         // the input's units per bin rather than a raw FFT sum.
-                        fftComplex[i] = fftComplex[i] * 1.414213562373095 / m_Band1SpectralData.Length;
+                        fftComplex[i] = fftComplex[i] * Const.Sqrt2 / m_Band1SpectralData.Length;
                         band1Bins.Add(new ODResult.ODSpectralEnergyBin(band1Frequencies[i], fftComplex[i].Magnitude, fftComplex[i].Phase));
                     }
                 }
@@ -585,7 +585,7 @@ namespace Telsavik.MAS.OscillationDetector
                 {
                     if (band2Frequencies[i] >= OscillationConstants.BAND2FREQUENCYLOWER && band2Frequencies[i] <= OscillationConstants.BAND2FREQUENCYUPPER)
                     {
-                        fftComplex[i] = fftComplex[i] * 1.414213562373095 / m_Band2SpectralData.Length;
+                        fftComplex[i] = fftComplex[i] * Const.Sqrt2 / m_Band2SpectralData.Length;
                         band2Bins.Add(new ODResult.ODSpectralEnergyBin(band2Frequencies[i], fftComplex[i].Magnitude, fftComplex[i].Phase));
                     }
                 }
@@ -606,7 +606,7 @@ namespace Telsavik.MAS.OscillationDetector
                 {
                     if (band3Frequencies[i] >= OscillationConstants.BAND3FREQUENCYLOWER && band3Frequencies[i] <= OscillationConstants.BAND3FREQUENCYUPPER)
                     {
-                        fftComplex[i] = fftComplex[i] * 1.414213562373095 / m_Band3SpectralData.Length;
+                        fftComplex[i] = fftComplex[i] * Const.Sqrt2 / m_Band3SpectralData.Length;
                         band3Bins.Add(new ODResult.ODSpectralEnergyBin(band3Frequencies[i], fftComplex[i].Magnitude, fftComplex[i].Phase));
                     }
                 }
@@ -626,7 +626,7 @@ namespace Telsavik.MAS.OscillationDetector
                     // like the other bands.
                     if (band4Frequencies[i] >= OscillationConstants.BAND4FREQUENCYLOWER && band4Frequencies[i] <= m_Band4FrequencyUpper)
                     {
-                        fftComplex[i] = fftComplex[i] * 1.414213562373095 / m_Band4SpectralData.Length;
+                        fftComplex[i] = fftComplex[i] * Const.Sqrt2 / m_Band4SpectralData.Length;
                         band4Bins.Add(new ODResult.ODSpectralEnergyBin(band4Frequencies[i], fftComplex[i].Magnitude, fftComplex[i].Phase));
                     }
                 }
