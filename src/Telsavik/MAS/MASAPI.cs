@@ -244,11 +244,11 @@ namespace Telsavik.MAS
             }
 
             int idx = 0;
-            bool isdone = true;
-            // Despite its name, isdone means "keep going". It becomes false once any signal lacks
-            // a full second at the current index, and the loop ends there without loading that
-            // partial second; an empty enumeration ends after its one second.
-            while (isdone && idx - gap < numsecs)
+            bool hasfullsecond = true;
+            // hasfullsecond becomes false once any signal lacks a full second at the current
+            // index, and the loop ends there without loading that partial second; an empty
+            // enumeration ends after its one second.
+            while (hasfullsecond && idx - gap < numsecs)
             {
                 // Subtracting the gap shifts the index. A gap of 2 starts at -2, so two seconds
                 // are handed over before real data begins. An overlap of -3 starts at 3, which
@@ -257,9 +257,9 @@ namespace Telsavik.MAS
                 DateTime inblockdt = dt.AddSeconds(parseidx);
                 foreach (InputSignal sig in insigs)
                 {
-                    isdone &= MakeOneSecondBlockAtIndex(sig, defaultinsigs[sig.Name], parseidx, inblockdt);
+                    hasfullsecond &= MakeOneSecondBlockAtIndex(sig, defaultinsigs[sig.Name], parseidx, inblockdt);
                 }
-                if (isdone)
+                if (hasfullsecond)
                 {
                     LoadEngineAndReport(inblockdt, defaultinsigs.Values);
                     ++idx;
@@ -611,7 +611,7 @@ namespace Telsavik.MAS
         /// [overlap..-2] - there is an overlap to remove</returns>
         private int ComputeGapOrOverlap(DateTime inputblocktime)
         {
-            const long _size = 60 * 60;
+            const long secondsPerHour = 60 * 60;
             long gap = 0;
             // A timestamp within the first second of DateTime.MinValue (10,000,000 ticks) is
             // treated as "no time given", which leaves the gap at zero so the block is loaded as
@@ -625,11 +625,11 @@ namespace Telsavik.MAS
             }
             // A jump forward of more than an hour is not padded with NaN seconds. It returns 0, so
             // the block is parsed as if it followed the engine directly.
-            if (gap > _size)
+            if (gap > secondsPerHour)
             {
                 return 0;
             }
-            else if (gap + _size < 0)
+            else if (gap + secondsPerHour < 0)
             {
                 return Int32.MinValue;
             }
@@ -651,14 +651,14 @@ namespace Telsavik.MAS
             {
                 // The reporting period is converted to ticks. A rate of 10 gives 100,000,000
                 // ticks, that is 10 seconds.
-                long maxtof = rate * 10000000L;
+                long periodTicks = rate * 10000000L;
                 long rem;
-                Math.DivRem(t.Ticks, maxtof, out rem);
+                Math.DivRem(t.Ticks, periodTicks, out rem);
                 // A report is due only when the time falls in the last 1.001 seconds of each
                 // period. With rate 10, a one-second block stamped at ...:09 has a remainder of
                 // 90,000,000 ticks, which exceeds 89,990,000, so it reports once every 10 seconds.
                 // The extra millisecond absorbs tick rounding.
-                doreport = rem > (maxtof - 10010000L);
+                doreport = rem > (periodTicks - 10010000L);
             }
             return doreport;
         }
@@ -761,31 +761,31 @@ namespace Telsavik.MAS
                 if (adef is InverseTimeAlarmParamDefinition)
                 {
                     AlarmResult rawresult = (AlarmResult)_eng.GetResult(adef.Name);
-                    InverseTimeAlarmResult moresults = TranslateITAResult(rawresult);
+                    InverseTimeAlarmResult itaresult = TranslateITAResult(rawresult);
                     // Only results with no validity flags update the stored state. A flagged
                     // result is still reported but never counts as a state change.
-                    if(moresults.ValidityFlags == ResultFlags.None)
+                    if(itaresult.ValidityFlags == ResultFlags.None)
                     {
-                        if(_itaResultStorage.ContainsKey(moresults.AnalyticName))
+                        if(_itaResultStorage.ContainsKey(itaresult.AnalyticName))
                         {
                             // A change in alert or alarm compared with the last valid result is
                             // marked as a state change.
-                            if(moresults.IsAlert != _itaResultStorage[rawresult.AnalyticName].IsAlert ||
-                                moresults.IsAlarm != _itaResultStorage[rawresult.AnalyticName].IsAlarm)
+                            if(itaresult.IsAlert != _itaResultStorage[rawresult.AnalyticName].IsAlert ||
+                                itaresult.IsAlarm != _itaResultStorage[rawresult.AnalyticName].IsAlarm)
                             {
-                                moresults.IsStateChange = true;
-                                changedresults.Add(moresults.AnalyticName, moresults);
+                                itaresult.IsStateChange = true;
+                                changedresults.Add(itaresult.AnalyticName, itaresult);
                             }
-                            _itaResultStorage[moresults.AnalyticName] = moresults;
+                            _itaResultStorage[itaresult.AnalyticName] = itaresult;
                         }
                         else
                         {
                             // The first valid result for an analytic only seeds the stored state
                             // and is never reported as a change.
-                            _itaResultStorage.Add(moresults.AnalyticName, moresults);
+                            _itaResultStorage.Add(itaresult.AnalyticName, itaresult);
                         }
                     }
-                    itaresults.Add(moresults.AnalyticName, moresults);
+                    itaresults.Add(itaresult.AnalyticName, itaresult);
                 }
             }
             // At the scheduled report time, all results go out, and the IsStateChange markings are
@@ -913,9 +913,7 @@ namespace Telsavik.MAS
                     {
                         _derivedsignals.Add(kvp.Key, new List<Tuple<double[], bool[]>>());
                     }
-                    double[] d = kvp.Value.Data;
-                    bool[] bdata = kvp.Value.IsBadData;
-                    _derivedsignals[kvp.Key].Add(Tuple.Create(d, bdata));
+                    _derivedsignals[kvp.Key].Add(Tuple.Create(kvp.Value.Data, kvp.Value.IsBadData));
                 }
             }
         }
