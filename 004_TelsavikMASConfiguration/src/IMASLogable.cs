@@ -45,13 +45,11 @@ namespace Telsavik.MAS.Configuration
         /// </summary>
         public static void Log(this IMASLogable logger, Exception exc)
         {
-            var safelogger = logger;
-            if (safelogger != null)
+            if (logger != null)
             {
-                var mess = exc;
-                if (mess != null)
+                if (exc != null)
                 {
-                    safelogger.Log(new LogEntry { Severity = LogLevel.Error, LogSource = mess.Source, Message = mess.Message, Exception = mess });
+                    logger.Log(new LogEntry { Severity = LogLevel.Error, LogSource = exc.Source, Message = exc.Message, Exception = exc });
                 }
             }
         }
@@ -66,14 +64,13 @@ namespace Telsavik.MAS.Configuration
         /// <param name="caller">Calling params type</param>
         private static void LogWithNullCheck(IMASLogable logger, LogLevel type, string message, Type caller)
         {
-            var safelogger = logger;
             // A null logger or a blank message drops the entry without throwing, so parameter
             // classes can log before a logger is assigned.
-            if (safelogger != null && !string.IsNullOrWhiteSpace(message))
+            if (logger != null && !string.IsNullOrWhiteSpace(message))
             {
                 LogEntry log;
                 // Without a caller, LogSource keeps its default of string.Empty.
-                if (caller is object)
+                if (caller != null)
                 {
                     log = new LogEntry
                     {
@@ -90,7 +87,7 @@ namespace Telsavik.MAS.Configuration
                         Message = message,
                     };
                 }
-                safelogger.Log(log);
+                logger.Log(log);
             }
         }
 
@@ -104,19 +101,16 @@ namespace Telsavik.MAS.Configuration
         /// <param name="args">Format arguments.</param>
         private static void LogWithNullCheck(IMASLogable logger, LogLevel type, string format, params object[] args)
         {
-            var safelogger = logger;
             // The format is only checked for blank. string.Format still throws FormatException if
             // a placeholder index exceeds the argument count, or if args is null while the format
             // contains placeholders.
-            if (safelogger != null && !string.IsNullOrWhiteSpace(format))
+            if (logger != null && !string.IsNullOrWhiteSpace(format))
             {
-                LogEntry log;
-                log = new LogEntry
+                logger.Log(new LogEntry
                 {
                     Severity = type,
                     Message = string.Format(format, args),
-                };
-                safelogger.Log(log);
+                });
             }
         }
 

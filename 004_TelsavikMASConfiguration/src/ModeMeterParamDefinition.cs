@@ -105,12 +105,12 @@ namespace Telsavik.MAS.Configuration
             top.Add(new XElement("dmax", MaxDamping.ToString(CultureInfo.InvariantCulture)));
             top.Add(new XElement("emin", MinEnergy.ToString(CultureInfo.InvariantCulture)));
 
-            var winparames = new XElement("estimators");
+            var estimators = new XElement("estimators");
             foreach (var item in WindowParameters)
             {
-                winparames.Add(item.ToXml());
+                estimators.Add(item.ToXml());
             }
-            top.Add(winparames);
+            top.Add(estimators);
 
             top.Add(this.ShapeParameters.ToXml());
 
@@ -275,7 +275,7 @@ namespace Telsavik.MAS.Configuration
                     // windows are all filtered out below still fails.
                     _log.Warn(m => m("WindowParameters cannot be null or empty. A set of default windows was created for mode meter '{0}'.", _name));
 
-                    var aw = new List<ModeEstimatorAlgorithmParameters>()
+                    var algorithms = new List<ModeEstimatorAlgorithmParameters>()
                     {
                         new YuleWalkerParameters(),
                         new LeastSquaresParameters()
@@ -283,7 +283,7 @@ namespace Telsavik.MAS.Configuration
 
                     // Default window of size 20 with trigger energy 0. Size 20 exceeds the fast
                     // limit of 8, so for fhi > 1 it is removed and Build throws.
-                    var win = new ModeEstimatorWindowParameters(20, 0, aw);
+                    var win = new ModeEstimatorWindowParameters(20, 0, algorithms);
 
                     this._windows = new List<ModeEstimatorWindowParameters>();
                     this._windows.Add(win);
@@ -307,7 +307,7 @@ namespace Telsavik.MAS.Configuration
                 // otherwise the limit is 45. For example, fhi 2.0 with sizes 5, 8 and 10 keeps 5
                 // and 8.
                 int maxWinSize = this._fhi > 1 ? 8 : 45;
-                var winsNew1 = this._windows
+                var uniqueWindows = this._windows
                     // Pick one of each window size in case there is a duplicate
                     .GroupBy(el => el.WindowSize)
                     .Select(el => el.First())
@@ -315,25 +315,25 @@ namespace Telsavik.MAS.Configuration
                     .ToList();
                 // Counts are compared before and after each filter only to decide whether to log;
                 // the filters themselves never throw.
-                if (winsNew1.Count() < this._windows.Count())
+                if (uniqueWindows.Count() < this._windows.Count())
                 {
                     _log.Warn(m => m("There were one or more duplicate window sizes in mode meter '{0}'. The duplicates were ignored.", _name));
                 }
                 // Size 0 or less is dropped; the log message treats one unit of window size as a
                 // minute.
-                var winsNew2 = winsNew1.FindAll(el => el.WindowSize > 0);
-                if (winsNew2.Count() < winsNew1.Count())
+                var positiveWindows = uniqueWindows.FindAll(el => el.WindowSize > 0);
+                if (positiveWindows.Count() < uniqueWindows.Count())
                 {
                     _log.Warn(m => m("Minimum window size for a mode meter is 1 minute. Windows less than 1 minute in mode meter '{0}' were ignored.", _name));
                 }
 
-                var winsNew3 = winsNew2.FindAll(el => el.WindowSize <= maxWinSize);
-                if (winsNew3.Count() < winsNew2.Count())
+                var supportedWindows = positiveWindows.FindAll(el => el.WindowSize <= maxWinSize);
+                if (supportedWindows.Count() < positiveWindows.Count())
                 {
                     _log.Warn(m => m("Maximum window size for a {0} mode meter was exceeded. Windows greater than {1} for mode meter '{2}' were ignored.", (isFastModeMeter ? "fast" : "slow"), maxWinSize, _name));
                 }
 
-                this._windows = winsNew3;
+                this._windows = supportedWindows;
                 if (this._windows.Count < 1)
                 {
                     _log.WarnFormat("WindowParameters cannot be null or empty. Failed to create mode meter '{0}'.", _name);

@@ -88,7 +88,7 @@ namespace Telsavik.MAS.Configuration
         /// </summary>
         public override XElement ToXml()
         {
-            XElement savedil = new XElement("oscdetector",
+            XElement xel = new XElement("oscdetector",
                                 new XElement("name", this.Name),
                                 new XElement("derivedsigname", this.DerivedSignalName),
                                 new XElement("spectrum",
@@ -115,14 +115,14 @@ namespace Telsavik.MAS.Configuration
             if (this.EmbeddedAlarms.Count() > 0)
             {
                 XElement alarms = new XElement("alarms");
-                foreach (EmbeddedAlarmParamDefinition wa in this.EmbeddedAlarms)
+                foreach (EmbeddedAlarmParamDefinition alarm in this.EmbeddedAlarms)
                 {
-                    alarms.Add(wa.ToXml());
+                    alarms.Add(alarm.ToXml());
                 }
-                savedil.Add(alarms);
+                xel.Add(alarms);
             }
 
-            return savedil;
+            return xel;
         }
         #endregion
         /// <summary>

@@ -361,7 +361,7 @@ namespace Telsavik.MAS.Configuration
                 }
 
                 // BranchID uniqueness is exact and case-sensitive: "A" and "a" are both accepted.
-                var hid = new HashSet<string>();
+                var branchids = new HashSet<string>();
                 foreach (var line in _lines)
                 {
                     // These repeat the checks in WithBranchInfoEntry, because _lines can only be
@@ -387,7 +387,7 @@ namespace Telsavik.MAS.Configuration
                         throw new MASConfigurationException("IInput is null or empty.");
                     }
 
-                    if (!hid.Add(line.BranchID))
+                    if (!branchids.Add(line.BranchID))
                     {
                         var warning = string.Format("Duplicate BranchID '{0}' in group '{1}' of OSL analytic. Line identifiers must be unique.", line.BranchID, _name);
                         param._logger.LogWarning(warning);

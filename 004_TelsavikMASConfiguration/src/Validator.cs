@@ -78,12 +78,9 @@ namespace Telsavik.MAS.Configuration
       /// Adds the name to the set as a side effect and returns true when it was already there,
       /// meaning a duplicate. The first occurrence is never reported, only later ones.
       /// </summary>
-      internal static bool NameMustBeUnique(string name, HashSet<string> nameset)
+      internal static bool IsDuplicateName(string name, HashSet<string> nameset)
       {
-         var result = false;
-         if(!nameset.Add(name))
-         { result = true; }
-         return result;
+         return !nameset.Add(name);
       }
 
       internal static List<ValidationMessage> ValidateInputSignals(IMASConfiguration cfg)
@@ -93,7 +90,7 @@ namespace Telsavik.MAS.Configuration
 
          foreach (var insig in cfg.InputSignalDefinitions)
          {
-            if(NameMustBeUnique(insig.Name, nameset))
+            if(IsDuplicateName(insig.Name, nameset))
             {
                var msg = string.Format("The list of InputSignalDefinitions has a duplicate name '{0}'.", insig.Name);
                _log.Error(msg);
@@ -116,7 +113,7 @@ namespace Telsavik.MAS.Configuration
          HashSet<string> nameset = new HashSet<string>();
          foreach (var dsig in cfg.DerivedSignalDefinitions)
          {
-            if (NameMustBeUnique(dsig.Name, nameset))
+            if (IsDuplicateName(dsig.Name, nameset))
             {
                var msg = string.Format("The list of DerivedSignalDefinitions has a duplicate name '{0}'.", dsig.Name);
                _log.Error(msg);
@@ -357,7 +354,7 @@ namespace Telsavik.MAS.Configuration
          List<AnalyticParamDefinition> analyticstoremove = new List<AnalyticParamDefinition>();
          foreach (var adef in cfg.AnalyticParamDefinitions)
          {
-            if (NameMustBeUnique(adef.Name, nameset))
+            if (IsDuplicateName(adef.Name, nameset))
             {
                var msg = string.Format("The list of AnalyticParamDefinitions has a duplicate name '{0}'.", adef.Name);
                _log.Error(msg);
@@ -375,18 +372,14 @@ namespace Telsavik.MAS.Configuration
                   messageList.AddRange(MMDerivedSigsMustBeSameBaseFreq(mm, dsigdic, insigdic));
                   messageList.AddRange(MMProbeSigMustBeMagType(mm, dsigdic));
                }
-               if(adef is OscillationDetectorParamDefinition)
-               {
-                  var od = (OscillationDetectorParamDefinition)adef; // nothing to validate.
-               }
                if(adef is EnergyFlowParamDefinition)
                {
-                  var eg = (EnergyFlowParamDefinition)adef;
-                  messageList.AddRange(EFInputSigsMustExist(eg, insigdic));
+                  var ef = (EnergyFlowParamDefinition)adef;
+                  messageList.AddRange(EFInputSigsMustExist(ef, insigdic));
                }
                if(adef is OscillationSourceLocationParamDefinition)
                {
-                  var ol = (OscillationSourceLocationParamDefinition)adef;
+                  var osl = (OscillationSourceLocationParamDefinition)adef;
                   oslanacount++;
                   // The first Oscillation Source Location analytic is kept and every later one is
                   // queued for removal with a warning. Their input signals are still checked.
@@ -397,11 +390,7 @@ namespace Telsavik.MAS.Configuration
                      _log.Warn(msg);
                      messageList.Add(new ValidationMessage { Severity = ValidationMessage.SeverityLevel.Warning, Element = "AnalyticParamDefinition", Name = adef.Name, Message = msg });
                   }
-                  messageList.AddRange(OSLInputSigsMustExist(ol,insigdic));
-               }
-               if(adef is InverseTimeAlarmParamDefinition)
-               {
-                  var ita = (InverseTimeAlarmParamDefinition)adef; // nothing to validate.
+                  messageList.AddRange(OSLInputSigsMustExist(osl,insigdic));
                }
             }
          }
@@ -425,7 +414,7 @@ namespace Telsavik.MAS.Configuration
          {
             if (!(dsigs.ContainsKey(analyticcomp)))
             {
-               var msg = string.Format("The DerivedSignal '{0}' in the definition of the analytic '{1}' does not exist in the derived signal list.", analyticcomp, adef.Name); ;
+               var msg = string.Format("The DerivedSignal '{0}' in the definition of the analytic '{1}' does not exist in the derived signal list.", analyticcomp, adef.Name);
                _log.Error(msg);
                messageList.Add(new ValidationMessage { Severity = ValidationMessage.SeverityLevel.Error, Element = "AnalyticParamDefinition", Name = adef.Name, Message = msg });
             }
@@ -443,7 +432,7 @@ namespace Telsavik.MAS.Configuration
             // their own checks and an analytic that names itself.
             if (!alladefs.Exists((d) => d.Name == target))
             {
-               var msg = string.Format("The Analytic '{0}' used as a target in the definition of the analytic '{1}' does not exist in the list of valid analytics.", target, adef.Name); ;
+               var msg = string.Format("The Analytic '{0}' used as a target in the definition of the analytic '{1}' does not exist in the list of valid analytics.", target, adef.Name);
                _log.Error(msg);
                messageList.Add(new ValidationMessage { Severity = ValidationMessage.SeverityLevel.Error, Element = "AnalyticParamDefinition", Name = adef.Name, Message = msg });
             }
@@ -494,7 +483,7 @@ namespace Telsavik.MAS.Configuration
 
          if (failed)
          {
-            var msg = string.Format("All mode meter inputs must use the same system base frequency, or all must be 10 sps. The definition for the mode meter '{0}' contains derived signals from mixed system bases. Base freq is assumed to be {1}, based upon the derived signal named '{2}'.", adef.Name, basefreq, dsigwithbasefreq); ;
+            var msg = string.Format("All mode meter inputs must use the same system base frequency, or all must be 10 sps. The definition for the mode meter '{0}' contains derived signals from mixed system bases. Base freq is assumed to be {1}, based upon the derived signal named '{2}'.", adef.Name, basefreq, dsigwithbasefreq);
             _log.Error(msg);
             messageList.Add(new ValidationMessage { Severity = ValidationMessage.SeverityLevel.Error, Element = "ModeMeterParamDefinition", Name = adef.Name, Message = msg });
          }
@@ -511,7 +500,7 @@ namespace Telsavik.MAS.Configuration
          {
             if (dsigs[adef.DerivedSignalNameForProbingSignal].Type != DerivedSignalType.Magnitude)
             {
-               var msg = string.Format("The DerivedSignalNameForProbingSignal '{0}' in the definition of the mode meter '{1}' is not of type Magnitude.", adef.DerivedSignalNameForProbingSignal, adef.Name); ;
+               var msg = string.Format("The DerivedSignalNameForProbingSignal '{0}' in the definition of the mode meter '{1}' is not of type Magnitude.", adef.DerivedSignalNameForProbingSignal, adef.Name);
                _log.Error(msg);
                messageList.Add(new ValidationMessage { Severity = ValidationMessage.SeverityLevel.Error, Element = "ModeMeterParamDefinition", Name = adef.Name, Message = msg });
             }
@@ -531,13 +520,13 @@ namespace Telsavik.MAS.Configuration
          {
             if(!(insigs.ContainsKey(line.VInput)))
             {
-               var msg = string.Format("The VInput '{0}' in the line '{1}' of the energy flow group '{2}' does not exist.", line.VInput, line.LineID, adef.Name); ;
+               var msg = string.Format("The VInput '{0}' in the line '{1}' of the energy flow group '{2}' does not exist.", line.VInput, line.LineID, adef.Name);
                _log.Error(msg);
                messageList.Add(new ValidationMessage { Severity = ValidationMessage.SeverityLevel.Error, Element = "EnergyFlowParamDefinition", Name = adef.Name, Message = msg });
             }
             if(!(insigs.ContainsKey(line.IInput)))
             {
-               var msg = string.Format("The IInput '{0}' in the line '{1}' of the energy flow group '{2}' does not exist.", line.IInput, line.LineID, adef.Name); ;
+               var msg = string.Format("The IInput '{0}' in the line '{1}' of the energy flow group '{2}' does not exist.", line.IInput, line.LineID, adef.Name);
                _log.Error(msg);
                messageList.Add(new ValidationMessage { Severity = ValidationMessage.SeverityLevel.Error, Element = "EnergyFlowParamDefinition", Name = adef.Name, Message = msg });
             }
@@ -555,13 +544,13 @@ namespace Telsavik.MAS.Configuration
          {
             if (!(insigs.ContainsKey(line.VInput)))
             {
-               var msg = string.Format("The VInput '{0}' in the line '{1}' of the OSL definition '{2}' does not exist.", line.VInput, line.BranchID, adef.Name); ;
+               var msg = string.Format("The VInput '{0}' in the line '{1}' of the OSL definition '{2}' does not exist.", line.VInput, line.BranchID, adef.Name);
                _log.Error(msg);
                messageList.Add(new ValidationMessage { Severity = ValidationMessage.SeverityLevel.Error, Element = "OscillationSourceLocationParamDefinition", Name = adef.Name, Message = msg });
             }
             if (!(insigs.ContainsKey(line.IInput)))
             {
-               var msg = string.Format("The IInput '{0}' in the line '{1}' of the OSL definition '{2}' does not exist.", line.IInput, line.BranchID, adef.Name); ;
+               var msg = string.Format("The IInput '{0}' in the line '{1}' of the OSL definition '{2}' does not exist.", line.IInput, line.BranchID, adef.Name);
                _log.Error(msg);
                messageList.Add(new ValidationMessage { Severity = ValidationMessage.SeverityLevel.Error, Element = "OscillationSourceLocationParamDefinition", Name = adef.Name, Message = msg });
             }
