@@ -117,39 +117,39 @@ namespace Telsavik.MAS
             // INVARIANT: insigdefs is a sequence of input signal definitions ignoring any duplicates
 
             // this loop is going to create a list of input signal definitions, and find the minimum sample rate
-            List<string> plist = new List<string>();
+            List<string> inputnames = new List<string>();
             // Start value caps the native rate at 120 samples; a derived signal with no matching
             // input definitions keeps 120.
-            int minsr = 120;
+            int minrate = 120;
             foreach (Tuple<string, string, double> entry in sigdef.Formula) // For each signal product
             {
                 // If there is a first signal in the product (Item1)
-                InputSignalDefinition fsig = insigdefs.FirstOrDefault(isd => isd.Name == entry.Item1);
+                InputSignalDefinition firstsig = insigdefs.FirstOrDefault(isd => isd.Name == entry.Item1);
                 // Formula names with no matching input definition are skipped, so they add neither
                 // a name nor a rate.
-                if (fsig != null)
+                if (firstsig != null)
                 {
                     // Add it to the list of signal names
-                    plist.Add(entry.Item1);
+                    inputnames.Add(entry.Item1);
                     // check its sample rate
-                    minsr = (fsig.SampleRate < minsr) ? fsig.SampleRate : minsr;
+                    minrate = (firstsig.SampleRate < minrate) ? firstsig.SampleRate : minrate;
                 }
 
                 // if there is a second signal in the product
-                InputSignalDefinition ssig = insigdefs.FirstOrDefault(isd => isd.Name == entry.Item2);
-                if (ssig != null)
+                InputSignalDefinition secondsig = insigdefs.FirstOrDefault(isd => isd.Name == entry.Item2);
+                if (secondsig != null)
                 {
                     // Add it to the list of signal names
-                    plist.Add(entry.Item2);
+                    inputnames.Add(entry.Item2);
                     // check its sample rate
-                    minsr = (ssig.SampleRate < minsr) ? ssig.SampleRate : minsr;
+                    minrate = (secondsig.SampleRate < minrate) ? secondsig.SampleRate : minrate;
                 }
             }
 
             // save off the list created above
-            this.InputSignalNames = plist;
+            this.InputSignalNames = inputnames;
             // and the minimum sample rate
-            this.NativeRate = minsr;
+            this.NativeRate = minrate;
 
             // instantiate the vectors with all the signals at the minimum sample rate.
             this.Data = new double[NativeRate];
