@@ -51,14 +51,12 @@ namespace Telsavik.MAS.EmbeddedAlarm
 
         public bool GetResult(DateTime t, double value)
         {
-            EmbeddedAlarm a = this;
-            return a.GetResult(t, value, 0.0, true);
+            return this.GetResult(t, value, 0.0, true);
         }
 
         public bool GetResult(DateTime t, double value, double pctbad)
         {
-            EmbeddedAlarm a = this;
-            return a.GetResult(t, value, pctbad, true);
+            return this.GetResult(t, value, pctbad, true);
         }
 
         /// <summary>
@@ -67,8 +65,7 @@ namespace Telsavik.MAS.EmbeddedAlarm
         /// </summary>
         public bool GetResult(DateTime t, double value, double pctbad, bool icflag)
         {
-            TimeSpan ex = t.Subtract(this.previoustime);
-            var dt = ex.TotalSeconds;
+            var dt = t.Subtract(this.previoustime).TotalSeconds;
 
             // With icflag false the call returns early, so the result is always false and nothing
             // accumulates.

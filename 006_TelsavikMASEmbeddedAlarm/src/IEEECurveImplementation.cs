@@ -30,31 +30,23 @@ namespace Telsavik.MAS.EmbeddedAlarm
             FSharpRef<FSharpFunc<double, double>> reset = new FSharpRef<FSharpFunc<double, double>>(null);
 
             double timedial;
-            FSharpFunc<double, double> tripd;
-            FSharpFunc<double, double> resetd;
 
             switch (parms.IEEECharacteristic)
             {
 	            case(IEEECurveCharacteristic.Moderately):
 		            timedial = parms.DefiniteTimeDelayTime/(0.0515/(Math.Pow(14,0.02)-1)+0.114);
-		            tripd = new MildlyInverseTrip(parms, nTmax, timedial);
-		            resetd = new MildlyInverseReset(parms);
-		            trip.contents = tripd;
-		            reset.contents = resetd;
+		            trip.contents = new MildlyInverseTrip(parms, nTmax, timedial);
+		            reset.contents = new MildlyInverseReset(parms);
 		        break;
 	            case(IEEECurveCharacteristic.Very):
 	                timedial = parms.DefiniteTimeDelayTime/(19.61/(Math.Pow(14,2)-1)+0.491);
-		            tripd = new VeryInverseTrip(parms, nTmax, timedial);
-		            resetd = new VeryInverseReset(parms);
-		            trip.contents = tripd;
-		            reset.contents = resetd;
+		            trip.contents = new VeryInverseTrip(parms, nTmax, timedial);
+		            reset.contents = new VeryInverseReset(parms);
 		        break;
                 case(IEEECurveCharacteristic.Extremely):
 		            timedial = parms.DefiniteTimeDelayTime/(28.2/(Math.Pow(14,2)-1)+0.1217);
-		            tripd = new ExtremelyInverseTrip(parms, nTmax, timedial);
-		            resetd = new ExtremelyInverseReset(parms);
-		            trip.contents = tripd;
-		            reset.contents = resetd;
+		            trip.contents = new ExtremelyInverseTrip(parms, nTmax, timedial);
+		            reset.contents = new ExtremelyInverseReset(parms);
 		        break;
 	            default:
 		            trip.contents = infiniteDelay<double>();
@@ -62,9 +54,7 @@ namespace Telsavik.MAS.EmbeddedAlarm
 		        break;
             }
 
-            var f = new TripResetFunc(parms, trip, reset);
-
-            return f;
+            return new TripResetFunc(parms, trip, reset);
         }
 
         [Serializable]

@@ -15,28 +15,23 @@ namespace Telsavik.MAS.EmbeddedAlarm
 
             if (parms.Algorithm == EmbeddedAlarmAlgorithmType.DefiniteTime)
             {
-                var f = new DefiniteTimeFunc<T>(parms);
-                return f;
+                return new DefiniteTimeFunc<T>(parms);
             }
             else if (parms.Algorithm == EmbeddedAlarmAlgorithmType.IEEECurve)
             {
                 var curriedget = IEEECurveImplementation.getIEEEFunc(parms);
 
-                var f = new IEEECurveFunc<T>(curriedget);
-                return f;
+                return new IEEECurveFunc<T>(curriedget);
             }
             else if (parms.Algorithm == EmbeddedAlarmAlgorithmType.PointDefined)
             {
                 var curriedget = PointDefinedImplementation.getPDFunc(parms);
                 
-                var f = new PointDefinedFunc<T>(curriedget);
-
-                return f;
+                return new PointDefinedFunc<T>(curriedget);
             }
             else
             {
-                var msg = new ArgumentException("Invalid EmbeddedAlarmAlgorithmType type.");
-                throw (msg);
+                throw new ArgumentException("Invalid EmbeddedAlarmAlgorithmType type.");
             }
         }
 

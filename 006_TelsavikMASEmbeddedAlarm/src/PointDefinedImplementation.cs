@@ -13,9 +13,7 @@ namespace Telsavik.MAS.EmbeddedAlarm
             var td1 = parms.T1InverseTimePoint;
             var td0 = parms.DefiniteTimeDelayTime;
 
-            var f = new PointDefinedDelayFunc(a0,a1,td1,td0);
-
-            return f;
+            return new PointDefinedDelayFunc(a0,a1,td1,td0);
         }        
 
         [Serializable]
