@@ -21,11 +21,11 @@ namespace Telsavik.MAS.EnergyFlowMeter
 			// forces false whatever GetAlarm reports.
 			var Alarm = new Dictionary<string, bool>(); // retVal
 			var BranchType = new Dictionary<string, char>();
-			var Phase_S = new Dictionary<string, double>();
-			var Phase_R = new Dictionary<string, double>();
+			var Energy_S = new Dictionary<string, double>();
+			var Energy_R = new Dictionary<string, double>();
 			var BranchMagnitude = new Dictionary<string, double>();
-			var SBid_InvaliData = new Dictionary<string, double>();
-			var RBid_InvaliData = new Dictionary<string, double>();
+			var InvalidData_S = new Dictionary<string, double>();
+			var InvalidData_R = new Dictionary<string, double>();
 			var Energyflow = new Dictionary<string, EnergyFlowInBand>(); // retVal
 			bool isAlarm = false;
 			foreach (string i in ods.Keys)
@@ -51,71 +51,71 @@ namespace Telsavik.MAS.EnergyFlowMeter
 				switch (nBand)
 				{
 					case 1:
-						SBid_InvaliData.Add(i, res_S.Band1Energy.PercentInvalidData);
-						RBid_InvaliData.Add(i, res_R.Band1Energy.PercentInvalidData);
+						InvalidData_S.Add(i, res_S.Band1Energy.PercentInvalidData);
+						InvalidData_R.Add(i, res_R.Band1Energy.PercentInvalidData);
 						// Stale results store NaN, so the magnitude of that line becomes NaN as
 						// well.
 						if (res_S.TimeStamp == t && res_R.TimeStamp == t)
 						{
-							Phase_S.Add(i, res_S.Band1Energy.RMSEnergy);
-							Phase_R.Add(i, res_R.Band1Energy.RMSEnergy);
+							Energy_S.Add(i, res_S.Band1Energy.RMSEnergy);
+							Energy_R.Add(i, res_R.Band1Energy.RMSEnergy);
 						}
 						else
 						{
-							Phase_S.Add(i, Double.NaN);
-							Phase_R.Add(i, Double.NaN);
+							Energy_S.Add(i, Double.NaN);
+							Energy_R.Add(i, Double.NaN);
 						}
 						break;
 					case 2:
-						SBid_InvaliData.Add(i, res_S.Band2Energy.PercentInvalidData);
-						RBid_InvaliData.Add(i, res_R.Band2Energy.PercentInvalidData);
+						InvalidData_S.Add(i, res_S.Band2Energy.PercentInvalidData);
+						InvalidData_R.Add(i, res_R.Band2Energy.PercentInvalidData);
 						if (res_S.TimeStamp == t && res_R.TimeStamp == t)
 						{
-							Phase_S.Add(i, res_S.Band2Energy.RMSEnergy);
-							Phase_R.Add(i, res_R.Band2Energy.RMSEnergy);
+							Energy_S.Add(i, res_S.Band2Energy.RMSEnergy);
+							Energy_R.Add(i, res_R.Band2Energy.RMSEnergy);
 						}
 						else
 						{
-							Phase_S.Add(i, Double.NaN);
-							Phase_R.Add(i, Double.NaN);
+							Energy_S.Add(i, Double.NaN);
+							Energy_R.Add(i, Double.NaN);
 						}
 						break;
 					case 3:
-						SBid_InvaliData.Add(i, res_S.Band3Energy.PercentInvalidData);
-						RBid_InvaliData.Add(i, res_R.Band3Energy.PercentInvalidData);
+						InvalidData_S.Add(i, res_S.Band3Energy.PercentInvalidData);
+						InvalidData_R.Add(i, res_R.Band3Energy.PercentInvalidData);
 						if (res_S.TimeStamp == t && res_R.TimeStamp == t)
 						{
-							Phase_S.Add(i, res_S.Band3Energy.RMSEnergy);
-							Phase_R.Add(i, res_R.Band3Energy.RMSEnergy);
+							Energy_S.Add(i, res_S.Band3Energy.RMSEnergy);
+							Energy_R.Add(i, res_R.Band3Energy.RMSEnergy);
 						}
 						else
 						{
-							Phase_S.Add(i, Double.NaN);
-							Phase_R.Add(i, Double.NaN);
+							Energy_S.Add(i, Double.NaN);
+							Energy_R.Add(i, Double.NaN);
 						}
 						break;
 					default:
-						SBid_InvaliData.Add(i, res_S.Band4Energy.PercentInvalidData);
-						RBid_InvaliData.Add(i, res_R.Band4Energy.PercentInvalidData);
+						InvalidData_S.Add(i, res_S.Band4Energy.PercentInvalidData);
+						InvalidData_R.Add(i, res_R.Band4Energy.PercentInvalidData);
 						if (res_S.TimeStamp == t && res_R.TimeStamp == t)
 						{
-							Phase_S.Add(i, res_S.Band4Energy.RMSEnergy);
-							Phase_R.Add(i, res_R.Band4Energy.RMSEnergy);
+							Energy_S.Add(i, res_S.Band4Energy.RMSEnergy);
+							Energy_R.Add(i, res_R.Band4Energy.RMSEnergy);
 						}
 						else
 						{
-							Phase_S.Add(i, Double.NaN);
-							Phase_R.Add(i, Double.NaN);
+							Energy_S.Add(i, Double.NaN);
+							Energy_R.Add(i, Double.NaN);
 						}
 						break;
 				}
 				// Compute Magnitude
 				if (BranchType[i] == 'M' && res_S.TimeStamp == t && res_R.TimeStamp == t)
-					BranchMagnitude.Add(i, Phase_S[i]);
+					BranchMagnitude.Add(i, Energy_S[i]);
 				else if (BranchType[i] == 'F' && res_S.TimeStamp == t && res_R.TimeStamp == t)
-					BranchMagnitude.Add(i, Phase_R[i]);
+					BranchMagnitude.Add(i, Energy_R[i]);
 				else if (BranchType[i] == 'B' && res_S.TimeStamp == t && res_R.TimeStamp == t)
-					BranchMagnitude.Add(i, Phase_S[i] * Phase_R[i]);
+					BranchMagnitude.Add(i, Energy_S[i] * Energy_R[i]);
 				else
 					BranchMagnitude.Add(i, Double.NaN);
 			}
@@ -124,30 +124,30 @@ namespace Telsavik.MAS.EnergyFlowMeter
 			// Starts below any real magnitude, so the first alarmed line with a finite magnitude
 			// is taken. A NaN magnitude never compares greater, so such a line cannot win. On
 			// equal magnitudes the first key in dictionary order is kept.
-			double totalMagn = -1.0;
+			double largestMagnitude = -1.0;
 			if (isAlarm)
 			{
 				foreach (string i in ods.Keys)
 				{
 					if (Alarm[i])
 					{
-						if (BranchMagnitude[i] > totalMagn)
+						if (BranchMagnitude[i] > largestMagnitude)
 						{
 							BranchName = i;
-							totalMagn = BranchMagnitude[i];
+							largestMagnitude = BranchMagnitude[i];
 						}
 					}
 				}
 			}
 			// Compute dominant oscillation frequency and index
 			double dominantOscillationFrequency = Double.NaN;
-			int dom_element = -1;
+			int dominantIndex = -1;
 
 			// If every alarmed line had a NaN magnitude, BranchName is still " " and the lookup
 			// below throws KeyNotFoundException.
 			if (isAlarm)
 			{
-				double sum = -1.0;
+				double largestEnergy = -1.0;
 				var result = ods[BranchName].GetResults();
 				ODResult res_S = result.Item1;
 				ODResult res_R = result.Item2;
@@ -166,7 +166,7 @@ namespace Telsavik.MAS.EnergyFlowMeter
 				for (int i = 0; i <= nump; i++)
 				{
 					double totalEnergy = 0.0;
-					double frequencyAsk = 0.0;
+					double binFrequency = 0.0;
 					// Bins are scored the same way the line was picked: sending end, receiving
 					// end, or the product of both. The frequency is read from the sending end,
 					// except for 'F'.
@@ -177,19 +177,19 @@ namespace Telsavik.MAS.EnergyFlowMeter
 							{
 								case 1:
 									totalEnergy = res_S.Band1Energy.Spectrum[i].MagnitudeOfOscillationEnergy;
-									frequencyAsk = res_S.Band1Energy.Spectrum[i].Frequency;
+									binFrequency = res_S.Band1Energy.Spectrum[i].Frequency;
 									break;
 								case 2:
 									totalEnergy = res_S.Band2Energy.Spectrum[i].MagnitudeOfOscillationEnergy;
-									frequencyAsk = res_S.Band2Energy.Spectrum[i].Frequency;
+									binFrequency = res_S.Band2Energy.Spectrum[i].Frequency;
 									break;
 								case 3:
 									totalEnergy = res_S.Band3Energy.Spectrum[i].MagnitudeOfOscillationEnergy;
-									frequencyAsk = res_S.Band3Energy.Spectrum[i].Frequency;
+									binFrequency = res_S.Band3Energy.Spectrum[i].Frequency;
 									break;
 								default:
 									totalEnergy = res_S.Band4Energy.Spectrum[i].MagnitudeOfOscillationEnergy;
-									frequencyAsk = res_S.Band4Energy.Spectrum[i].Frequency;
+									binFrequency = res_S.Band4Energy.Spectrum[i].Frequency;
 									break;
 							}
 							break;
@@ -198,19 +198,19 @@ namespace Telsavik.MAS.EnergyFlowMeter
 							{
 								case 1:
 									totalEnergy = res_R.Band1Energy.Spectrum[i].MagnitudeOfOscillationEnergy;
-									frequencyAsk = res_R.Band1Energy.Spectrum[i].Frequency;
+									binFrequency = res_R.Band1Energy.Spectrum[i].Frequency;
 									break;
 								case 2:
 									totalEnergy = res_R.Band2Energy.Spectrum[i].MagnitudeOfOscillationEnergy;
-									frequencyAsk = res_R.Band2Energy.Spectrum[i].Frequency;
+									binFrequency = res_R.Band2Energy.Spectrum[i].Frequency;
 									break;
 								case 3:
 									totalEnergy = res_R.Band3Energy.Spectrum[i].MagnitudeOfOscillationEnergy;
-									frequencyAsk = res_R.Band3Energy.Spectrum[i].Frequency;
+									binFrequency = res_R.Band3Energy.Spectrum[i].Frequency;
 									break;
 								default:
 									totalEnergy = res_R.Band4Energy.Spectrum[i].MagnitudeOfOscillationEnergy;
-									frequencyAsk = res_R.Band4Energy.Spectrum[i].Frequency;
+									binFrequency = res_R.Band4Energy.Spectrum[i].Frequency;
 									break;
 							}
 							break;
@@ -219,44 +219,42 @@ namespace Telsavik.MAS.EnergyFlowMeter
 							{
 								case 1:
 									totalEnergy = res_S.Band1Energy.Spectrum[i].MagnitudeOfOscillationEnergy * res_R.Band1Energy.Spectrum[i].MagnitudeOfOscillationEnergy;
-									frequencyAsk = res_S.Band1Energy.Spectrum[i].Frequency;
+									binFrequency = res_S.Band1Energy.Spectrum[i].Frequency;
 									break;
 								case 2:
 									totalEnergy = res_S.Band2Energy.Spectrum[i].MagnitudeOfOscillationEnergy * res_R.Band2Energy.Spectrum[i].MagnitudeOfOscillationEnergy;
-									frequencyAsk = res_S.Band2Energy.Spectrum[i].Frequency;
+									binFrequency = res_S.Band2Energy.Spectrum[i].Frequency;
 									break;
 								case 3:
 									totalEnergy = res_S.Band3Energy.Spectrum[i].MagnitudeOfOscillationEnergy * res_R.Band3Energy.Spectrum[i].MagnitudeOfOscillationEnergy;
-									frequencyAsk = res_S.Band3Energy.Spectrum[i].Frequency;
+									binFrequency = res_S.Band3Energy.Spectrum[i].Frequency;
 									break;
 								default:
 									totalEnergy = res_S.Band4Energy.Spectrum[i].MagnitudeOfOscillationEnergy * res_R.Band4Energy.Spectrum[i].MagnitudeOfOscillationEnergy;
-									frequencyAsk = res_S.Band4Energy.Spectrum[i].Frequency;
+									binFrequency = res_S.Band4Energy.Spectrum[i].Frequency;
 									break;
 							}
 							break;
 					}
 					// Strict comparison keeps the earliest bin on ties. The energy must exceed -1
 					// for any bin to be chosen.
-					if (totalEnergy > sum)
+					if (totalEnergy > largestEnergy)
 					{
-						sum = totalEnergy;
-						dominantOscillationFrequency = frequencyAsk;
-						dom_element = i;
+						largestEnergy = totalEnergy;
+						dominantOscillationFrequency = binFrequency;
+						dominantIndex = i;
 					}
 				}
 			}
 
 			// AtBranch - Energyflow
-			double e = dominantOscillationFrequency;
 			// The bin index found on the strongest line is applied to every alarmed line. Every
-			// alarmed spectrum must therefore reach this index, and with no alarm dom stays -1,
+			// alarmed spectrum must therefore reach this index, and with no alarm it stays -1,
 			// which the loop below never reaches.
-			int dom = dom_element;
 
 			// compute: Energy flow of each branch
-			double energyfF = 0.0;
-			double energydF = 0.0;
+			double magnitudeProduct = 0.0;
+			double angleCosine = 0.0;
 			double energyflow = 0.0;
 			foreach (string i in ods.Keys)
 			{
@@ -267,30 +265,29 @@ namespace Telsavik.MAS.EnergyFlowMeter
 				{
 					if (nBand == 1)
 					{
-						energyfF = res_S.Band1Energy.Spectrum[dom].MagnitudeOfOscillationEnergy * res_R.Band1Energy.Spectrum[dom].MagnitudeOfOscillationEnergy;
+						magnitudeProduct = res_S.Band1Energy.Spectrum[dominantIndex].MagnitudeOfOscillationEnergy * res_R.Band1Energy.Spectrum[dominantIndex].MagnitudeOfOscillationEnergy;
 						// The cosine of the receiving-minus-sending angle gives the flow its sign.
 						// Angles are passed to Math.Cos as radians.
-						energydF = Math.Cos(res_R.Band1Energy.Spectrum[dom].AngleOfOscillationEnergy - res_S.Band1Energy.Spectrum[dom].AngleOfOscillationEnergy);
+						angleCosine = Math.Cos(res_R.Band1Energy.Spectrum[dominantIndex].AngleOfOscillationEnergy - res_S.Band1Energy.Spectrum[dominantIndex].AngleOfOscillationEnergy);
 					}
 					else if (nBand == 2)
 					{
-						energyfF = res_S.Band2Energy.Spectrum[dom].MagnitudeOfOscillationEnergy * res_R.Band2Energy.Spectrum[dom].MagnitudeOfOscillationEnergy;
-						energydF = Math.Cos(res_R.Band2Energy.Spectrum[dom].AngleOfOscillationEnergy - res_S.Band2Energy.Spectrum[dom].AngleOfOscillationEnergy);
+						magnitudeProduct = res_S.Band2Energy.Spectrum[dominantIndex].MagnitudeOfOscillationEnergy * res_R.Band2Energy.Spectrum[dominantIndex].MagnitudeOfOscillationEnergy;
+						angleCosine = Math.Cos(res_R.Band2Energy.Spectrum[dominantIndex].AngleOfOscillationEnergy - res_S.Band2Energy.Spectrum[dominantIndex].AngleOfOscillationEnergy);
 					}
 					else if (nBand == 3)
 					{
-						energyfF = res_S.Band3Energy.Spectrum[dom].MagnitudeOfOscillationEnergy * res_R.Band3Energy.Spectrum[dom].MagnitudeOfOscillationEnergy;
-						energydF = Math.Cos(res_R.Band3Energy.Spectrum[dom].AngleOfOscillationEnergy - res_S.Band3Energy.Spectrum[dom].AngleOfOscillationEnergy);
+						magnitudeProduct = res_S.Band3Energy.Spectrum[dominantIndex].MagnitudeOfOscillationEnergy * res_R.Band3Energy.Spectrum[dominantIndex].MagnitudeOfOscillationEnergy;
+						angleCosine = Math.Cos(res_R.Band3Energy.Spectrum[dominantIndex].AngleOfOscillationEnergy - res_S.Band3Energy.Spectrum[dominantIndex].AngleOfOscillationEnergy);
 					}
 					else
 					{
-						energyfF = res_S.Band4Energy.Spectrum[dom].MagnitudeOfOscillationEnergy * res_R.Band4Energy.Spectrum[dom].MagnitudeOfOscillationEnergy;
-						energydF = Math.Cos(res_R.Band4Energy.Spectrum[dom].AngleOfOscillationEnergy - res_S.Band4Energy.Spectrum[dom].AngleOfOscillationEnergy);
+						magnitudeProduct = res_S.Band4Energy.Spectrum[dominantIndex].MagnitudeOfOscillationEnergy * res_R.Band4Energy.Spectrum[dominantIndex].MagnitudeOfOscillationEnergy;
+						angleCosine = Math.Cos(res_R.Band4Energy.Spectrum[dominantIndex].AngleOfOscillationEnergy - res_S.Band4Energy.Spectrum[dominantIndex].AngleOfOscillationEnergy);
 					}
 					// Worked example: magnitudes 2 and 3 with an angle difference of pi give 0.1 *
 					// 6 * -1 = -0.6.
-					double branchmagni = 0.1 * energyfF * energydF;
-					energyflow = branchmagni;
+					energyflow = 0.1 * magnitudeProduct * angleCosine;
 				}
 				else
 				{
@@ -300,7 +297,7 @@ namespace Telsavik.MAS.EnergyFlowMeter
 				}
 				Energyflow.Add(i, new EnergyFlowInBand(i, energyflow, Alarm[i]));
 			}
-			return new Tuple<double, Dictionary<string, EnergyFlowInBand>>(e, Energyflow);
+			return new Tuple<double, Dictionary<string, EnergyFlowInBand>>(dominantOscillationFrequency, Energyflow);
 		}
 
 		/// <summary>
@@ -310,7 +307,7 @@ namespace Telsavik.MAS.EnergyFlowMeter
 		{
 			foreach (var kvp in ods)
 			{
-				var result = kvp.Value.GetResults();
+				kvp.Value.GetResults();
 			}
 		}
 
@@ -324,9 +321,9 @@ namespace Telsavik.MAS.EnergyFlowMeter
 			foreach (var kvp in ods)
 			{
 				string lineData = kvp.Key;
-				var sr = kvp.Value.GetResults();
-				ODResult s = sr.Item1;
-				ODResult r = sr.Item2;
+				var results = kvp.Value.GetResults();
+				ODResult s = results.Item1;
+				ODResult r = results.Item2;
 				// NaN flow
 				var lineflow = new EnergyFlowsOnLine(lineData, s, r,
 													new EnergyFlowInBand(lineData, Double.NaN, false),
@@ -340,67 +337,67 @@ namespace Telsavik.MAS.EnergyFlowMeter
 			for (int nBand = 1; nBand <= 4; nBand++)
 			{
 				var tup = funGetEnergyFlow(nBand, ods, t);
-				double tot = tup.Item1;
-				var eff = tup.Item2;
+				double frequency = tup.Item1;
+				var flows = tup.Item2;
 				if (nBand == 1)
 				{
 					// The per-band value is the dominant frequency returned by funGetEnergyFlow,
 					// not a total energy.
-					result.b1f = tot;
-					foreach (var kvp in eff)
+					result.b1f = frequency;
+					foreach (var kvp in flows)
 					{
-						var k2 = result.lines[kvp.Key];
-						result.lines[kvp.Key] = new EnergyFlowsOnLine(k2.LineData,
-																	k2.Signal_S,
-																	k2.Signal_R,
+						var line = result.lines[kvp.Key];
+						result.lines[kvp.Key] = new EnergyFlowsOnLine(line.LineData,
+																	line.Signal_S,
+																	line.Signal_R,
 																	kvp.Value,
-																	k2.Band2Flow,
-																	k2.Band3Flow,
-																	k2.Band4Flow);
+																	line.Band2Flow,
+																	line.Band3Flow,
+																	line.Band4Flow);
 					}
 				}
 				else if (nBand == 2)
 				{
-					result.b2f = tot;
-					foreach (var kvp in eff)
+					result.b2f = frequency;
+					foreach (var kvp in flows)
 					{
-						var k2 = result.lines[kvp.Key];
-						result.lines[kvp.Key] = new EnergyFlowsOnLine(k2.LineData,
-																	k2.Signal_S,
-																	k2.Signal_R,
-																	k2.Band1Flow,
+						var line = result.lines[kvp.Key];
+						result.lines[kvp.Key] = new EnergyFlowsOnLine(line.LineData,
+																	line.Signal_S,
+																	line.Signal_R,
+																	line.Band1Flow,
 																	kvp.Value,
-																	k2.Band3Flow,
-																	k2.Band4Flow);
+																	line.Band3Flow,
+																	line.Band4Flow);
 					}
 				}
 				else if (nBand == 3)
 				{
-					result.b3f = tot;
-					foreach (var kvp in eff)
+					result.b3f = frequency;
+					foreach (var kvp in flows)
 					{
-						var k2 = result.lines[kvp.Key];
-						result.lines[kvp.Key] = new EnergyFlowsOnLine(k2.LineData,
-																	k2.Signal_S,
-																	k2.Signal_R,
-																	k2.Band1Flow,
-																	k2.Band2Flow,
+						var line = result.lines[kvp.Key];
+						result.lines[kvp.Key] = new EnergyFlowsOnLine(line.LineData,
+																	line.Signal_S,
+																	line.Signal_R,
+																	line.Band1Flow,
+																	line.Band2Flow,
 																	kvp.Value,
-																	k2.Band4Flow);
+																	line.Band4Flow);
 					}
 				}
 				else
 				{
-					result.b4f = tot;
-					foreach (var kvp in eff)
+					result.b4f = frequency;
+					foreach (var kvp in flows)
 					{
-						var k2 = result.lines[kvp.Key];
-						result.lines[kvp.Key] = new EnergyFlowsOnLine(k2.LineData,
-																	k2.Signal_S,
-																	k2.Signal_R,
-																	k2.Band1Flow,
-																	k2.Band2Flow,
-																	k2.Band3Flow,
+						var line = result.lines[kvp.Key];
+						result.lines[kvp.Key] = new EnergyFlowsOnLine(line.LineData,
+																	line.Signal_S,
+																	line.Signal_R,
+																	line.Band1Flow,
+																	line.Band2Flow,
+																	line.Band3Flow,
 																	kvp.Value);
 					}
 				}
