@@ -225,30 +225,30 @@ namespace Telsavik.MAS.Engine
             {
                 var vterm = ResampleAndScale(inDict[term.Item1].Item1, dsig.Data.Count(), term.Item3);
                 var iterm = ResampleAndScale(inDict[term.Item2].Item1, dsig.Data.Count(), 1.0);
-                double scale = 1.0;
+                double voltageScale = 1.0;
                 switch (inDict[term.Item1].Item2)
                 {
                     case InputSignalUnits.kVLN:
                         // Each voltage unit scale pairs with the current scale below so that the
                         // product comes out in MW or Mvar. Any other unit leaves the scale at 1.
-                        scale = 1.0E-3; // kV L-N
+                        voltageScale = 1.0E-3; // kV L-N
                         break;
                     case InputSignalUnits.kVLL:
-                        scale = 1.0E-3 / Math.Sqrt(3.0);  // kV L-L to L-N
+                        voltageScale = 1.0E-3 / Math.Sqrt(3.0);  // kV L-L to L-N
                         break;
                     case InputSignalUnits.VLL:
-                        scale = 1.0E-6 / Math.Sqrt(3.0);  // V L-L to L-N, W to MW
+                        voltageScale = 1.0E-6 / Math.Sqrt(3.0);  // V L-L to L-N, W to MW
                         break;
                     case InputSignalUnits.VLN:
-                        scale = 1.0E-6;  // V L-N, W to MW
+                        voltageScale = 1.0E-6;  // V L-N, W to MW
                         break;
                 }
-                double scale2 = (inDict[term.Item2].Item2 == InputSignalUnits.kA) ? 1.0E3 : 1.0;
+                double currentScale = (inDict[term.Item2].Item2 == InputSignalUnits.kA) ? 1.0E3 : 1.0;
                 for (int i = 0; i < dsig.Data.Count(); i++)
                 {
                     // The factor 3 gives three-phase power from one phase. The voltage is scaled
                     // by its unit and the conjugate current by its unit.
-                    Complex val = 3.0 * vterm[i].Item1 * scale * Complex.Conjugate(iterm[i].Item1) * scale2;
+                    Complex val = 3.0 * vterm[i].Item1 * voltageScale * Complex.Conjugate(iterm[i].Item1) * currentScale;
                     bool bad = vterm[i].Item2 || iterm[i].Item2;
                     pwr[i] += dsigdef.Type == DerivedSignalType.MW ? val.Real : val.Imaginary;
                     flags[i] |= bad;
@@ -261,9 +261,9 @@ namespace Telsavik.MAS.Engine
             DerivedSignalDefinition dsigdef,
             ConcurrentDictionary<string, Tuple<Tuple<Complex, bool>[], InputSignalUnits>> inDict)
         {
-            var mag = new double[dsig.Data.Count()];
+            var values = new double[dsig.Data.Count()];
             var flags = new bool[dsig.Data.Count()];
-            double sum = 0.0;
+            double termValue = 0.0;
             foreach (var term in dsigdef.Formula)
             {
                 var iterm = ResampleAndScale(inDict[term.Item1].Item1, dsig.Data.Count(), term.Item3);
@@ -272,20 +272,20 @@ namespace Telsavik.MAS.Engine
                     if (dsigdef.Type == DerivedSignalType.Magnitude)
                     {
                         // positive-sequence current, with magnitude and sign
-                        sum = inDict[term.Item1].Item2 == InputSignalUnits.Generic ?
+                        termValue = inDict[term.Item1].Item2 == InputSignalUnits.Generic ?
                             iterm[i].Item1.Real :
                             iterm[i].Item1.Magnitude * Math.Sign(term.Item3);
                     }
                     else
                     {
                         // angle of current or voltage, depending on Item1
-                        sum = iterm[i].Item1.Phase;
+                        termValue = iterm[i].Item1.Phase;
                     }
-                    mag[i] += sum;
+                    values[i] += termValue;
                     flags[i] |= iterm[i].Item2;
                 }
             }
-            return Tuple.Create(mag, flags);
+            return Tuple.Create(values, flags);
         }
 
         private static Tuple<double[], bool[]> FormAngleDerivativeSignal(DerivedSignal dsig,
@@ -322,7 +322,7 @@ namespace Telsavik.MAS.Engine
             // Does NOT handle the general case.
             double windingNumber = 0.0;
             double lastPhase = phase[0] * 180.0 / Math.PI;
-            var derr = new double[dsig.Data.Count()];
+            var derivative = new double[dsig.Data.Count()];
             var outflags = new bool[dsig.Data.Count()];
             for (int i = 0; i < dsig.Data.Count(); i++)
             {
@@ -342,20 +342,20 @@ namespace Telsavik.MAS.Engine
                 }
                 windingNumber += windingDifference;
 
-                double tmp = lastPhase;
+                double previousPhase = lastPhase;
                 // Subtracting the accumulated whole turns unwraps the phase, so consecutive
                 // samples differ by less than a full circle unless the jump is a general case not
                 // covered here.
                 lastPhase = (phase[i + 1] - 2.0 * Math.PI * windingNumber) * 180 / Math.PI;
-                derr[i] = lastPhase - tmp;
+                derivative[i] = lastPhase - previousPhase;
 
                 // convert the phase difference in degrees per sample to a frequency value
-                derr[i] = derr[i] * 10000.0 * dsig.Data.Count() / 360.0;
+                derivative[i] = derivative[i] * 10000.0 * dsig.Data.Count() / 360.0;
 
                 outflags[i] = flags[i + 1] || flags[i];
                 // A threshold of 0.1 or below turns the jump test off. Only the absolute
                 // derivative is compared.
-                if (jumpThreshold > 0.1 && Math.Abs(derr[i]) > jumpThreshold)
+                if (jumpThreshold > 0.1 && Math.Abs(derivative[i]) > jumpThreshold)
                 {
                     outflags[i] = true;
                 }
@@ -363,14 +363,14 @@ namespace Telsavik.MAS.Engine
                 // samples, so flagged output repeats the previous valid value.
                 if (!outflags[i])
                 {
-                    dsig.AngleDerivativeIC = derr[i];
+                    dsig.AngleDerivativeIC = derivative[i];
                 }
                 else
                 {
-                    derr[i] = dsig.AngleDerivativeIC;
+                    derivative[i] = dsig.AngleDerivativeIC;
                 }
             }
-            return Tuple.Create(derr, outflags);
+            return Tuple.Create(derivative, outflags);
         }
 
         private void DetectOutliers(Tuple<Complex, bool>[] csig, List<Tuple<int, int, Complex, Complex>> badblocks, InputSignalDefinition sigdef)

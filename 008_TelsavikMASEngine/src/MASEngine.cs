@@ -75,7 +75,7 @@ namespace Telsavik.MAS.Engine {
             // ToArray takes a snapshot, because the loop body adds to _adefs, and changing a
             // Dictionary while enumerating it throws.
             foreach (EnergyFlowParamDefinition efdef in _adefs.Values.Where(adef => adef is EnergyFlowParamDefinition).Select(adef => (EnergyFlowParamDefinition)adef).ToArray()) {
-                Dictionary<string, EnergyFlowMeter.LineAdditionalInfo> ali = new Dictionary<string, EnergyFlowMeter.LineAdditionalInfo>();
+                Dictionary<string, EnergyFlowMeter.LineAdditionalInfo> linesInfo = new Dictionary<string, EnergyFlowMeter.LineAdditionalInfo>();
                 foreach (LineInfo info in efdef.Lines) {
                     // Rebuilt for each line so detectors added for earlier lines are included,
                     // although the Find helpers ignore it for now.
@@ -108,22 +108,22 @@ namespace Telsavik.MAS.Engine {
                     }
                     // Lines that repeat a LineID overwrite the earlier entry here, while their
                     // detectors have already been added.
-                    ali[info.LineID] = new EnergyFlowMeter.LineAdditionalInfo(info.LineID);
-                    ali[info.LineID].MWDSigName = mwDSigDef.Name;
-                    ali[info.LineID].MWODName = mwODDef.Name;
-                    ali[info.LineID].ADDSigName = addSigDef.Name;
-                    ali[info.LineID].ADODName = fODDef.Name;
+                    linesInfo[info.LineID] = new EnergyFlowMeter.LineAdditionalInfo(info.LineID);
+                    linesInfo[info.LineID].MWDSigName = mwDSigDef.Name;
+                    linesInfo[info.LineID].MWODName = mwODDef.Name;
+                    linesInfo[info.LineID].ADDSigName = addSigDef.Name;
+                    linesInfo[info.LineID].ADODName = fODDef.Name;
                 }
                 // Keyed by analytic name; the energy-flow meters built below look this up by that
                 // same name.
-                efmLinesAdditionalInfo.Add(efdef.Name, ali);
+                efmLinesAdditionalInfo.Add(efdef.Name, linesInfo);
             }
 
             Dictionary<string, Dictionary<string, OscillationSourceLocation.BranchAdditionalInfo>> oslBranchesAdditionalInfo = new Dictionary<string, Dictionary<string, OscillationSourceLocation.BranchAdditionalInfo>>();
             // Same procedure as for energy-flow lines, keyed by BranchID, and again run over a
             // snapshot.
             foreach (OscillationSourceLocationParamDefinition oslparams in _adefs.Values.Where(adef => adef is OscillationSourceLocationParamDefinition).Select(adef => (OscillationSourceLocationParamDefinition)adef).ToArray()) {
-                Dictionary<string, OscillationSourceLocation.BranchAdditionalInfo> bai = new Dictionary<string, OscillationSourceLocation.BranchAdditionalInfo>();
+                Dictionary<string, OscillationSourceLocation.BranchAdditionalInfo> branchesInfo = new Dictionary<string, OscillationSourceLocation.BranchAdditionalInfo>();
                 foreach (BranchInfo info in oslparams.Branches) {
                     List<OscillationDetectorParamDefinition> oddefs = _adefs.Values.Where(adef => adef is OscillationDetectorParamDefinition).Select(oddef => (OscillationDetectorParamDefinition)oddef).ToList();
                     DerivedSignalDefinition mwDSigDef = HelperMethods.FindMWDSig(info.VInput, info.IInput, _dsigdefs);
@@ -150,13 +150,13 @@ namespace Telsavik.MAS.Engine {
                         _adefs.Add(newODDef.Name, newODDef);
                         fODDef = newODDef;
                     }
-                    bai[info.BranchID] = new OscillationSourceLocation.BranchAdditionalInfo(info.BranchID);
-                    bai[info.BranchID].MWDSigName = mwDSigDef.Name;
-                    bai[info.BranchID].MWODName = mwODDef.Name;
-                    bai[info.BranchID].ADDSigName = addSigDef.Name;
-                    bai[info.BranchID].ADODName = fODDef.Name;
+                    branchesInfo[info.BranchID] = new OscillationSourceLocation.BranchAdditionalInfo(info.BranchID);
+                    branchesInfo[info.BranchID].MWDSigName = mwDSigDef.Name;
+                    branchesInfo[info.BranchID].MWODName = mwODDef.Name;
+                    branchesInfo[info.BranchID].ADDSigName = addSigDef.Name;
+                    branchesInfo[info.BranchID].ADODName = fODDef.Name;
                 }
-                oslBranchesAdditionalInfo.Add(oslparams.Name, bai);
+                oslBranchesAdditionalInfo.Add(oslparams.Name, branchesInfo);
             }
             #endregion
 
