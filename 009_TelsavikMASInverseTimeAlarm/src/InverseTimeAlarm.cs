@@ -26,8 +26,7 @@ namespace Telsavik.MAS.InverseTimeAlarm
         public InverseTimeAlarm(AnalyticParamDefinition adef)
             : base(adef, InverseTimeAlarmConstants.MINREPORTRATE)
         {
-            InverseTimeAlarmParamDefinition tempdef = (InverseTimeAlarmParamDefinition)adef;
-            m_AlarmDef = tempdef;
+            m_AlarmDef = (InverseTimeAlarmParamDefinition)adef;
 
             m_AccumAlert = 0.0;
             m_AccumAlarm = 0.0;
@@ -68,13 +67,13 @@ namespace Telsavik.MAS.InverseTimeAlarm
             double T1InverseTimePointLoc = m_AlarmDef.T1InverseTimePoint;
             double A2DefiniteTimeAlarmLevelLoc = m_AlarmDef.A2DefiniteTimeAlarmLevel;
             double T2DefiniteTimeDelayTimeLoc = m_AlarmDef.T2DefiniteTimeDelayTime;
-            double TMaximum = Double.NaN;
-            double TMax = Double.NaN;
-            // A NaN A1 selects definite-time mode, and TMaximum and TMax then stay NaN.
+            double TimeDelay = Double.NaN;
+            double MaxError = Double.NaN;
+            // A NaN A1 selects definite-time mode, and TimeDelay and MaxError then stay NaN.
             if (!Double.IsNaN(A1InverseTimePointLoc))
             {
-                TMaximum = T1InverseTimePointLoc * (A1InverseTimePointLoc / A0MinAlarmLevelLoc - 1.0);
-                TMax = TMaximum / T2DefiniteTimeDelayTimeLoc;
+                TimeDelay = T1InverseTimePointLoc * (A1InverseTimePointLoc / A0MinAlarmLevelLoc - 1.0);
+                MaxError = TimeDelay / T2DefiniteTimeDelayTimeLoc;
             }
 
 
@@ -155,11 +154,11 @@ namespace Telsavik.MAS.InverseTimeAlarm
             else
             {
                 error = RMS / A0MinAlarmLevelLoc - 1.0;
-                // Clamping the excess to TMax bounds the trip time below by T2: TMaximum / TMax
+                // Clamping the excess to MaxError bounds the trip time below by T2: TimeDelay / MaxError
                 // equals T2 steps.
-                if (error > TMax)
+                if (error > MaxError)
                 {
-                    error = TMax;
+                    error = MaxError;
                 }
                 if (error < 0.0)
                 {
@@ -169,13 +168,13 @@ namespace Telsavik.MAS.InverseTimeAlarm
                 if (error > double.Epsilon)
                 {
                     // The accumulator advances in proportion to the excess, so larger excursions
-                    // trip sooner; at excess e the trip takes about TMaximum / e steps.
+                    // trip sooner; at excess e the trip takes about TimeDelay / e steps.
                     m_AccumAlarm = m_AccumAlarm + timestep * error;
                     // Caps the accumulator like the alert counter; any sample at or below A0 still
                     // zeroes it at once.
-                    if (m_AccumAlarm > 1.2 * TMaximum)
+                    if (m_AccumAlarm > 1.2 * TimeDelay)
                     {
-                        m_AccumAlarm = 1.2 * TMaximum;
+                        m_AccumAlarm = 1.2 * TimeDelay;
                     }
                 }
                 else
@@ -208,7 +207,7 @@ namespace Telsavik.MAS.InverseTimeAlarm
             }
             else
             {
-                if (m_AccumAlarm > TMaximum)
+                if (m_AccumAlarm > TimeDelay)
                 {
                     m_Alarm = true;
                 }
