@@ -21,24 +21,24 @@ namespace Telsavik.MAS.ModeMeter
             var EstimatorParas = param.WindowParameters[kWin].EstimatorParameters;
             // Pick throws if the window has no Yule-Walker parameter set. The same holds below for
             // the least-squares set.
-            Tuple<int, int, int> tmp = SeqModule.Pick(FSharpFunc<ModeEstimatorAlgorithmParameters, FSharpOption<Tuple<int, int, int>>>.FromConverter(
+            Tuple<int, int, int> ywOrders = SeqModule.Pick(FSharpFunc<ModeEstimatorAlgorithmParameters, FSharpOption<Tuple<int, int, int>>>.FromConverter(
                                                           parm => parm is YuleWalkerParameters ywParm
                                                               ? FSharpOption<Tuple<int, int, int>>.Some(new Tuple<int, int, int>(ywParm.AROrder, ywParm.MAOrder,
                                                                   ywParm.NAutoC))
                                                               : null), EstimatorParas);
-            int Naic = tmp.Item3;
-            int MAord = tmp.Item2;
-            int ARord = tmp.Item1;
+            int Naic = ywOrders.Item3;
+            int MAord = ywOrders.Item2;
+            int ARord = ywOrders.Item1;
             EstimatorParas = param.WindowParameters[kWin].EstimatorParameters;
-            Tuple<int, int, int> tmpA = SeqModule.Pick(FSharpFunc<ModeEstimatorAlgorithmParameters, FSharpOption<Tuple<int, int, int>>>.FromConverter(
+            Tuple<int, int, int> lsOrders = SeqModule.Pick(FSharpFunc<ModeEstimatorAlgorithmParameters, FSharpOption<Tuple<int, int, int>>>.FromConverter(
                                                            parm => parm is LeastSquaresParameters lsParm
                                                                ? FSharpOption<Tuple<int, int, int>>.Some(new Tuple<int, int, int>(lsParm.AROrder, lsParm.MAOrder,
                                                                    lsParm.XOrder))
                                                                : null), EstimatorParas);
-            // Item1 of the least-squares tuple is AROrder, not XOrder. nAR[1] therefore takes the
-            // least-squares AR order.
-            int Nx = tmpA.Item1;
-            int[] nAR = new int[] { ARord, Nx };
+            // Item1 of the least-squares tuple is AROrder, so nAR[1] takes the least-squares AR
+            // order.
+            int lsAROrder = lsOrders.Item1;
+            int[] nAR = new int[] { ARord, lsAROrder };
             // set filtered signal names in this window
             int j = -1;
             // nColFlags must hold only 0 or 1. Any other value breaks the match between the total
@@ -55,7 +55,6 @@ namespace Telsavik.MAS.ModeMeter
                     j = j + 1;
                     flagPositions[j] = i;
                 }
-                else { }
             }
             string[] dataNamesInWin = new string[flagPositions.Length];
             j = 0;
@@ -69,50 +68,49 @@ namespace Telsavik.MAS.ModeMeter
             // use.
             double[,] dataIn = new double[Naic, flagPositions.Length];
             // mean bad data fraction
-            double stmp = 0.0;
+            double badDataSum = 0.0;
             k = 9;
-            double[] ptmp = estModes[kWin];
+            double[] windowRow = estModes[kWin];
             int nind;
             for (int i = 0; i < flagPositions.Length; i++)
             {
                 nind = flagPositions[i];
-                stmp = stmp + pInv[nind];
+                badDataSum = badDataSum + pInv[nind];
             }
             // The mean of pInv over the signals in use is stored in slot 9. With no flagged
             // signals this is 0/0 and gives NaN.
-            ptmp[k] = stmp / flagPositions.Length;
+            windowRow[k] = badDataSum / flagPositions.Length;
             // max CoV
             j = 10;
-            double[] modeOutTmp = new double[nRowsNeeded];
+            double[] sqrtPowerSum = new double[nRowsNeeded];
             k = j;
             double[] bgNow;
             for (int i = 0; i < flagPositions.Length; i++)
             {
                 // The i-th signal in use, by its name in this window.
-                bgNow = (double[])mmData.measures[dataNamesInWin[i]].bg.Clone();
+                bgNow = mmData.measures[dataNamesInWin[i]].bg;
                 for (int n = nRowStart; n <= nRowEnd; n++)
-                    modeOutTmp[n - nRowStart] = modeOutTmp[n - nRowStart] + Math.Sqrt(bgNow[n]);
+                    sqrtPowerSum[n - nRowStart] = sqrtPowerSum[n - nRowStart] + Math.Sqrt(bgNow[n]);
             }
             // The window holds nRowEnd - nRowStart + 1 rows, so it is empty only when nRowEnd <
             // nRowStart.
-            if (modeOutTmp.Length == 0) throw new ArgumentException(LanguagePrimitives.ErrorStrings.InputArrayEmptyString, "array");
-            double stmpo = modeOutTmp[0];
-            double windowmax;
-            for (int i = 1; i < modeOutTmp.Length; i++)
+            if (sqrtPowerSum.Length == 0) throw new ArgumentException(LanguagePrimitives.ErrorStrings.InputArrayEmptyString, "array");
+            double peak = sqrtPowerSum[0];
+            double value;
+            for (int i = 1; i < sqrtPowerSum.Length; i++)
             {
-                windowmax = modeOutTmp[i];
-                if (windowmax > stmpo) stmpo = windowmax;
-                else { }
+                value = sqrtPowerSum[i];
+                if (value > peak) peak = value;
             }
             // Only the peak of the summed per-sample sqrt(bg) is kept, divided by the number of
             // signals in use, and stored as the window's max CoV figure in slot 10.
-            ptmp[k] = stmpo / flagPositions.Length;
+            windowRow[k] = peak / flagPositions.Length;
             // Yule-Walker Methods
-            double[][] ARcoeffv = nAR.Select(len => new double[len]).ToArray();
-            double[][] MAcoeffv = nAR.Select(len => new double[len]).ToArray();
+            double[][] polesRe = nAR.Select(len => new double[len]).ToArray();
+            double[][] polesIm = nAR.Select(len => new double[len]).ToArray();
             // multivariate
             Stopwatch myWatch = System.Diagnostics.Stopwatch.StartNew();
-            (double[] ARcoeffV, double[] MAcoeffV, bool ywa1Flag) = YW_Funcs.EstimateYuleWalker(dataIn, mmData, nRowStart, nRowEnd, dataNamesInWin, nAR[0], MAord, Naic, kWin,
+            (double[] rootsRe, double[] rootsIm, bool ywa1Flag) = YW_Funcs.EstimateYuleWalker(dataIn, mmData, nRowStart, nRowEnd, dataNamesInWin, nAR[0], MAord, Naic, kWin,
                 stopWatches);
             myWatch.Stop();
             stopWatches[4, kWin] = myWatch.Elapsed.TotalMilliseconds;
@@ -120,12 +118,11 @@ namespace Telsavik.MAS.ModeMeter
             flagYW[0] = ywa1Flag;
             if (ywa1Flag)
             {
-                for (int i = 0; i < ARcoeffV.Length; i++)
-                    ARcoeffv[0][i] = ARcoeffV[i];
-                for (int i = 0; i < MAcoeffV.Length; i++)
-                    MAcoeffv[0][i] = MAcoeffV[i];
+                for (int i = 0; i < rootsRe.Length; i++)
+                    polesRe[0][i] = rootsRe[i];
+                for (int i = 0; i < rootsIm.Length; i++)
+                    polesIm[0][i] = rootsIm[i];
             }
-            else { }
             myWatch.Restart();
             // The second estimator slot is always turned off here. Its row entries therefore
             // always receive status 8 below.
@@ -135,22 +132,22 @@ namespace Telsavik.MAS.ModeMeter
             // compute mode
             Stopwatch watchesm = new Stopwatch();
             watchesm.Start();
-            var ModeInwin = FSharpList<ModeInRange>.Empty;
+            var modesInWindow = FSharpList<ModeInRange>.Empty;
             for (int i = 0; i < 2; i++)
                 if (flagYW[i])
                 {
-                    var res1 = ModeEnergyFuncs.FunEstModeEnergy(ARcoeffv[i], MAcoeffv[i], dataIn);
+                    var res1 = ModeEnergyFuncs.FunEstModeEnergy(polesRe[i], polesIm[i], dataIn);
                     bool resok = res1.Item2;
-                    double[] modegy = res1.Item1;
+                    double[] modeEnergy = res1.Item1;
                     if (resok)
                     {
-                        var res2 = ResultSelectionFuncs.FunSelectMode(ARcoeffv[i], MAcoeffv[i], modegy, mmData.rate, param);
+                        var res2 = ResultSelectionFuncs.FunSelectMode(polesRe[i], polesIm[i], modeEnergy, mmData.rate, param);
                         var stmodesAll = res2.Item2;
                         double freq = res2.Item1.Item1;
                         double chi2 = res2.Item1.Item3;
-                        double psy = res2.Item1.Item2;
+                        double damping = res2.Item1.Item2;
                         bool nomodesFlag = res2.Item1.Item4;
-                        ModeInwin = stmodesAll;
+                        modesInWindow = stmodesAll;
                         // A chi2 of -1 or lower means the selection produced no usable mode. Code
                         // 16 marks "no modes found" and code 8 marks any other failure.
                         if (chi2 > -1)
@@ -159,7 +156,7 @@ namespace Telsavik.MAS.ModeMeter
                             // damping, chi2 and status, at offset i*4. Estimator 0 uses slots 0-3
                             // and estimator 1 uses slots 4-7.
                             estModes[kWin][i * 4 + 0] = freq;
-                            estModes[kWin][i * 4 + 1] = psy;
+                            estModes[kWin][i * 4 + 1] = damping;
                             estModes[kWin][i * 4 + 2] = chi2;
                             estModes[kWin][i * 4 + 3] = 0;
                         }
@@ -188,7 +185,7 @@ namespace Telsavik.MAS.ModeMeter
             stopWatches[5, kWin] = watchesm.Elapsed.TotalMilliseconds;
             // Every returned mode is stamped with this window's index, keeping frequency, damping and
             // energy unchanged.
-            return ListModule.Map(FSharpFunc<ModeInRange, ModeInRange>.FromConverter(m => new ModeInRange(m.Freq, m.Damp, m.ModeE, kWin)), ModeInwin);
+            return ListModule.Map(FSharpFunc<ModeInRange, ModeInRange>.FromConverter(m => new ModeInRange(m.Freq, m.Damp, m.ModeE, kWin)), modesInWindow);
         }
 
         /// <summary>
@@ -199,7 +196,7 @@ namespace Telsavik.MAS.ModeMeter
 
             // build estMode array
             double[][] estModes = Enumerable.Range(0, param.WindowParameters.Count).Select(win => new double[11]).ToArray();
-            int countm = param.WindowParameters.Count - 1;
+            int lastWindow = param.WindowParameters.Count - 1;
             // loop window
             var stmodes = FSharpList<ModeInRange>.Empty;
             // get nPoints
@@ -209,7 +206,7 @@ namespace Telsavik.MAS.ModeMeter
             int[] checkDataLengthFlag = new int[param.DerivedSignalNamesForModeEstimation.Count];
             double[] meanOfAllData = Array.ConvertAll<int, double>(Enumerable.Repeat(100, param.DerivedSignalNamesForModeEstimation.Count).ToArray(), x => x);
             int j;
-            for (int kWin = 0; kWin <= countm; kWin++)
+            for (int kWin = 0; kWin <= lastWindow; kWin++)
             {
                 if (mmData.icWinFlags[kWin])
                 {
@@ -227,29 +224,28 @@ namespace Telsavik.MAS.ModeMeter
                         // winLengthSample, taken from the tail of the record.
                         var last = nPoints - nSamplesMax + 1;
                         var arrLength = last < 0 ? 0 : last;
-                        var firstchop = new double[arrLength];
+                        var badDataTail = new double[arrLength];
                         for (int pk = 0; pk < arrLength; pk++)
-                            firstchop[pk] = ba[nSamplesMax + pk];
-                        double[] spower = firstchop;
-                        if (spower == null) throw new ArgumentNullException("array");
+                            badDataTail[pk] = ba[nSamplesMax + pk];
+                        if (badDataTail == null) throw new ArgumentNullException("array");
                         // This throws when the record is shorter than the window.
-                        if (spower.Length == 0) throw new ArgumentException(LanguagePrimitives.ErrorStrings.InputArrayEmptyString, "array");
-                        double ts = 0.0;
-                        for (j = 0; j < spower.Length; j++) ts = ts + spower[j];
-                        double spowerMeanOfAllData = ts / spower.Length;
+                        if (badDataTail.Length == 0) throw new ArgumentException(LanguagePrimitives.ErrorStrings.InputArrayEmptyString, "array");
+                        double badDataTotal = 0.0;
+                        for (j = 0; j < badDataTail.Length; j++) badDataTotal = badDataTotal + badDataTail[j];
+                        double badDataMean = badDataTotal / badDataTail.Length;
                         // find Coefficient of Variation (CoV)
-                        var baz = mmData.measures[param.DerivedSignalNamesForModeEstimation[i]].az;
+                        var az = mmData.measures[param.DerivedSignalNamesForModeEstimation[i]].az;
                         last = nPoints - nSamplesMax + 1;
-                        var arrLengthz = last < 0 ? 0 : last;
-                        var firstchopz = new double[arrLengthz];
-                        for (int pk = 0; pk < arrLengthz; pk++)
-                            firstchopz[pk] = baz[nSamplesMax + pk];
-                        double spowerSvAllData = Math.Sqrt(GeneralFuncs.FunArrayVariance(firstchopz));
+                        var signalTailLength = last < 0 ? 0 : last;
+                        var signalTail = new double[signalTailLength];
+                        for (int pk = 0; pk < signalTailLength; pk++)
+                            signalTail[pk] = az[nSamplesMax + pk];
+                        double signalStdDev = Math.Sqrt(GeneralFuncs.FunArrayVariance(signalTail));
                         // A signal is kept only if it is not flat (std dev above 1e-8) and its
                         // mean bad-data value is below the high threshold. Rejected signals get a
                         // mean of 100, which keeps them above any low threshold.
-                        dataLengthFlag[i] = spowerSvAllData > 0.00000001 && spowerMeanOfAllData < param.BadDataThresholdHi ? 1 : 0;
-                        meanOfAllData[i] = spowerSvAllData > 0.00000001 && spowerMeanOfAllData < param.BadDataThresholdHi ? spowerMeanOfAllData : 100.0;
+                        dataLengthFlag[i] = signalStdDev > 0.00000001 && badDataMean < param.BadDataThresholdHi ? 1 : 0;
+                        meanOfAllData[i] = signalStdDev > 0.00000001 && badDataMean < param.BadDataThresholdHi ? badDataMean : 100.0;
 
                     }
                     if (dataLengthFlag == null) throw new ArgumentNullException("array");
@@ -274,9 +270,7 @@ namespace Telsavik.MAS.ModeMeter
                                 {
                                     checkDataLengthFlag[i] = 1;
                                 }
-                                else { }
                         }
-                        else { }
                         // check
                         if (checkDataLengthFlag == null) throw new ArgumentNullException("array");
                         j = 0;
@@ -286,7 +280,6 @@ namespace Telsavik.MAS.ModeMeter
                             for (int i = 0; i < dataLengthFlag.Length; i++)
                                 dataLengthFlag[i] = checkDataLengthFlag[i];
                         }
-                        else { }
                         // estimate modes in this window
                         stmodes = Operators.op_Append(stmodes, FunEstModeInPlace(estModes, kWin, mmData, param, nSamplesMax, nPoints, dataLengthFlag, meanOfAllData, stopWatches));
                     }
@@ -313,11 +306,11 @@ namespace Telsavik.MAS.ModeMeter
         {
             // check NORMAL flags for all windows; early abort when no normal flags found
             bool normalIcWin = false;
-            bool[] _arg5 = mmData.icWinFlags;
+            bool[] winFlags = mmData.icWinFlags;
             int k = 0;
-            while (k < _arg5.Length)
+            while (k < winFlags.Length)
             {
-                bool b = _arg5[k];
+                bool b = winFlags[k];
                 bool y;
                 // This is true if any window flag is set.
                 if (normalIcWin) y = true; else y = b;
@@ -328,9 +321,8 @@ namespace Telsavik.MAS.ModeMeter
             Tuple<double[][], FSharpList<ModeInRange>> res;
             if (normalIcWin) res = FunEstModes(mmData, param, stopWatches);
             else res = new Tuple<double[][], FSharpList<ModeInRange>>(new double[0][], FSharpList<ModeInRange>.Empty);
-            var res12 = res;
-            var stmodes = res12.Item2;
-            var estModes = res12.Item1;
+            var stmodes = res.Item2;
+            var estModes = res.Item1;
             Watchest.Stop();
             stopWatches[1, 0] = Watchest.Elapsed.TotalMilliseconds;
             // estModes is only empty when no window flag is set, which means the trailing else
@@ -368,7 +360,6 @@ namespace Telsavik.MAS.ModeMeter
                     enumerator.Dispose();
                 }
             }
-            else { }
             return stmodes;
         }
 
@@ -378,7 +369,7 @@ namespace Telsavik.MAS.ModeMeter
             // This reuses the caller's watch. Selection time goes to row 2 and shape time to row
             // 3.
             stopW.Restart();
-            int toutput = ResultSelectionFuncs.FunResultSelectInPlace(modeOut, estModes, param);
+            int selectedWindow = ResultSelectionFuncs.FunResultSelectInPlace(modeOut, estModes, param);
             stopW.Stop();
             stopWatches[2, 0] = stopW.Elapsed.TotalMilliseconds;
             stopW.Restart();
@@ -389,9 +380,8 @@ namespace Telsavik.MAS.ModeMeter
                 var nshapes = param.ShapeParameters.DerivedSignalNamesForShape.Count;
                 if (nshapes > 0)
                 {
-                    ModeShapeFuncs.FunModeShapeInPlace(logger, modeOut, mmData, param, toutput, dftWindowParams);
+                    ModeShapeFuncs.FunModeShapeInPlace(logger, modeOut, mmData, param, selectedWindow, dftWindowParams);
                 }
-                else { }
             }
             else
             {

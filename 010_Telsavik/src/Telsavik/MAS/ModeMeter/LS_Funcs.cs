@@ -88,12 +88,11 @@ namespace Telsavik.MAS.ModeMeter
             int nC = x.Length;
             int nB2 = nRowEnd - nRowStart + 1;
             int subLength = (0 >= nB2) ? 0 : nB2;
-            double[] subArr = new double[subLength];
+            double[] xsub = new double[subLength];
             for (int i = 0; i <= subLength - 1; i++)
             {
-                subArr[i] = x[nRowStart + i];
+                xsub[i] = x[nRowStart + i];
             }
-            double[] xsub = subArr;
             // Here nB is the number of input lags.
             DenseMatrix xhatMak = LS_Funcs.FunMakeSubMat(xsub, n, nB); //nB = inputs
 
@@ -173,17 +172,15 @@ namespace Telsavik.MAS.ModeMeter
                     int nC2 = x.Length;
                     int nD2 = nRowEnd - nRowStart + 1;
                     int subLength = (0 >= nD2) ? 0 : nD2;
-                    double[] subArr = new double[subLength];
+                    double[] xsub = new double[subLength];
                     for (int i = 0; i <= subLength - 1; i++)
                     {
-                        subArr[i] = x[nRowStart + i];
+                        xsub[i] = x[nRowStart + i];
                     }
-                    double[] xsub = subArr;
                     XuM = LS_Funcs.FunMakeSubMat(xsub, n, nB);
                     break;
             }
 
-            DenseMatrix dataMatU = XuM;
             // Each channel block holds nB input-lag columns followed by nC residual-lag columns of
             // that channel only.
             DenseMatrix Xb = DenseMatrix.Create((nD - n) * nColy.Length, (nB + nC) * nColy.Length, 0.0);
@@ -204,7 +201,7 @@ namespace Telsavik.MAS.ModeMeter
                     {
                         for (int t = (i - 1) * (nB + nC); t <= i * (nB + nC) - nC - 1; t++)
                         {
-                            Xb[j, t] = dataMatU[j - (i - 1) * (nD - n), t - (i - 1) * (nB + nC)];
+                            Xb[j, t] = XuM[j - (i - 1) * (nD - n), t - (i - 1) * (nB + nC)];
                         }
                     }
                 }
@@ -218,13 +215,12 @@ namespace Telsavik.MAS.ModeMeter
                 }
             }
 
-            DenseMatrix XuSt = Xb;
 
             #region Set up the data matrix (nB + nC)+nA                            
 
 
             int B = yM.RowCount;
-            int C = yM.ColumnCount + XuSt.ColumnCount;
+            int C = yM.ColumnCount + Xb.ColumnCount;
             DenseMatrix A = DenseMatrix.Create(B, C, 0.0);
 
             for (int j = 0; j <= A.RowCount - 1; j++)
@@ -233,9 +229,9 @@ namespace Telsavik.MAS.ModeMeter
                 {
                     A[j, i] = yM[j, i];
                 }
-                for (int i = 0; i <= XuSt.ColumnCount - 1; i++)
+                for (int i = 0; i <= Xb.ColumnCount - 1; i++)
                 {
-                    A[j, i + yM.ColumnCount] = XuSt[j, i];
+                    A[j, i + yM.ColumnCount] = Xb[j, i];
                 }
             }
             sw2.Stop();
@@ -292,24 +288,20 @@ namespace Telsavik.MAS.ModeMeter
 
             for (int i = 0; i <= nColy.Length-1; i++)
             {
-                double[] tmpScY = scaleY;
-                int index_scY = i;
-                double tmpVal = 100;
                 double[] series = mmData.measures[nColy[i]].az;
                 int nC2 = series.Length;
                 int nD2 = nRowEnd - nRowStart + 1;
                 int subLength = (0 >= nD2) ? 0 : nD2;
-                double[] subArr = new double[subLength]; 
+                double[] ysub = new double[subLength]; 
                 for (int j = 0; j <= subLength - 1; j++)
                 {
-                    subArr[j] = series[nRowStart + j];
+                    ysub[j] = series[nRowStart + j];
                 }
                 
-                double[] ysub = subArr;
 
                 // Scales each channel to a standard deviation of 100 over the window, so channels
                 // in different units weigh equally in the stacked rows.
-                tmpScY[index_scY] = tmpVal / Math.Sqrt(GeneralFuncs.FunArrayVariance(ysub));
+                scaleY[i] = 100.0 / Math.Sqrt(GeneralFuncs.FunArrayVariance(ysub));
             }
 
             int nB;
@@ -340,14 +332,13 @@ namespace Telsavik.MAS.ModeMeter
                     Xb = LS_Funcs.BuildAugmentedMatrix(mmData, nRowStart, nRowEnd, nColy, nColu, nD, nB, n, yM, null);
                     break;
             }
-            DenseMatrix dataMat = Xb;
             sw.Stop();
             stopWatches[13, kWin] = sw.Elapsed.TotalMilliseconds;
             sw.Restart();
 
             // A full-rank matrix is required. Otherwise both stages are skipped, and the result is
             // empty arrays with false.
-            flags[0] = dataMat.Rank() >= Math.Min(dataMat.ColumnCount, dataMat.RowCount);
+            flags[0] = Xb.Rank() >= Math.Min(Xb.ColumnCount, Xb.RowCount);
 
             
             sw.Stop();
@@ -357,7 +348,7 @@ namespace Telsavik.MAS.ModeMeter
             Vector<double> coeffsQR;
             if (flags[0])
             {
-                coeffsQR = dataMat.Solve(y);
+                coeffsQR = Xb.Solve(y);
             }
             else
             {
@@ -365,7 +356,6 @@ namespace Telsavik.MAS.ModeMeter
                 // flags[0].
                 coeffsQR = Vector<double>.Build.DenseOfEnumerable(FSharpList<double>.Cons(0.0, FSharpList<double>.Empty));
             }
-            Vector<double> PhiQR = coeffsQR;
             sw.Stop();
             stopWatches[15, kWin] = sw.Elapsed.TotalMilliseconds;
             //Hu select u.
@@ -377,7 +367,7 @@ namespace Telsavik.MAS.ModeMeter
                 sw.Restart();
                 // Residuals are stacked by channel, nD - n per channel, in the same order as the
                 // rows of y.
-                e2 = y - dataMat * coeffsQR;
+                e2 = y - Xb * coeffsQR;
                 sw.Stop();
                 stopWatches[16, kWin] = sw.Elapsed.TotalMilliseconds;
                 for (int i = 1; i <= nColy.Length; i++)
@@ -400,29 +390,24 @@ namespace Telsavik.MAS.ModeMeter
                 ehatM = DenseMatrix.Create(1, 1, 0.0);
             }
             
-            DenseMatrix ehat = ehatM;
             double[] HTarray;
             if (flags[0])
             {
-                double[] array = ComputeSecondStageCoefficients(mmData, nRowStart, nRowEnd, nColy, nColu, nAR, nA, nC, stopWatches, kWin, nD, flags, scaleY, nB, ehat, null);
-                HTarray = array;
+                HTarray = ComputeSecondStageCoefficients(mmData, nRowStart, nRowEnd, nColy, nColu, nAR, nA, nC, stopWatches, kWin, nD, flags, scaleY, nB, ehatM, null);
             } 
             else
             {
                 HTarray = new double[] { 1 };
             }
-            double[] HTcoeff = HTarray;
 
             sw.Restart();
-            Tuple<double[], double[], bool> rootsReal = new Tuple<double[], double[], bool>(Array.Empty<double>(), Array.Empty<double>(), false);
 
             double[] realArr;
             double[] imagArr;
             if (flags[0] && flags[1]) {
                 // flags[0] is reused to hold the root finder's success, and that becomes the
                 // returned flag.
-                rootsReal = GeneralFuncs.FunPolyRoots(HTcoeff);
-                (realArr, imagArr, flags[0]) = rootsReal;
+                (realArr, imagArr, flags[0]) = GeneralFuncs.FunPolyRoots(HTarray);
             }
             else
             {

@@ -39,7 +39,7 @@ namespace Telsavik.MAS.ModeMeter {
     /// This overload ignores its arguments, so time and mmData keep their previous state.
     /// </summary>
     protected override void Load(DateTime timeIn,
-                              IReadOnlyDictionary<string, DerivedSignal> derivedsigdict, Dictionary<string, Result> _arg1) {
+                              IReadOnlyDictionary<string, DerivedSignal> derivedsigdict, Dictionary<string, Result> results) {
     }
 
     public override void ResetAnalytic() {

@@ -23,7 +23,7 @@ namespace Telsavik.MAS.ModeMeter
                                                             ModeData mmData,
                                                             int nRowStart,
                                                             int nRowEnd,
-                                                            string[] nCol,
+                                                            string[] signalNames,
                                                             int nAR,
                                                             int mMA,
                                                             int nAuto,
@@ -31,29 +31,28 @@ namespace Telsavik.MAS.ModeMeter
                                                             double[,] stopWatches)
         {
             int nB = nRowEnd - nRowStart + 1;
-            DenseMatrix Rmatrix = DenseMatrix.Create(nAuto*nCol.Length, nAR, 0.0);
-            DenseVector rhs = DenseVector.Create(nAuto * nCol.Length, 0.0);
+            DenseMatrix Rmatrix = DenseMatrix.Create(nAuto*signalNames.Length, nAR, 0.0);
+            DenseVector rhs = DenseVector.Create(nAuto * signalNames.Length, 0.0);
             double[] Aij = ArrayModule.Create(2*(mMA + nAuto) + 1, 0.0);
             int start = 2 * mMA + 2 * nAuto;
             double[] coeffs = new double[nAR];
-            double[] x = mmData.measures[nCol[0]].az;
+            double[] x = mmData.measures[signalNames[0]].az;
             int nD = x.Length;
 
             int rowCount = nRowEnd - nRowStart + 1;
             int subLength = (0 >= rowCount) ? 0 : rowCount;
-            double[] subArr = new double[subLength];
+            double[] xsub = new double[subLength];
             for (int i = 0; i <= subLength - 1; i++)
             {
-                subArr[i] = x[nRowStart + i];
+                xsub[i] = x[nRowStart + i];
             }
-            double[] xsub = ArrayModule.Copy(subArr);
             Stopwatch sw = Stopwatch.StartNew();
-            for (int j = 1; j <= nCol.Length; j++)
+            for (int j = 1; j <= signalNames.Length; j++)
             {
                 Stopwatch sw2 = Stopwatch.StartNew();
                 if(j > 1)
                 {
-                    Array.Copy(mmData.measures[nCol[j - 1]].az, nRowStart, xsub, 0, nB);
+                    Array.Copy(mmData.measures[signalNames[j - 1]].az, nRowStart, xsub, 0, nB);
                 }
                 
                 // Dividing by window length and variance puts channels of different amplitude on a
@@ -126,7 +125,7 @@ namespace Telsavik.MAS.ModeMeter
             bool flag = GeneralFuncs.FunQRfactorInPlace(Rmatrix, rhs, coeffs);
             sw.Stop();
             stopWatches[7, kWin] = sw.Elapsed.TotalMilliseconds;
-            double[] roots, multiplicities;
+            double[] rootsRe, rootsIm;
             // A leading coefficient of 1 makes the solved AR coefficients a monic polynomial for
             // the root finder.
             coeffs = ArrayModule.Append(new double[] { 1 }, coeffs);
@@ -134,21 +133,16 @@ namespace Telsavik.MAS.ModeMeter
             // If QR fails, the root finder is not called and empty arrays with false are returned.
             if (flag)
             {
-                Tuple<double[], double[], bool> polyRootOut = GeneralFuncs.FunPolyRoots(coeffs);
-                (roots, multiplicities, flag) = polyRootOut;
+                (rootsRe, rootsIm, flag) = GeneralFuncs.FunPolyRoots(coeffs);
             }
             else
             {
-                (roots, multiplicities, flag) = (Array.Empty<double>(), Array.Empty<double>(), false);
+                (rootsRe, rootsIm, flag) = (Array.Empty<double>(), Array.Empty<double>(), false);
             }
             sw.Stop();
             stopWatches[8, kWin] = sw.Elapsed.TotalMilliseconds;
-            double[] rootOut = roots;
-            double[] multiplicityOut = multiplicities;
 
-            bool OKflag; if (flag == true) { OKflag = flag; } else { OKflag = false; }
-
-            return new Tuple<double[], double[], bool>(rootOut, multiplicityOut, OKflag);
+            return new Tuple<double[], double[], bool>(rootsRe, rootsIm, flag);
 
         }
 
