@@ -40,28 +40,18 @@ namespace OscillationSupport
                 switch ((int)def.Target)
                 {
                     case 1:
-                        // Every definition with a target of 1 to 4 must be an
-                        // AnalyticParamDefinition, or this cast throws InvalidCastException.
-                        var paramDefinition = (AnalyticParamDefinition)def;
-                        string str = paramDefinition.Name;
-                        names[0] = FSharpOption<string>.Some(str);
+                        names[0] = FSharpOption<string>.Some(def.Name);
                         // Unit is represented as null in compiled F#, so returning null is the
                         // normal result.
                         return null;
                     case 2:
-                        var paramDefinition2 = (AnalyticParamDefinition)def;
-                        string str2 = paramDefinition2.Name;
-                        names[1] = FSharpOption<string>.Some(str2);
+                        names[1] = FSharpOption<string>.Some(def.Name);
                         return null;
                     case 3:
-                        var paramDefinition3 = (AnalyticParamDefinition)def;
-                        string str3 = paramDefinition3.Name;
-                        names[2] = FSharpOption<string>.Some(str3);
+                        names[2] = FSharpOption<string>.Some(def.Name);
                         return null;
                     case 4:
-                        var paramDefinition4 = (AnalyticParamDefinition)def;
-                        string str4 = paramDefinition4.Name;
-                        names[3] = FSharpOption<string>.Some(str4);
+                        names[3] = FSharpOption<string>.Some(def.Name);
                         return null;
                     default:
                         return null;
@@ -69,14 +59,14 @@ namespace OscillationSupport
             }
         }
         [Serializable]
-        internal sealed class AnalyticNameMatcher : FSharpFunc<OscillationDetector, bool>
+        internal sealed class MWODNameMatcher : FSharpFunc<OscillationDetector, bool>
         {
             public Dictionary<string, BranchAdditionalInfo> lineaddtlinfodict;
 
             public BranchInfo line;
 
             [System.Diagnostics.DebuggerNonUserCode]
-            internal AnalyticNameMatcher(Dictionary<string, BranchAdditionalInfo> lineaddtlinfodict, BranchInfo line)
+            internal MWODNameMatcher(Dictionary<string, BranchAdditionalInfo> lineaddtlinfodict, BranchInfo line)
             {
                 this.lineaddtlinfodict = lineaddtlinfodict;
                 this.line = line;
@@ -87,20 +77,19 @@ namespace OscillationSupport
             /// </summary>
             public override bool Invoke(OscillationDetector od)
             {
-                // Every detector passed in must be an Analytic, or the cast throws; names are
-                // compared ordinally and case-sensitively.
-                return string.Equals(((Analytic)od).AnalyticName, lineaddtlinfodict[line.BranchID].mwodName);
+                // Names are compared ordinally and case-sensitively.
+                return string.Equals(od.AnalyticName, lineaddtlinfodict[line.BranchID].mwodName);
             }
         }
         [Serializable]
-        internal sealed class AlternateAnalyticNameMatcher : FSharpFunc<OscillationDetector, bool>
+        internal sealed class ADODNameMatcher : FSharpFunc<OscillationDetector, bool>
         {
             public Dictionary<string, BranchAdditionalInfo> lineaddtlinfodict;
 
             public BranchInfo line;
 
             [System.Diagnostics.DebuggerNonUserCode]
-            internal AlternateAnalyticNameMatcher(Dictionary<string, BranchAdditionalInfo> lineaddtlinfodict, BranchInfo line)
+            internal ADODNameMatcher(Dictionary<string, BranchAdditionalInfo> lineaddtlinfodict, BranchInfo line)
             {
                 this.lineaddtlinfodict = lineaddtlinfodict;
                 this.line = line;
@@ -108,7 +97,7 @@ namespace OscillationSupport
             public override bool Invoke(OscillationDetector od)
             {
                 // Same as the main matcher, but it matches on adodName instead of mwodName.
-                return string.Equals(((Analytic)od).AnalyticName, lineaddtlinfodict[line.BranchID].adodName);
+                return string.Equals(od.AnalyticName, lineaddtlinfodict[line.BranchID].adodName);
             }
         }
         [Serializable]
@@ -131,9 +120,9 @@ namespace OscillationSupport
             {
                 // SeqModule.Find throws KeyNotFoundException when no detector matches, so every
                 // branch must have both detectors present in allods.
-                var namemw = SeqModule.Find(new AnalyticNameMatcher(lineaddtlinfodict, line), allods);
-                var namef = SeqModule.Find(new AlternateAnalyticNameMatcher(lineaddtlinfodict, line), allods);
-                ods[line.BranchID] = new ODStore(line.BranchID, namemw, GetAlarmParamNames(line.MWAlarmDefinitions), namef, GetAlarmParamNames(line.FAlarmDefinitions), line.AlarmLogic);
+                var mwod = SeqModule.Find(new MWODNameMatcher(lineaddtlinfodict, line), allods);
+                var fod = SeqModule.Find(new ADODNameMatcher(lineaddtlinfodict, line), allods);
+                ods[line.BranchID] = new ODStore(line.BranchID, mwod, GetAlarmParamNames(line.MWAlarmDefinitions), fod, GetAlarmParamNames(line.FAlarmDefinitions), line.AlarmLogic);
                 return null;
             }
         }

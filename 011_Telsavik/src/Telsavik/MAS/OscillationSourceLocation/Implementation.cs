@@ -32,10 +32,10 @@ namespace Telsavik.MAS.OscillationSourceLocation
                 groupdict[gpname] = new Cfg.BranchInfo[0];
             }
             SeqModule.Iterate(new GroupBranchMapper(groupdict), paramOSL.Branches);
-            var EFn = new Dictionary<string, string[]>();
+            var groupBranchIds = new Dictionary<string, string[]>();
             foreach (var kvp in groupdict)
             {
-                EFn[kvp.Key] = kvp.Value.Select(b => b.BranchID).ToArray();
+                groupBranchIds[kvp.Key] = kvp.Value.Select(b => b.BranchID).ToArray();
             }
 
             var bandresults = new[] { result.Band1Results, result.Band2Results, result.Band3Results, result.Band4Results };
@@ -61,8 +61,8 @@ namespace Telsavik.MAS.OscillationSourceLocation
                         }
                         else
                         {
-                            var part = funEngergyFlowBandGroupParticipating(nBand, ods, EFn[kvp.Key].Length, EFn, kvp.Key, freq, partsAmp);
-                            var flows = EFn[kvp.Key].Select((b, i) => new BranchFlow(b, part.Item2[i])).ToList();
+                            var part = funEnergyFlowBandGroupParticipating(nBand, ods, groupBranchIds[kvp.Key].Length, groupBranchIds, kvp.Key, freq, partsAmp);
+                            var flows = groupBranchIds[kvp.Key].Select((b, i) => new BranchFlow(b, part.Item2[i])).ToList();
                             groups.Add(new GroupInfo(kvp.Key, part.Item1, false, flows));
                         }
                     }
@@ -212,7 +212,7 @@ namespace Telsavik.MAS.OscillationSourceLocation
         {
             var EnergyFlow = new Dictionary<string, double>();
 
-            var analysislog = new Dictionary<string, bool>();
+            var branchAlarm = new Dictionary<string, bool>();
             var oscTypes = new Dictionary<string, char>();
             var RMSs = new Dictionary<string, double>();
             var nRMSs = new Dictionary<string, double>();
@@ -221,7 +221,7 @@ namespace Telsavik.MAS.OscillationSourceLocation
             var nInvalidPercent = new Dictionary<string, double>();
             //Step 2: To locate the source of low-frequency oscillation
             //Step 2.1: evaluate analysis result for each branch consisting of this branch group
-            var gplog = false;
+            var groupAlarm = false;
             for (var j = 0; j < branches.Length; j++)
             {
                 var branchid = branches[j].BranchID;
@@ -231,14 +231,14 @@ namespace Telsavik.MAS.OscillationSourceLocation
                 // are treated as not alarmed, so they can never be picked as the source.
                 if (res.TimeStamp.Equals(t) && nres.TimeStamp.Equals(t))
                 {
-                    analysislog.Add(branchid, ods[branchid].GetAlarm(nBand));
+                    branchAlarm.Add(branchid, ods[branchid].GetAlarm(nBand));
                 }
                 else
                 {
-                    analysislog.Add(branchid, false);
+                    branchAlarm.Add(branchid, false);
                 }
                 // The group alarms if any single branch alarms.
-                gplog = gplog || analysislog[branchid];
+                groupAlarm = groupAlarm || branchAlarm[branchid];
                 // The alarm logic chooses the merit used below. MWOnly uses the raw RMS energy (M),
                 // AND uses the normalized RMS energy (F), and anything else uses their product
                 // (B).
@@ -335,160 +335,157 @@ namespace Telsavik.MAS.OscillationSourceLocation
                 }
             }
             //Step 2.2: locate the source of low-frequency oscillation
-            string freqInBranch = " ";
+            string sourceBranch = " ";
             var rmsMax = 0.0;
             // The source branch is the alarmed branch with the largest merit. Strict > keeps the
             // first branch listed when merits tie.
-            if (gplog) //To locate the source of low-frequency oscillation, construct a merit B; the source is the branch where the oscillation origins
+            if (groupAlarm) //To locate the source of low-frequency oscillation, construct a merit B; the source is the branch where the oscillation origins
             {
                 // Starting at -1 lets a merit of 0 still be selected.
                 rmsMax = -1.0;
                 for (var i = 0; i < branches.Length; i++)
                 {
                     var branchid = branches[i].BranchID;
-                    if (analysislog[branchid])
+                    if (branchAlarm[branchid])
                     {
                         if (rms[branchid] > rmsMax)
                         {
-                            freqInBranch = branchid;
+                            sourceBranch = branchid;
                             rmsMax = rms[branchid];
                         }
                     }
                 }
             }
 
-            var sourecfreq = 0.0;
-            var br = -1;
-            if (gplog)
+            var sourceFreq = 0.0;
+            var sourceBin = -1;
+            if (groupAlarm)
             {
-                var spectrumastfetch = funSpectrumFetch(ods, freqInBranch, nBand);
-                var freqspec = spectrumastfetch.Item1;
-                var magspec = spectrumastfetch.Item2;
-                double[] magspec2;
+                var spectrum = funSpectrumFetch(ods, sourceBranch, nBand);
+                var freqspec = spectrum.Item1;
+                var magspec = spectrum.Item2;
+                double[] productspec;
                 int freqat;
                 // The dominant frequency bin uses the same energy type as the merit. B uses
                 // magnitude times normalized magnitude, F uses the normalized magnitude alone, and
                 // M uses the raw magnitude.
-                switch (oscTypes[freqInBranch]) //evaluate dominant frequency in the source branch from selected energy type
+                switch (oscTypes[sourceBranch]) //evaluate dominant frequency in the source branch from selected energy type
                 {
                     case 'B':
-                        magspec2 = ArrayModule.ZeroCreate<double>(magspec.Length);
+                        productspec = ArrayModule.ZeroCreate<double>(magspec.Length);
                         for (var mb = 0; mb < magspec.Length; mb++)
                         {
-                            magspec2[mb] = magspec[mb] * spectrumastfetch.Item4[mb];
+                            productspec[mb] = magspec[mb] * spectrum.Item4[mb];
                         }
-                        var tupleValuePair = funArrayMax(magspec2, 0, magspec.Length - 1);
+                        var tupleValuePair = funArrayMax(productspec, 0, magspec.Length - 1);
                         freqat = tupleValuePair.Item1;
                         // This bin index is applied to every branch in step 2.3. All branches in
                         // the group must therefore share the same spectrum layout.
-                        br = freqat;
-                        sourecfreq = freqspec[freqat];
+                        sourceBin = freqat;
+                        sourceFreq = freqspec[freqat];
                         break;
                     case 'F':
-                        tupleValuePair = funArrayMax(spectrumastfetch.Item4, 0, magspec.Length - 1);
+                        tupleValuePair = funArrayMax(spectrum.Item4, 0, magspec.Length - 1);
                         freqat = tupleValuePair.Item1;
-                        br = freqat;
-                        sourecfreq = freqspec[freqat];
+                        sourceBin = freqat;
+                        sourceFreq = freqspec[freqat];
                         break;
 
                     default:
                         tupleValuePair = funArrayMax(magspec, 0, magspec.Length - 1);
                         freqat = tupleValuePair.Item1;
-                        br = freqat;
-                        sourecfreq = freqspec[freqat];
+                        sourceBin = freqat;
+                        sourceFreq = freqspec[freqat];
                         break;
                 }
             }
             // When the group has not alarmed, this holds frequency 0 and bin -1. The bin is never
             // used in that case, because step 2.3 is skipped.
-            var tuple_fInSrc = new Tuple<double, int>(sourecfreq, br);
             //Step 2.3: To calculate energy flow through each branch consisting of this branch group
-            var sbr = tuple_fInSrc.Item2;
-            var fInSrc = tuple_fInSrc.Item1;
             for (var i = 0; i < branches.Length; i++)
             {
-                freqInBranch = branches[i].BranchID;
-                if (gplog)
+                sourceBranch = branches[i].BranchID;
+                if (groupAlarm)
                 {
-                    var results_pf = ods[freqInBranch].GetResults();
+                    var results_pf = ods[sourceBranch].GetResults();
                     OD.ODResult res1 = results_pf.Item1, nres1 = results_pf.Item2;
                     double magnAmp;
                     switch (nBand)
                     {
                         case 1:
-                            magnAmp = res1.Band1Energy.Spectrum[sbr].MagnitudeOfOscillationEnergy * nres1.Band1Energy.Spectrum[sbr].MagnitudeOfOscillationEnergy;
+                            magnAmp = res1.Band1Energy.Spectrum[sourceBin].MagnitudeOfOscillationEnergy * nres1.Band1Energy.Spectrum[sourceBin].MagnitudeOfOscillationEnergy;
                             break;
                         case 2:
-                            magnAmp = res1.Band2Energy.Spectrum[sbr].MagnitudeOfOscillationEnergy * nres1.Band2Energy.Spectrum[sbr].MagnitudeOfOscillationEnergy;
+                            magnAmp = res1.Band2Energy.Spectrum[sourceBin].MagnitudeOfOscillationEnergy * nres1.Band2Energy.Spectrum[sourceBin].MagnitudeOfOscillationEnergy;
                             break;
                         case 3:
-                            magnAmp = res1.Band3Energy.Spectrum[sbr].MagnitudeOfOscillationEnergy * nres1.Band3Energy.Spectrum[sbr].MagnitudeOfOscillationEnergy;
+                            magnAmp = res1.Band3Energy.Spectrum[sourceBin].MagnitudeOfOscillationEnergy * nres1.Band3Energy.Spectrum[sourceBin].MagnitudeOfOscillationEnergy;
                             break;
                         default:
-                            magnAmp = res1.Band4Energy.Spectrum[sbr].MagnitudeOfOscillationEnergy * nres1.Band4Energy.Spectrum[sbr].MagnitudeOfOscillationEnergy;
+                            magnAmp = res1.Band4Energy.Spectrum[sourceBin].MagnitudeOfOscillationEnergy * nres1.Band4Energy.Spectrum[sourceBin].MagnitudeOfOscillationEnergy;
                             break;
                     }
                     double cosAng;
                     switch (nBand)
                     {
                         case 1:
-                            cosAng = Math.Cos(nres1.Band1Energy.Spectrum[sbr].AngleOfOscillationEnergy - res1.Band1Energy.Spectrum[sbr].AngleOfOscillationEnergy);
+                            cosAng = Math.Cos(nres1.Band1Energy.Spectrum[sourceBin].AngleOfOscillationEnergy - res1.Band1Energy.Spectrum[sourceBin].AngleOfOscillationEnergy);
                             break;
                         case 2:
-                            cosAng = Math.Cos(nres1.Band2Energy.Spectrum[sbr].AngleOfOscillationEnergy - res1.Band2Energy.Spectrum[sbr].AngleOfOscillationEnergy);
+                            cosAng = Math.Cos(nres1.Band2Energy.Spectrum[sourceBin].AngleOfOscillationEnergy - res1.Band2Energy.Spectrum[sourceBin].AngleOfOscillationEnergy);
                             break;
                         case 3:
-                            cosAng = Math.Cos(nres1.Band3Energy.Spectrum[sbr].AngleOfOscillationEnergy - res1.Band3Energy.Spectrum[sbr].AngleOfOscillationEnergy);
+                            cosAng = Math.Cos(nres1.Band3Energy.Spectrum[sourceBin].AngleOfOscillationEnergy - res1.Band3Energy.Spectrum[sourceBin].AngleOfOscillationEnergy);
                             break;
                         default:
-                            cosAng = Math.Cos(nres1.Band4Energy.Spectrum[sbr].AngleOfOscillationEnergy - res1.Band4Energy.Spectrum[sbr].AngleOfOscillationEnergy);
+                            cosAng = Math.Cos(nres1.Band4Energy.Spectrum[sourceBin].AngleOfOscillationEnergy - res1.Band4Energy.Spectrum[sourceBin].AngleOfOscillationEnergy);
                             break;
                     }
                     // Flow = 0.1 * |E| * |En| * cos(angle of En - angle of E) at the source bin.
                     // For magnitudes 2 and 3 with equal angles this gives 0.6. A 180 degree
                     // difference gives -0.6, so the sign follows the phase.
-                    EnergyFlow.Add(freqInBranch, 0.1 * magnAmp * cosAng);
+                    EnergyFlow.Add(sourceBranch, 0.1 * magnAmp * cosAng);
                 }
                 else
                 {
                     // Without a group alarm every branch reports zero flow, so callers still get
                     // one entry per branch.
-                    EnergyFlow.Add(freqInBranch, 0.0);
+                    EnergyFlow.Add(sourceBranch, 0.0);
                 }
             }
-            return new Tuple<bool, double, Dictionary<string, double>>(gplog, fInSrc, EnergyFlow);
+            return new Tuple<bool, double, Dictionary<string, double>>(groupAlarm, sourceFreq, EnergyFlow);
         }
 
         /// <summary>
-        /// Finds each branch's bin nearest to freqInAl and decides whether the group participates
+        /// Finds each branch's bin nearest to alarmFreq and decides whether the group participates
         /// at that frequency. It returns the participation flag and one energy-flow value per
-        /// branch, in EFn[nGroup] order. EFn[nGroup] must hold at least nBranches IDs.
+        /// branch, in groupBranchIds[groupName] order. groupBranchIds[groupName] must hold at least nBranches IDs.
         /// </summary>
-        internal static Tuple<bool, double[]> funEngergyFlowBandGroupParticipating(int nBand, Dictionary<string, ODStore> ods, int nBranches,
-            Dictionary<string, string[]> EFn, string nGroup, double freqInAl, double partsAmp)
+        internal static Tuple<bool, double[]> funEnergyFlowBandGroupParticipating(int nBand, Dictionary<string, ODStore> ods, int nBranches,
+            Dictionary<string, string[]> groupBranchIds, string groupName, double alarmFreq, double partsAmp)
         {
-            var un = false;
-            var EFs = ArrayModule.ZeroCreate<double>(nBranches);
+            var participating = false;
+            var flows = ArrayModule.ZeroCreate<double>(nBranches);
             for (var i = 0; i < nBranches; i++)
             {
-                var spectrumastfetch = funSpectrumFetch(ods, EFn[nGroup][i], nBand);
+                var spectrum = funSpectrumFetch(ods, groupBranchIds[groupName][i], nBand);
                 //Step 1: To find the freq with lowest frequency variation; index is the index of the freq in its spectrum.
-                var aFreq = spectrumastfetch.Item1;
-                var aEnergy = spectrumastfetch.Item3;
-                var mEnergy = spectrumastfetch.Item2;
-                var plnaFreq = spectrumastfetch.Item5;
-                var plnmEnergy = spectrumastfetch.Item4;
-                var specturemLength = aFreq.Length;
-                var df = ArrayModule.ZeroCreate<double>(specturemLength);
-                for (var k = 0; k < specturemLength; k++)
+                var aFreq = spectrum.Item1;
+                var aEnergy = spectrum.Item3;
+                var mEnergy = spectrum.Item2;
+                var plnaEnergy = spectrum.Item5;
+                var plnmEnergy = spectrum.Item4;
+                var spectrumLength = aFreq.Length;
+                var df = ArrayModule.ZeroCreate<double>(spectrumLength);
+                for (var k = 0; k < spectrumLength; k++)
                 {
                     // The distance to the target frequency is used. Its minimum picks the nearest
                     // bin, and ties go to the lower-frequency index.
-                    df[k] = Math.Abs(aFreq[k] - freqInAl);
+                    df[k] = Math.Abs(aFreq[k] - alarmFreq);
                 }
-                var index = funArrayMin(df, 0, specturemLength - 1).Item1;
+                var index = funArrayMin(df, 0, spectrumLength - 1).Item1;
                 //Step 2: To identify participating branches. 
-                if (!un)
+                if (!participating)
                 {
                     var mMean = 0.0;
                     // The background mean leaves out the selected bin and its neighbours. At an
@@ -498,58 +495,58 @@ namespace Telsavik.MAS.OscillationSourceLocation
                     // avoid indexing past the end or dividing by zero.
                     if (index == 0)
                     {
-                        mMean = (mEnergy.Sum() - mEnergy[0] - mEnergy[1]) / (specturemLength - 2);
+                        mMean = (mEnergy.Sum() - mEnergy[0] - mEnergy[1]) / (spectrumLength - 2);
                     }
-                    else if (index == specturemLength - 1)
+                    else if (index == spectrumLength - 1)
                     {
                         //freq at the end of aFreq
-                        mMean = (mEnergy.Sum() - mEnergy[specturemLength - 2] - mEnergy[specturemLength - 1]) / (specturemLength - 2);
+                        mMean = (mEnergy.Sum() - mEnergy[spectrumLength - 2] - mEnergy[spectrumLength - 1]) / (spectrumLength - 2);
                     }
                     else
                     {
                         //freq inside aFreq
-                        mMean = (mEnergy.Sum() - mEnergy[index - 1] - mEnergy[index] - mEnergy[index + 1]) / (specturemLength - 3);
+                        mMean = (mEnergy.Sum() - mEnergy[index - 1] - mEnergy[index] - mEnergy[index + 1]) / (spectrumLength - 3);
                     }
 
-                    var plnamean = 0.0;
+                    var plnmMean = 0.0;
                     if (index == 0)
                     {
-                        plnamean = (plnmEnergy.Sum() - plnmEnergy[0] - plnmEnergy[1]) / (specturemLength - 2);
+                        plnmMean = (plnmEnergy.Sum() - plnmEnergy[0] - plnmEnergy[1]) / (spectrumLength - 2);
                     }
-                    else if (index == specturemLength - 1)
+                    else if (index == spectrumLength - 1)
                     {
-                        plnamean = (plnmEnergy.Sum() - plnmEnergy[specturemLength - 2] - plnmEnergy[specturemLength - 1]) / (specturemLength - 2);
+                        plnmMean = (plnmEnergy.Sum() - plnmEnergy[spectrumLength - 2] - plnmEnergy[spectrumLength - 1]) / (spectrumLength - 2);
                     }
                     else
                     {
-                        plnamean = (plnmEnergy.Sum() - plnmEnergy[index - 1] - plnmEnergy[index] - plnmEnergy[index + 1]) / (specturemLength - 3);
+                        plnmMean = (plnmEnergy.Sum() - plnmEnergy[index - 1] - plnmEnergy[index] - plnmEnergy[index + 1]) / (spectrumLength - 3);
                     }
 
                     // The branch participates when either the raw or the normalized magnitude
                     // exceeds partsAmp times its own background mean. For example, a peak of 5
                     // over a mean of 1 passes a partsAmp of 4.
-                    if ((mEnergy[index] / mMean > partsAmp || plnmEnergy[index] / plnamean > partsAmp)) //determine the branch is participating or not
+                    if ((mEnergy[index] / mMean > partsAmp || plnmEnergy[index] / plnmMean > partsAmp)) //determine the branch is participating or not
                     {
-                        un = true;
+                        participating = true;
                     }
                 }
                 //Step 3: to calculate spectrum of energy flow out of branches
-                EFs[i] = 0.1 *
+                flows[i] = 0.1 *
                 mEnergy[index] * plnmEnergy[index]
-                    * Math.Cos(plnaFreq[index] -
+                    * Math.Cos(plnaEnergy[index] -
                     aEnergy[index]);
             }
             // If no branch participates, every flow is forced to zero, discarding the values
             // computed above.
-            if (!un)
+            if (!participating)
             {
                 for (var i = 0; i < nBranches; i++)
                 {
-                    EFs[i] = 0.0;
+                    flows[i] = 0.0;
                 }
             }
 
-            return new Tuple<bool, double[]>(un, EFs);
+            return new Tuple<bool, double[]>(participating, flows);
         }
 
         /// <summary>

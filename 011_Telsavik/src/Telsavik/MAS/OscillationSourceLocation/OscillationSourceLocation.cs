@@ -32,11 +32,10 @@ namespace Telsavik.MAS.OscillationSourceLocation
       Implementation.oslAlgorithmLoad(odstoredict);
     }
 
-    protected override void Load(DateTime timeIn, IReadOnlyDictionary<string, DerivedSignal> derivedsigdict, Dictionary<string, Result> _arg1)
+    protected override void Load(DateTime timeIn, IReadOnlyDictionary<string, DerivedSignal> derivedsigdict, Dictionary<string, Result> results)
     {
       // Calling this overload always throws.
-      NotImplementedException e = new NotImplementedException();
-      throw e;
+      throw new NotImplementedException();
     }
 
     public override void ResetAnalytic()
